@@ -1,0 +1,25 @@
+#pragma warning disable 1591
+
+namespace DalraBex.Mobile.Apps.Droid {
+	
+	
+	/// <summary>
+	///  Fake Resource class
+	/// </summary>
+	[global::System.CodeDom.Compiler.GeneratedCodeAttribute("Xamarin.Android.Build.Tasks", "13.1.0.5")]
+	public partial class Resource {
+		/// <summary>
+		///  Android Style Resources
+		/// </summary>
+		public partial class Style {
+			
+			static Style() {
+				Android.Runtime.ResourceIdManager.UpdateIdValues();
+			}
+			
+			private Style() {
+			}
+		}
+	}
+}
+#pragma warning restore 1591

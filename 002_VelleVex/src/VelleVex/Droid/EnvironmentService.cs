@@ -1,0 +1,27 @@
+using Android.OS;
+using DalraBex.Mobile.Common;
+using Xamarin.Essentials;
+
+using Platform = Android.OS.Build.VERSION;
+
+namespace VelleVex.Droid
+{
+    class EnvironmentService : IEnvironmentService
+    {
+        public bool CheckVersion(int major, int minor)
+        {
+            return (int)Platform.SdkInt >= major;
+        }
+
+        public void Exit()
+        {
+            var activity = Xamarin.Essentials.Platform.CurrentActivity;
+#if __ANDROID__
+            if (activity != null)
+            {
+                activity.FinishAffinity();
+            }
+#endif
+        }
+    }
+}
