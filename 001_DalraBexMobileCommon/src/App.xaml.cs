@@ -873,7 +873,7 @@ namespace DalraBex.Mobile.Common
             await MainThread.InvokeOnMainThreadAsync<MainViewModel>(() =>
             {
                 _MainViewModel = null;
-                return null;
+                return default(MainViewModel);
             });
         }
 
@@ -2068,7 +2068,7 @@ namespace DalraBex.Mobile.Common
         /// <remarks>
         /// Safely returns null if the location could not be determined instead of throwing an exception.
         /// </remarks>
-        public static async Task<Location> TryGetGeolocationAsync()
+        public static async Task<Xamarin.Essentials.Location> TryGetGeolocationAsync()
         {
             try
             {
@@ -2086,7 +2086,7 @@ namespace DalraBex.Mobile.Common
         /// <remarks>
         /// Safely returns null if the location could not be determined instead of throwing an exception.
         /// </remarks>
-        public static async Task<Location> TryGetLastKnownGeolocationAsync()
+        public static async Task<Xamarin.Essentials.Location> TryGetLastKnownGeolocationAsync()
         {
             try
             {
@@ -2104,7 +2104,7 @@ namespace DalraBex.Mobile.Common
         /// <remarks>
         /// Throws the appropriate exceptions (if any) related to Permissions, Connection State, or Location Availability.
         /// </remarks>
-        public static async Task<Location> GetGeolocationAsync()
+        public static async Task<Xamarin.Essentials.Location> GetGeolocationAsync()
         {
             return await Geolocation.GetLocationAsync(DefaultGeolocationRequest);
         }
@@ -2115,7 +2115,7 @@ namespace DalraBex.Mobile.Common
         /// <remarks>
         /// Throws the appropriate exceptions (if any) related to Permissions, Connection State, or Location Availability.
         /// </remarks>
-        public static async Task<Location> GetLastKnownGeolocationAsync()
+        public static async Task<Xamarin.Essentials.Location> GetLastKnownGeolocationAsync()
         {
             // The last known fix is used first. A fresh fix is requested only when none exists.
             return await Geolocation.GetLastKnownLocationAsync() ?? await Geolocation.GetLocationAsync(DefaultGeolocationRequest);
@@ -2123,7 +2123,7 @@ namespace DalraBex.Mobile.Common
 
         public static async Task<string> GetGeocoordinatesAsync()
         {
-            Location location = await TryGetLastKnownGeolocationAsync();
+            Xamarin.Essentials.Location location = await TryGetLastKnownGeolocationAsync();
             // The order is longitude, then latitude. Null means no location could be found.
             return location != null ? $"{location.Longitude},{location.Latitude}" : null;
         }

@@ -15,7 +15,7 @@ namespace DalraBex.Mobile.Common
         private bool _isLocationAvailable;
         private MapSpan _lastKnownRegion;
         private Pin _userPin;
-        private Position _currentPosition;
+        private Xamarin.Forms.Maps.Position _currentPosition;
         private DriverMap _userMap;
 
         protected AvailabilityViewModel ViewModel => (AvailabilityViewModel)BindingContext;
@@ -28,7 +28,7 @@ namespace DalraBex.Mobile.Common
 
             // Until a location is known, the map spans the whole world, from (0,0) across 180 by
             // 360 degrees.
-            _lastKnownRegion = new MapSpan(new Position(0.0, 0.0), 180.0, 360.0);
+            _lastKnownRegion = new MapSpan(new Xamarin.Forms.Maps.Position(0.0, 0.0), 180.0, 360.0);
             _userMap = new DriverMap(_lastKnownRegion)
             {
                 MapType = MapType.Street,
@@ -158,12 +158,12 @@ namespace DalraBex.Mobile.Common
                                 // The cached fix is shown first so the map is not left empty while
                                 // a fresh fix is pending. The 2000 ms pause keeps it on screen
                                 // before it may be replaced.
-                                Location lastKnownLocation = await Geolocation.GetLastKnownLocationAsync();
+                                Xamarin.Essentials.Location lastKnownLocation = await Geolocation.GetLastKnownLocationAsync();
                                 if (lastKnownLocation != null && needLastKnownLocation)
                                 {
                                     needLastKnownLocation = false;
                                     hasLastKnownLocation = true;
-                                    _currentPosition = new Position(lastKnownLocation.Latitude, lastKnownLocation.Longitude);
+                                    _currentPosition = new Xamarin.Forms.Maps.Position(lastKnownLocation.Latitude, lastKnownLocation.Longitude);
                                     await MainThread.InvokeOnMainThreadAsync(() =>
                                     {
                                         _userPin.Label = "Last Known Location";
@@ -182,7 +182,7 @@ namespace DalraBex.Mobile.Common
                                     await Task.Delay(2000);
                                 }
 
-                                Location location = await App.GetGeolocationAsync();
+                                Xamarin.Essentials.Location location = await App.GetGeolocationAsync();
                                 if (location != null)
                                 {
                                     // Only a fresh fix sets this flag; the cached location never
@@ -190,7 +190,7 @@ namespace DalraBex.Mobile.Common
                                     // App.IsLocationAvailable.
                                     _isLocationAvailable = true;
                                     needLastKnownLocation = false;
-                                    _currentPosition = new Position(location.Latitude, location.Longitude);
+                                    _currentPosition = new Xamarin.Forms.Maps.Position(location.Latitude, location.Longitude);
                                     await MainThread.InvokeOnMainThreadAsync(() =>
                                     {
                                         _userPin.Label = "Current Location";
@@ -401,7 +401,7 @@ namespace DalraBex.Mobile.Common
                     availability.IsAvailable = AvailableSwitch.IsToggled;
                     // A default Position, (0,0), means no fix was ever taken, so the position is
                     // sent as null.
-                    if (_currentPosition != default(Position))
+                    if (_currentPosition != default(Xamarin.Forms.Maps.Position))
                     {
                         availability.LastStatusChangePosition = $"{_currentPosition.Latitude.ToString()},{_currentPosition.Longitude.ToString()}";
                     }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using DataSource;
+using static DalraBex.Mobile.Common.DataSource;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -12,7 +12,6 @@ using DalraBex.Mobile.Common.Logging;
 using System.Diagnostics;
 using Debug = System.Diagnostics.Debug;
 using static DalraBex.Mobile.Common.Order;
-using DalraBex.Mobile.Common.ErrorHandling;
 using System.Collections;
 
 namespace DalraBex.Mobile.Common
@@ -186,7 +185,7 @@ namespace DalraBex.Mobile.Common
                     else
                     {
                         // User got deleted on server side: log out.
-                        await Login.LogOut();
+                        await Login.LogOut(false);
                     }
                 }
             }
@@ -348,6 +347,9 @@ namespace DalraBex.Mobile.Common
                 int deliverySignatureFileNameOrdinal = reader.GetOrdinal("DeliverySignatureFileName");
                 int deliverySignatureRequiredOrdinal = reader.GetOrdinal("DeliverySignatureRequired");
                 int viewedOrdinal = reader.GetOrdinal("Viewed");
+                int dateViewedOrdinal = reader.GetOrdinal("DateViewed");
+                int coordinatesOnCollectionOrdinal = reader.GetOrdinal("DriverCoordinatesOnCollection");
+                int coordinatesOnDeliveryOrdinal = reader.GetOrdinal("DriverCoordinatesOnDelivery");
                 int syncVersionOrdinal = reader.GetOrdinal("SyncVersion");
                 int clientChangedOrdinal = reader.GetOrdinal("ClientChanged");
                 int archivedOrdinal = reader.GetOrdinal("Archived");
@@ -404,6 +406,11 @@ namespace DalraBex.Mobile.Common
                     if (!reader.IsDBNull(descriptionOrdinal)) order.Description = (string)reader[descriptionOrdinal];
                     if (!reader.IsDBNull(commentsOrdinal)) order.Comments = (string)reader[commentsOrdinal];
                     if (!reader.IsDBNull(vehicleTypeOrdinal)) order.VehicleType = (string)reader[vehicleTypeOrdinal];
+                    if (!reader.IsDBNull(collectionSignatureFileNameOrdinal)) order.CollectionSignatureFileName = (string)reader[collectionSignatureFileNameOrdinal];
+                    if (!reader.IsDBNull(deliverySignatureFileNameOrdinal)) order.DeliverySignatureFileName = (string)reader[deliverySignatureFileNameOrdinal];
+                    if (!reader.IsDBNull(coordinatesOnCollectionOrdinal)) order.DriverCoordinatesOnCollection = (string)reader[coordinatesOnCollectionOrdinal];
+                    if (!reader.IsDBNull(coordinatesOnDeliveryOrdinal)) order.DriverCoordinatesOnDelivery = (string)reader[coordinatesOnDeliveryOrdinal];
+                    if (!reader.IsDBNull(dateViewedOrdinal)) order.DateViewed = reader.GetDateTime(dateViewedOrdinal);
                     if (!reader.IsDBNull(collectionSignatureRequiredOrdinal)) order.CollectionSignatureRequired = reader.GetBoolean(collectionSignatureRequiredOrdinal);
                     if (!reader.IsDBNull(deliverySignatureRequiredOrdinal)) order.DeliverySignatureRequired = reader.GetBoolean(deliverySignatureRequiredOrdinal);
                     if (!reader.IsDBNull(viewedOrdinal)) order._Viewed = reader.GetBoolean(viewedOrdinal);

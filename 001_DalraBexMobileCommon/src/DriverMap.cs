@@ -20,7 +20,7 @@ namespace DalraBex.Mobile.Common
             // E.g., it also requires a default constructor.
             //
             // REF:http://developer.xamarin.com/guides/xamarin-forms/xaml/xamlc/
-            MoveToRegion(new MapSpan(new Position(35,-96), 45, 90));
+            MoveToRegion(new MapSpan(new Xamarin.Forms.Maps.Position(35,-96), 45, 90));
         }
 
         public DriverMap(MapSpan region) : base(region)

@@ -1,13 +1,10 @@
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 using ZXing.Net.Mobile.Forms;
 
 namespace DalraBex.Mobile.Common
 {
     public partial class EditOrder : ThemedContentPage, IOrderContextSingle
     {
-        protected EditOrderViewModel ViewModel { get; } = new EditOrderViewModel();
-
         private async void ScanButton_OutgoingTrackingNumber_Clicked(object sender, System.EventArgs e)
         {
             await App.OpenScannerAsync(ScanPage_OutgoingTrackingNumber_OnScanResult);

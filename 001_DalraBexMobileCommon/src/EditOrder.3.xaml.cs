@@ -1,56 +1,9 @@
-using System;
-using Microsoft.AppCenter.Crashes;
-using Xamarin.CommunityToolkit.Extensions;
-using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
-using Xamarin.Forms.Xaml;
-using DalraBex.Mobile.Platform.Xamarin.Forms;
-using DalraBex.Mobile.Common.Resources;
-using DevExpress.XamarinForms.Grid;
-using DevExpress.XamarinForms.Navigation;
-using ZXing.Net.Mobile.Forms;
 
 namespace DalraBex.Mobile.Common
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class EditOrder : ThemedContentPage, IOrderContextSingle
     {
-        public EditOrder()
-        {
-            Title = AppResources.EditOrder;
-            InitializeComponent();
-        }
-
-        #region IOrderContextSingle
-
-        public long ID { get; set; } = 0;
-        public long ShipmentID { get; set; } = 0;
-        public long StatusLabelBackgroundColor { get; set; } = 0;
-        public long ModeCode { get; set; } = 0;
-        public decimal FreightCharge { get; set; } = 0;
-        public decimal IncrementalCharge { get; set; } = 0;
-        public decimal Length { get; set; } = 0;
-        public decimal Width { get; set; } = 0;
-        public decimal Height { get; set; } = 0;
-        public decimal Quantity { get; set; } = 0;
-        public decimal Weight { get; set; } = 0;
-        public string Description { get; set; } = string.Empty;
-        public string Document { get; set; } = string.Empty;
-        public string PurchaseOrderNumber { get; set; } = string.Empty;
-        public string ReferenceNumber { get; set; } = string.Empty;
-        public string TrackingNumber { get; set; } = string.Empty;
-        public string IncomingTrackingNumber { get; set; } = string.Empty;
-        public string OutgoingTrackingNumber { get; set; } = string.Empty;
-        public string RequestedBy { get; set; } = string.Empty;
-        public string Comments { get; set; } = string.Empty;
-        public string StatusLabel { get; set; } = string.Empty;
-        public DateTime ExactDeliverDate { get; set; } = DateTime.MinValue;
-        public string CustomerReferenceNumber { get; set; } = string.Empty;
-        public bool IsActive { get; set; } = false;
-
-        #endregion
-
         #region Layout
 
         private ScrollView MainScrollView;
@@ -382,55 +335,6 @@ namespace DalraBex.Mobile.Common
             return grid;
         }
 
-        #endregion
-
-        #region Event Handlers
-
-        private void SubmitButton_Clicked(object sender, EventArgs e)
-        {
-            // A picked predefined label overrides whatever was typed into StatusEntry, so the
-            // picker wins when both are set; with nothing picked, the typed text is kept as is.
-            if(StatusPicker.SelectedItem != null)
-            {
-                StatusEntry.Text = StatusPicker.SelectedItem.ToString();
-            }
-
-            // SaveChanges reads the order values from this page through IOrderContextSingle, so
-            // the status copy above must happen first or a picked label would not be saved.
-            EditOrderViewModel.SaveChanges(this);
-
-            // When the save marked the model dirty, this page is popped to go back; otherwise the
-            // main page is replaced with the order list.
-            if (EditOrderViewModel.IsDirty)
-            {
-                // Popping is queued on the main thread and runs after this handler returns, so the
-                // Update call below runs before the navigation completes.
-                Xamarin.Essentials.MainThread.BeginInvokeOnMainThread(async () =>
-                {
-                    // Stopwatch may be null, so the timing block is closed only when one exists,
-                    // on both paths.
-                    if (Stopwatch != null)
-                    {
-                        Stopwatch.EndBlock();
-                    }
-
-                    await Navigation.PopAsync(true);
-                });
-            }
-            else
-            {
-                if (Stopwatch != null)
-                {
-                    Stopwatch.EndBlock();
-                }
-
-                App.SetMainPage(ContentViewName.Orders);
-            }
-
-            // Runs on both paths; the conditional access skips it when no IUpdateOrderDetails
-            // implementation is registered.
-            DependencyService.Get<IUpdateOrderDetails>()?.Update();
-        }
         #endregion
     }
 }

@@ -379,6 +379,10 @@ namespace DalraBex.Mobile.Common
 
                     try
                     {
+                        // Copies the form into the order and records a status change; runs before
+                        // the status capture below, which keeps the status it sets.
+                        await ApplyOrderChangesAsync(userId);
+
                         await MainThread.InvokeOnMainThreadAsync(async () =>
                         {                           
                             // Status fields change only when the order already has a status.

@@ -219,7 +219,7 @@ namespace DalraBex.Mobile.Common
         /// Chooses between coordinates and address using the user's navigation preference. A null
         /// location does nothing.
         /// </summary>
-        public static async Task TryOpenMapAsync(Location location)
+        public static async Task TryOpenMapAsync(this Location location)
         {
             if (location != null)
             {
@@ -542,7 +542,7 @@ namespace DalraBex.Mobile.Common
         /// </summary>
         public static bool IsValidCoordinates(string latLong) => IsValidCoordinates(ParseCoordinates(latLong));
 
-        public static bool IsValidCoordinates(Coordinates coordinates) => IsValidCoordinates(coordinates.Latitude, coordinates.Longitude);
+        public static bool IsValidCoordinates(this Coordinates coordinates) => IsValidCoordinates(coordinates.Latitude, coordinates.Longitude);
 
         /// <summary>
         /// Latitude must be within ±90 and longitude within ±180, and exactly (0,0) is rejected as

@@ -1,5 +1,4 @@
 using System;
-using DalraBex.Mobile.Services;
 
 namespace DalraBex.Mobile.Common
 {

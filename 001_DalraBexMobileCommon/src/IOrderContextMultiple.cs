@@ -1,4 +1,4 @@
-using DalraBex.Mobile.DataSource;
+using static DalraBex.Mobile.Common.DataSource;
 using System.Collections.Generic;
 
 namespace DalraBex.Mobile.Common

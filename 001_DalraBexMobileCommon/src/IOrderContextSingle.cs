@@ -1,4 +1,4 @@
-using DalraBex.Mobile.DataSource;
+using static DalraBex.Mobile.Common.DataSource;
 
 namespace DalraBex.Mobile.Common
 {

@@ -1,7 +1,6 @@
 using Xamarin.Forms;
 using CV = DevExpress.XamarinForms.CollectionView;
-using DalraBex.Mobile.DataSource;
-using DalraBex.Mobile.Settings;
+using static DalraBex.Mobile.Common.DataSource;
 using System.Linq;
 
 namespace DalraBex.Mobile.Common
@@ -14,7 +13,7 @@ namespace DalraBex.Mobile.Common
         /// <summary>
         /// Data source backing the list that the search and filter methods apply to.
         /// </summary>
-        public DataSource.DataSource DataSource { get; }
+        public DataSource DataSource { get; }
 
         /// <summary>
         /// Method containing bindings for all relevant Orders tab UI elements.

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using DalraBex.Mobile.DataSource;
 
 namespace DalraBex.Mobile.Common
 {

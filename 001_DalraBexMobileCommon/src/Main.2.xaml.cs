@@ -1,4 +1,3 @@
-using DalraBex.Devices;
 using DalraBex.Mobile.Common.Logging;
 using System;
 using System.ComponentModel;

@@ -11,6 +11,8 @@ namespace DalraBex.Mobile.Common
 {
     public partial class Main : ThemedShell
     {
+        private bool wasCharging;
+
         async Task ResetOrderListTabSelectedItemAsync()
         {
             // Only a NullReferenceException is swallowed, so a tab view that is already gone
@@ -45,7 +47,7 @@ namespace DalraBex.Mobile.Common
                 DeviceDisplay.KeepScreenOn = wasCharging || App.KeepScreenOn && App.KeepScreenOnPages.Contains(App.CurrentPage);
 
                 if (App.CurrentNotification?.Type == Notification.NotificationType.Push)
-                    ShowNotification(App.CurrentNotification, disableActions: true);
+                    ShowNotification(App.CurrentNotification, requestSync: true);
 
                 if (ViewModel != null)
                 {

@@ -1,9 +1,7 @@
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace DalraBex.Mobile.Common {
-	[XamlCompilation (XamlCompilationOptions.Compile)]
 	public partial class Main : ThemedShell {
 		/// <summary>
 		/// Flyout items bind their row text to "Title"; menu items bind theirs to "Text".

@@ -1,21 +1,10 @@
 using DevExpress.XamarinForms.CollectionView;
 using Xamarin.Forms;
-using Xamarin.Forms.Xaml;
 
 namespace DalraBex.Mobile.Common
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class Main : ThemedShell
     {
-        public Main()
-        {
-            InitializeComponent();
-
-            // The title follows User.Client.Title on whatever binding context the shell gets;
-            // until that path resolves, no title from it is shown.
-            SetBinding(TitleProperty, new Binding("User.Client.Title"));
-        }
-
         /// <summary>
         /// Builds the header in code: a status grid wrapped in a swipe container whose end swipe
         /// item is the availability toggle, so tapping and swiping act on the same header.
@@ -117,33 +106,6 @@ namespace DalraBex.Mobile.Common
             swipeContainer.EndSwipeItems.Add(AvailabilitySwipeItem);
 
             return swipeContainer;
-        }
-
-        /// <summary>
-        /// Async void because it is an event handler; an exception thrown after the await is not
-        /// returned to the caller that raised Tapped.
-        /// </summary>
-        private async void OnUserStatusButtonClicked(object sender, System.EventArgs e)
-        {
-            // DisplayActionSheet returns the tapped button's text, so the case labels below must
-            // match these strings exactly; Cancel or dismissing the sheet matches no case and
-            // changes nothing.
-            var response = await DisplayActionSheet("Availability", "Cancel", null, "Available", "On the job", "Occupied");
-
-            switch (response)
-            {
-                case "Available":
-                    OnAvailabilitySetToAvailableClicked(sender, e);
-                    break;
-
-                case "On the job":
-                    OnAvailabilitySetToOnTheJobClicked(sender, e);
-                    break;
-
-                case "Occupied":
-                    OnAvailabilitySetToOccupiedClicked(sender, e);
-                    break;
-            }
         }
     }
 }

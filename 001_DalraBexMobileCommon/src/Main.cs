@@ -3,7 +3,6 @@ using DevExpress.XamarinForms.CollectionView;
 using DevExpress.XamarinForms.Navigation;
 using DevExpress.XamarinForms.Navigation.Internal;
 using Xamarin.Forms;
-using Xamarin.Forms.Internals;
 using Xamarin.Forms.Xaml;
 
 namespace DalraBex.Mobile.Common
@@ -14,6 +13,33 @@ namespace DalraBex.Mobile.Common
 	[XamlCompilation(XamlCompilationOptions.Compile)]
 	public partial class Main : ThemedShell
 	{
+		private ScalableGrid PropertiesWrap;
+		private ScalableLabel AppVersionCaption, AppVersionLabel, CompanyCaption, CompanyLabel, UserCaption, UserLabel, UserFullNameCaption, UserFullNameLabel;
+		private ActivityIndicator FlyoutSyncIndicator, SyncTrayIndicator;
+		private ScalableActionButton LogOutButton, SynchronizeButton, ReassignmentButton, TransferButton, MarkAsButton;
+		private FlyoutItem LoginFlyoutItem, OrderListTabPageFlyoutItem;
+		private MenuItem TimeSessionMenuItem, OptionsMenuItem, SupportMenuItem;
+		private ThemedContentPage OrderListTabPage;
+		private ToolbarItem SearchToolbarItem, FilterToolbarItem, SelectToolbarItem, ScanToolbarItem;
+		private AbsoluteLayout OrderListWrap;
+		private ScalableGrid OrderListGrid, SearchBarGrid, SelectionTray, SyncTray;
+		private ScalableCollectionView AvailabilityView;
+		private Inquiry RatingInquiry;
+		private ScalableSearchBar SearchBar;
+		private HorizontalRule SearchBarSeparator;
+		private TabView OrderListTabView;
+		private TabViewItem UserOrderMapTab, UserOrderListTab, UnassignedOrderListTab;
+		private ScalableGrid UserOrderMapTabHeader, UserOrderListTabHeader, UnassignedOrderListTabHeader;
+		private TapGestureRecognizer MapTabGesture;
+		private ScalableImage UserOrderMapTabHeaderImage, UserOrderListTabHeaderImage, UnassignedOrderListTabHeaderImage;
+		private ScalableLabel UserOrderMapTabHeaderLabel, UserOrderListTabHeaderLabel, UnassignedOrderListTabHeaderLabel;
+		private UserOrderMap UserOrderMap;
+		private UserOrderList UserOrderList;
+		private UnassignedOrderList UnassignedOrderList;
+		private ScalableFrame SelectedCountFrame, SelectionTrayBackground, SelectionTraySeparatorTop;
+		private ScalableLabel SelectedCountLabel, NoActionLabel, SyncTrayLabel;
+		private ProgressBar UserOrderListSyncTrayProgressBar;
+
 		/// <summary>
 		/// Builds the flyout header and footer, the login and order pages and the menu items.
 		/// </summary>
@@ -152,13 +178,8 @@ namespace DalraBex.Mobile.Common
 			this.FlyoutHeader = this.PropertiesWrap;
 
 			// Flyout item and menu item templates
-			var flyoutItemTemplate = new DataTemplate();
-			((IDataTemplate)flyoutItemTemplate).LoadTemplate = new wb { parentValues = new object[] { flyoutItemTemplate, this }, root = this }.LoadDataTemplate;
-			this.ItemTemplate = flyoutItemTemplate;
-
-			var menuItemTemplate = new DataTemplate();
-			((IDataTemplate)menuItemTemplate).LoadTemplate = new wc { parentValues = new object[] { menuItemTemplate, this }, root = this }.LoadDataTemplate;
-			this.MenuItemTemplate = menuItemTemplate;
+			this.ItemTemplate = CreateFlyoutItemTemplate();
+			this.MenuItemTemplate = CreateMenuItemTemplate();
 
 			// Flyout footer
 			var flyoutFooter = new ScalableGrid
@@ -311,22 +332,7 @@ namespace DalraBex.Mobile.Common
 			this.AvailabilityView.SetValue(DXCollectionView.SelectionModeProperty, Xamarin.Forms.SelectionMode.None);
 			this.AvailabilityView.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowStatus", BindingMode.OneWay));
 			this.AvailabilityView.SetBinding(ScalableCollectionView.BackgroundColorProperty, new Binding("AvailabilityColor", BindingMode.OneWay));
-			var availabilityTemplate = new DataTemplate();
-			((IDataTemplate)availabilityTemplate).LoadTemplate = new wd
-			{
-				parentValues = new object[]
-				{
-					availabilityTemplate,
-					this.AvailabilityView,
-					this.OrderListGrid,
-					this.OrderListWrap,
-					this.OrderListTabPage,
-					ordersContent,
-					this.OrderListTabPageFlyoutItem,
-					this
-				},
-				root = this
-			}.LoadDataTemplate;
+			var availabilityTemplate = new DataTemplate(LoadStatusTemplate);
 			this.AvailabilityView.SetValue(DXCollectionView.ItemTemplateProperty, availabilityTemplate);
 			this.OrderListGrid.Children.Add(this.AvailabilityView);
 
@@ -391,7 +397,7 @@ namespace DalraBex.Mobile.Common
 			{
 				IsSelectedItemIndicatorVisible = false,
 				HeaderPanelItemSpacing = 0,
-				HeaderPanelPosition = Position.Bottom,
+				HeaderPanelPosition = DevExpress.XamarinForms.Navigation.Position.Bottom,
 				SwipeEnabled = false
 			};
 			Grid.SetRow(this.OrderListTabView, 4);

@@ -1,4 +1,3 @@
-using DataSource = DalraBex.Mobile.Common.Data;
 using Log = DalraBex.Mobile.Common.Logging;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
@@ -16,7 +15,6 @@ using DevExpress.XamarinForms.Navigation;
 
 namespace DalraBex.Mobile.Common
 {
-    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class Main : ThemedShell
     {
         #region --- constants ---
@@ -46,6 +44,9 @@ namespace DalraBex.Mobile.Common
             InitializeComponent();
 
             BindingContext = App.MainViewModel;
+
+            // The title follows the signed-in company.
+            SetBinding(TitleProperty, new Binding(nameof(MainViewModel.CompanyID)));
 
             On<iOS>().SetPreferredStatusBarUpdateAnimation(UIStatusBarAnimation.Slide);
 
@@ -440,10 +441,11 @@ namespace DalraBex.Mobile.Common
             Login.LoggedOut -= OnLoggedOut;
         }
 
-        private void ShowNotification(Notification.Notification notification, bool requestSync)
+        private void ShowNotification(Notification notification, bool requestSync)
         {
-            // Notifications are shown only to a logged-in user while the app is in the foreground.
-            if (App.IsLoggedIn == true && App.IsInBackground == false)
+            // Notifications are shown only to a logged-in user while the app is in the foreground,
+            // and only once: Show clears Pending.
+            if (App.IsLoggedIn == true && App.IsInBackground == false && notification?.Pending == true)
             {
                 notification?.Show(requestSync);
             }

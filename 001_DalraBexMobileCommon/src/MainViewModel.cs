@@ -545,17 +545,17 @@ namespace DalraBex.Mobile.Common
                foreach (var collection in collectionLocations)
                {
                   // Locations whose coordinates are missing or invalid get no pin.
-                  if (collection?.ToCoordinates()?.IsValid ?? false)
+                  if (collection?.ToCoordinates().IsValid ?? false)
                      pins.Add(new RouteStopPin(collection, Order.RouteStopType.Collection));
                }
                foreach (var delivery in deliveryLocations)
                {
-                  if (delivery?.ToCoordinates()?.IsValid ?? false)
+                  if (delivery?.ToCoordinates().IsValid ?? false)
                      pins.Add(new RouteStopPin(delivery, Order.RouteStopType.Delivery));
                }
                foreach (var hybrid in hybridLocations)
                {
-                  if (hybrid?.ToCoordinates()?.IsValid ?? false)
+                  if (hybrid?.ToCoordinates().IsValid ?? false)
                      pins.Add(new RouteStopPin(hybrid, Order.RouteStopType.Hybrid));
                }
             }
@@ -885,7 +885,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-               await new ErrorLog(ex, "AvailabilityToggleCommand failed unexpectedly.").SendAsync(forceAttach: true);
+               await new ErrorLog(ex, "AvailabilityToggleCommand failed unexpectedly.").SendAsync(true);
             }
             finally
             {
@@ -1023,7 +1023,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-               await new ErrorLog(ex).SendAsync(forceAttach: true);
+               await new ErrorLog(ex).SendAsync(true);
             }
             finally
             {
@@ -1091,7 +1091,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-               await new ErrorLog(ex).SendAsync(forceAttach: true);
+               await new ErrorLog(ex).SendAsync(true);
             }
             finally
             {
@@ -1158,7 +1158,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-               await new ErrorLog(ex).SendAsync(forceAttach: true);
+               await new ErrorLog(ex).SendAsync(true);
             }
             finally
             {
@@ -1223,7 +1223,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-               await new ErrorLog(ex).SendAsync(forceAttach: true);
+               await new ErrorLog(ex).SendAsync(true);
             }
             finally
             {
@@ -1389,9 +1389,8 @@ namespace DalraBex.Mobile.Common
 
             IsStopDurationActive = orderCount > 0;
 
-            // LoginResult.Value throws when there is no login result. The catch below absorbs that
-            // along with any database failure.
-            var orders = await App.Database.GetOrdersAsync(App.LoginResult.Value.CompanyID, orderIds);
+            // The catch below absorbs any database failure.
+            var orders = await App.Database.GetOrdersAsync(App.CompanyID, orderIds);
             foreach (var order in orders)
             {
                order.StopTimeStart = DateTime.UtcNow;
@@ -1459,7 +1458,7 @@ namespace DalraBex.Mobile.Common
 
          try
          {
-            var orders = await App.Database.GetOrdersAsync(App.LoginResult.Value.CompanyID, ordersWithActiveStopDuration);
+            var orders = await App.Database.GetOrdersAsync(App.CompanyID, ordersWithActiveStopDuration);
             foreach (var order in orders)
             {
                // An end time is written only for orders that have a start and no end yet. Rows
@@ -1611,7 +1610,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-               await new ErrorLog(ex, "Failed to handle Main.OnScanPageResult(result=\"" + result.Text + "\")").SendAsync(forceAttach: true);
+               await new ErrorLog(ex, "Failed to handle Main.OnScanPageResult(result=\"" + result.Text + "\")").SendAsync(true);
             }
          }
       }

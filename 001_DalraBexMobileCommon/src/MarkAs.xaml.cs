@@ -661,7 +661,7 @@ namespace DalraBex.Mobile.Common
 			if (EventDelay.CanInvoke())
 			{
 				if (Orders.AllowAttachments())
-					await new Photo(DataContext, Order?.Status == Order.StatusBase.Dispatched ? Photo.ImageContext.Collection : Photo.ImageContext.Delivery, Orders).TryPushAsync();
+					await new Photo(DataContext, Order?.Status == Order.StatusBase.Dispatched ? Photo.ImageContext.MarkAsCollected : Photo.ImageContext.MarkAsDelivered, Orders).TryPushAsync();
 				else
 					await DisplayAlert("Error", "Attaching a photo to multiple orders simultaneously is not allowed.", "OK");
 			}

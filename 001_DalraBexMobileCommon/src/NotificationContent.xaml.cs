@@ -3,7 +3,7 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using DevExpress.XamarinForms.Navigation;
-using DalraBex.Mobile.DataSource;
+using static DalraBex.Mobile.Common.DataSource;
 
 namespace DalraBex.Mobile.Common
 {

@@ -27,6 +27,7 @@ namespace DalraBex.Mobile.Common
 
             // declare and set the current binding context to this view model
             this.BindingContext = new OptionsViewModel();
+            ApplyBindings();
 
             // load any local user options
             LoadSettings();
@@ -36,6 +37,8 @@ namespace DalraBex.Mobile.Common
             // These handlers are attached after LoadSettings has started.
             ManageAppPermissionsButton.Clicked += ManageAppPermissionsButton_Clicked;
             TextScalingFactor.ValueChanged += OnScalingFactorChanged;
+            AppThemePicker.SelectedIndexChanged += OnAppThemePickerSelectedIndexChanged;
+            NavigationProviderPicker.SelectedIndexChanged += OnNavigationProviderPickerSelectedIndexChanged;
         }
 
         /// <summary>
@@ -127,7 +130,7 @@ namespace DalraBex.Mobile.Common
                 catch (Exception ex)
                 {
                     // send this error to the telemetry service for resolution
-                    _ = new ErrorLog(ex).Send();
+                    new ErrorLog(ex).Send();
                 }
                 #endregion Application Controls
 
@@ -166,7 +169,7 @@ namespace DalraBex.Mobile.Common
                 catch (Exception ex)
                 {
                     // send this error to the telemetry service for resolution
-                    _ = new ErrorLog(ex).Send();
+                    new ErrorLog(ex).Send();
                 }
                 #endregion Organization Controls
             });
@@ -380,7 +383,7 @@ namespace DalraBex.Mobile.Common
                             App.IsRebuilding = true;
 
                             // update user on progress
-                            await this.ShowLoadingScreenAsync(message: "Rebuilding Data File...");
+                            await this.ShowLoadingScreenAsync(caption: "Rebuilding Data File...");
 
                             #region Reset Cache
                             // reset cache

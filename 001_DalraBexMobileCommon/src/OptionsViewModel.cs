@@ -31,6 +31,12 @@ namespace DalraBex.Mobile.Common
         public bool KeepScreenOn => App.KeepScreenOn;
 
         /// <summary>
+        /// Starts at the saved factor and takes the slider's value back (two-way), so a Refresh
+        /// keeps the value not yet saved; OnDisappearing saves it.
+        /// </summary>
+        public double TextScalingFactor { get; set; } = App.TextScalingFactor;
+
+        /// <summary>
         /// When the toggle is locked the label shows the admin's effective value, for example
         /// "(Enabled by admin)" when App.DisplayStops is true.
         /// </summary>
@@ -74,46 +80,26 @@ namespace DalraBex.Mobile.Common
             }
         }
 
-        public List<string> AppThemes
+        /// <summary>
+        /// The picker lists are built once: Refresh re-reads every binding, and a new list would
+        /// reset the pickers' selection (and raise their SelectedIndexChanged).
+        /// </summary>
+        public List<string> AppThemes { get; } = new List<string>
         {
-            get
-            {
-                return new List<string>
-                {
-                    "System Theme",
-                    "Light Theme",
-                    "Dark Theme"
-                };
-            }
-        }
+            "System Theme",
+            "Light Theme",
+            "Dark Theme"
+        };
 
-        public List<string> NavigationProviders
+        /// <summary>
+        /// Android and iOS each offer three choices, and any other platform offers only "Default".
+        /// </summary>
+        public List<string> NavigationProviders { get; } = Xamarin.Forms.Device.RuntimePlatform switch
         {
-            get
-            {
-                // Android and iOS each offer three choices, and any other platform offers only
-                // "Default".
-                switch (Xamarin.Forms.Device.RuntimePlatform)
-                {
-                    case Xamarin.Forms.Device.Android: return new List<string>
-                    {
-                        "Default",
-                        "Google Maps",
-                        "Waze"
-                    };
-                    case Xamarin.Forms.Device.iOS: return new List<string>
-                    {
-                        "Apple Maps",
-                        "Google Maps",
-                        "Waze"
-                    };
-                    default: return new List<string>
-                    {
-                        "Default"
-                    };
-                }
-            }
-        }
+            Xamarin.Forms.Device.Android => new List<string> { "Default", "Google Maps", "Waze" },
+            Xamarin.Forms.Device.iOS => new List<string> { "Apple Maps", "Google Maps", "Waze" },
+            _ => new List<string> { "Default" }
+        };
 
         #endregion
 

@@ -410,6 +410,34 @@ namespace DalraBex.Mobile.Common
 		[JsonProperty("DateViewed")]
 		public DateTime? DateViewed { get; set; }
 
+		/// <summary>
+		/// Start of the stop timer: the collection stop's while Dispatched, else the delivery
+		/// stop's (the same choice as StopDuration), so it is stored in those columns.
+		/// </summary>
+		[JsonIgnore, Ignore]
+		public DateTime? StopTimeStart
+		{
+			get => Status == StatusBase.Dispatched ? CollectionDurationStart : DeliveryDurationStart;
+			set { if (Status == StatusBase.Dispatched) CollectionDurationStart = value; else DeliveryDurationStart = value; }
+		}
+
+		/// <summary>
+		/// End of the stop timer, paired with StopTimeStart.
+		/// </summary>
+		[JsonIgnore, Ignore]
+		public DateTime? StopTimeEnd
+		{
+			get => Status == StatusBase.Dispatched ? CollectionDurationEnd : DeliveryDurationEnd;
+			set { if (Status == StatusBase.Dispatched) CollectionDurationEnd = value; else DeliveryDurationEnd = value; }
+		}
+
+		/// <summary>
+		/// The driver who accepted or rejected the order on this device. Not stored or sent: the
+		/// OrderAction written with it carries the change to the server.
+		/// </summary>
+		[JsonIgnore, Ignore]
+		public Guid InternalDriverID { get; set; }
+
 		[JsonProperty("CODOptions")]
 		public int? CODOptions
 		{
@@ -584,6 +612,61 @@ namespace DalraBex.Mobile.Common
 
 		[JsonProperty("Archived")]
 		public bool Archived { get; set; }
+
+		/// <summary>
+		/// Status values captured with the order (EditOrder's Save copies them when the chosen
+		/// predefined status asks for them).
+		/// </summary>
+		[JsonProperty("StatusDescription")]
+		public string StatusDescription { get; set; }
+
+		[JsonProperty("HasPicture")]
+		public bool HasPicture { get; set; }
+
+		[JsonProperty("HasSignature")]
+		public bool HasSignature { get; set; }
+
+		[JsonProperty("HasID")]
+		public bool HasID { get; set; }
+
+		[JsonProperty("HasContainer")]
+		public bool HasContainer { get; set; }
+
+		[JsonProperty("HasGPS")]
+		public bool HasGPS { get; set; }
+
+		[JsonProperty("StatusPhotoTakenOn")]
+		public DateTime? StatusPhotoTakenOn { get; set; }
+
+		[JsonProperty("StatusSignedBy")]
+		public string StatusSignedBy { get; set; }
+
+		[JsonProperty("StatusIDCheckedBy")]
+		public string StatusIDCheckedBy { get; set; }
+
+		[JsonProperty("StatusEmptyContainerPackages")]
+		public int? StatusEmptyContainerPackages { get; set; }
+
+		[JsonProperty("StatusFullContainerPackages")]
+		public int? StatusFullContainerPackages { get; set; }
+
+		[JsonProperty("StatusGPSLatitude")]
+		public double? StatusGPSLatitude { get; set; }
+
+		[JsonProperty("StatusGPSLongitude")]
+		public double? StatusGPSLongitude { get; set; }
+
+		[JsonProperty("StatusScannedFirstName")]
+		public string StatusScannedFirstName { get; set; }
+
+		[JsonProperty("StatusScannedLastName")]
+		public string StatusScannedLastName { get; set; }
+
+		[JsonProperty("StatusScannedDateOfBirth")]
+		public DateTime? StatusScannedDateOfBirth { get; set; }
+
+		[JsonProperty("StatusScannedAddress")]
+		public string StatusScannedAddress { get; set; }
 
 		#endregion
 

@@ -8,6 +8,16 @@ namespace DalraBex.Mobile.Common {
 		public OrderEventArgs(Order order) => this.Order = order;
 	}
 
+	/// <summary>
+	/// Names for the OrderAction.Event codes that the accept and reject actions store.
+	/// </summary>
+	public enum OrderActionType {
+		Assign = OrderAction.ASSIGN,
+		Accepted = OrderAction.ASSIGN,
+		Unassign = OrderAction.UNASSIGN,
+		Rejected = OrderAction.UNASSIGN
+	}
+
 	public class OrderAction {
 		/// <summary>
 		/// Event codes stored in OrderAction.Event; only these four values are defined here, so any
@@ -31,6 +41,8 @@ namespace DalraBex.Mobile.Common {
 			this.OrderID = inOrderID;
 			this.Event = inEvent;
 		}
+
+		public OrderAction(Guid inOrderID, OrderActionType inEvent) : this(inOrderID, (int)inEvent) { }
 
 		[PrimaryKey, Unique, NotNull]
 		public Guid ID { get; set; }

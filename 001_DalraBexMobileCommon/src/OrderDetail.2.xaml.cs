@@ -12,7 +12,19 @@ namespace DalraBex.Mobile.Common
         /// Initializes a new instance of the <see cref="OrderDetail"/> class.
         /// </summary>
         // This constructor is there to allow simpler DataTemplate support (otherwise - would need to specify the view model explicitly)
-        public OrderDetail() : this(new OrderDetailViewModel()) { }
+        public OrderDetail() : this(default, null) { }
+
+        private ScalableGrid DetailHeaderGrid, ActionsOuterGrid, ActionsInnerGrid, GeneralInfoGrid, CollectionLocationGrid, DeliveryLocationGrid, ServiceGrid, DetailsGrid, FooterButtonsGrid;
+        private ScrollView ActionsScrollView;
+        private ActivityIndicator DetailHeaderSyncIndicator;
+        private ScalableActionButton ReassignmentButton, TransferButton, CameraButton, UpdateStatusButton, MarkAsButton, CollectionLocationButton, DeliveryLocationButton;
+        private ThemedStackLayout Status, CollectionLocationStack, DeliveryLocationStack;
+        private ScalableLabel TrackingLabel, ShipperLabel, RequestedByLabel, ReadyByLabel, DueByLabel;
+        private ScalableLabel CollectionNameLabel, CollectionAddress1Label, CollectionAddress2Label, CollectionCityStateZipLabel, CollectionCountryLabel;
+        private ScalableLabel DeliveryNameLabel, DeliveryAddress1Label, DeliveryAddress2Label, DeliveryCityStateZipLabel, DeliveryCountryLabel;
+        private ScalableLabel PriceSetLabel, ModifiersLabel, DescriptionLabel, TotalPrice, QuantityLabel, WeightLabel, DimensionLabel, VehicleType;
+        private ScalableLabel ReferenceNumber, PurchaseOrderNumber, IncomingTrackingNumber, OutgoingTrackingNumber, ItemsHeaderLabel, ItemsLabel, CommentsLabel;
+        private ScalableSimpleButton MarkAsViewedButton, EditOrderButton;
 
         /// <summary>
         /// Builds the layout of the page and binds its elements to the view model.
@@ -34,23 +46,37 @@ namespace DalraBex.Mobile.Common
             ActionsOuterGrid = new ScalableGrid();
             ActionsScrollView = new ScrollView { Orientation = ScrollOrientation.Horizontal };
             ActionsInnerGrid = new ScalableGrid();
+            for (var i = 0; i < 5; i++)
+                ActionsInnerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = 120 });
 
-            ReassignmentButton = new ScalableActionButton();
+            ReassignmentButton = new ScalableActionButton { Text = "Accept" };
+            // An accepted order offers rejection instead.
+            ReassignmentButton.Triggers.Add(new DataTrigger(typeof(ScalableActionButton))
+            {
+                Binding = new Binding(nameof(OrderDetailViewModel.IsAccepted)),
+                Value = true,
+                Setters = { new Setter { Property = ScalableActionButton.TextProperty, Value = "Reject" } }
+            });
+            ReassignmentButton.Clicked += OnReassignmentButtonClicked;
             ReassignmentButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowAction));
 
-            TransferButton = new ScalableActionButton();
+            TransferButton = new ScalableActionButton { Text = "Transfer" };
+            TransferButton.Clicked += OnTransferButtonClicked;
             TransferButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowAction));
             TransferButton.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.AllowTransfer));
 
-            CameraButton = new ScalableActionButton();
+            CameraButton = new ScalableActionButton { Text = "Photo" };
+            CameraButton.Clicked += OnCameraButtonClicked;
             CameraButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowAction));
             CameraButton.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.IsAccepted));
 
-            UpdateStatusButton = new ScalableActionButton();
+            UpdateStatusButton = new ScalableActionButton { Text = "Update Status" };
+            UpdateStatusButton.Clicked += OnUpdateStatusButtonClicked;
             UpdateStatusButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowAction));
             UpdateStatusButton.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.IsAccepted));
 
-            MarkAsButton = new ScalableActionButton();
+            MarkAsButton = new ScalableActionButton { Text = "Mark As" };
+            MarkAsButton.Clicked += OnMarkAsButtonClicked;
             MarkAsButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowAction));
             MarkAsButton.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.IsAccepted));
 
@@ -115,7 +141,9 @@ namespace DalraBex.Mobile.Common
             CollectionLocationStack.Children.Add(CollectionCityStateZipLabel);
             CollectionLocationStack.Children.Add(CollectionCountryLabel);
 
-            CollectionLocationButton = new ScalableActionButton();
+            CollectionLocationButton = new ScalableActionButton { Text = "Details" };
+            CollectionLocationButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowLocationDetails));
+            CollectionLocationButton.Clicked += OnCollectionMapClicked;
             CollectionLocationButton.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.HasCollectionLocation));
             CollectionLocationGrid.Children.Add(CollectionLocationStack, 0, 0);
             CollectionLocationGrid.Children.Add(CollectionLocationButton, 1, 0);
@@ -153,7 +181,9 @@ namespace DalraBex.Mobile.Common
             DeliveryLocationStack.Children.Add(DeliveryCityStateZipLabel);
             DeliveryLocationStack.Children.Add(DeliveryCountryLabel);
 
-            DeliveryLocationButton = new ScalableActionButton();
+            DeliveryLocationButton = new ScalableActionButton { Text = "Details" };
+            DeliveryLocationButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowLocationDetails));
+            DeliveryLocationButton.Clicked += OnDeliveryMapClicked;
             DeliveryLocationButton.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.HasDeliveryLocation));
             DeliveryLocationGrid.Children.Add(DeliveryLocationStack, 0, 0);
             DeliveryLocationGrid.Children.Add(DeliveryLocationButton, 1, 0);
@@ -174,17 +204,30 @@ namespace DalraBex.Mobile.Common
             DetailsGrid = new ScalableGrid();
             TotalPrice = new ScalableLabel();
             TotalPrice.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.ShowTotalPrice));
+            TotalPrice.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.TotalPriceLabelText));
             QuantityLabel = new ScalableLabel();
+            QuantityLabel.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.QuantityLabelText));
             WeightLabel = new ScalableLabel();
+            WeightLabel.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.WeightLabelText));
             DimensionLabel = new ScalableLabel();
+            DimensionLabel.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.DimensionLabelText));
             VehicleType = new ScalableLabel();
+            VehicleType.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.VehicleTypeLabelText));
             ReferenceNumber = new ScalableLabel();
+            ReferenceNumber.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.ReferenceNumberLabelText));
             PurchaseOrderNumber = new ScalableLabel();
+            PurchaseOrderNumber.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.PurchaseOrderNumberLabelText));
             IncomingTrackingNumber = new ScalableLabel();
+            IncomingTrackingNumber.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.IncomingTrackingNumberLabelText));
             OutgoingTrackingNumber = new ScalableLabel();
-            ItemsHeaderLabel = new ScalableLabel();
+            OutgoingTrackingNumber.SetBinding(Label.TextProperty, nameof(OrderDetailViewModel.OutgoingTrackingNumberLabelText));
+            ItemsHeaderLabel = new ScalableLabel { Text = "Items" };
+            ItemsHeaderLabel.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.ShowItems));
             ItemsLabel = new ScalableLabel();
+            ItemsLabel.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.ShowItems));
+            ItemsLabel.SetBinding(Label.FormattedTextProperty, nameof(OrderDetailViewModel.ItemsLabelFormattedText));
             CommentsLabel = new ScalableLabel();
+            CommentsLabel.SetBinding(Label.FormattedTextProperty, nameof(OrderDetailViewModel.CommentsLabelText));
             DetailsGrid.Children.Add(TotalPrice, 0, 0);
             DetailsGrid.Children.Add(QuantityLabel, 0, 1);
             DetailsGrid.Children.Add(WeightLabel, 0, 2);
@@ -201,7 +244,14 @@ namespace DalraBex.Mobile.Common
             // Footer buttons
             FooterButtonsGrid = new ScalableGrid();
             MarkAsViewedButton = new ScalableSimpleButton();
-            EditOrderButton = new ScalableSimpleButton();
+            MarkAsViewedButton.SetBinding(ScalableSimpleButton.TextProperty, nameof(OrderDetailViewModel.MarkAsViewedButtonText));
+            MarkAsViewedButton.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.ShowMarkAsViewedButton));
+            MarkAsViewedButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowMarkAsViewed));
+            MarkAsViewedButton.Clicked += OnMarkAsViewedButtonClicked;
+            EditOrderButton = new ScalableSimpleButton { Text = "Edit Order" };
+            EditOrderButton.SetBinding(VisualElement.IsVisibleProperty, nameof(OrderDetailViewModel.ShowEditButton));
+            EditOrderButton.SetBinding(VisualElement.IsEnabledProperty, nameof(OrderDetailViewModel.AllowEdit));
+            EditOrderButton.Clicked += OnEditOrderButtonClicked;
             FooterButtonsGrid.Children.Add(MarkAsViewedButton, 0, 0);
             FooterButtonsGrid.Children.Add(EditOrderButton, 1, 0);
 

@@ -1,14 +1,11 @@
 using Microsoft.AppCenter.Crashes;
-using DalraBex.Mobile.Common.Layouts;
 using DalraBex.Mobile.Common.Logging;
-using DalraBex.Mobile.Common.Models;
 using System;
 using System.Threading.Tasks;
 using Xamarin.CommunityToolkit.Extensions;
 using Xamarin.Forms;
 using Xamarin.Forms.Shapes;
 using Xamarin.Forms.Xaml;
-using static DalraBex.Mobile.Common.EnumTypes.MobileOrder;
 
 namespace DalraBex.Mobile.Common
 {

@@ -2,13 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 
-using DalraBex.DataSource;
-using DalraBex.Mobile.Common.Helpers;
 using DalraBex.Mobile.Common.Logging;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
+using static DalraBex.Mobile.Common.DataSource;
 
 namespace DalraBex.Mobile.Common
 {
@@ -138,7 +137,7 @@ namespace DalraBex.Mobile.Common
 					// Nudges the scroll view half of the first action column's width past the
 					// position reached above. With a 120-unit first column it moves ScrollX 60
 					// units further right, starting from where the first scroll left it.
-					await ActionsScrollView?.ScrollToAsync(ActionsScrollView.ScrollX + ActionsOuterGrid.ColumnDefinitions[0].Width.Value / 2, ActionsScrollView.ScrollY, false);
+					await ActionsScrollView?.ScrollToAsync(ActionsScrollView.ScrollX + ActionsInnerGrid.ColumnDefinitions[0].Width.Value / 2, ActionsScrollView.ScrollY, false);
 				}
 			});
 

@@ -56,7 +56,7 @@ namespace DalraBex.Mobile.Common
 				if (Image == null && PhotoContext != ImageContext.OrderDetail && Order != null)
 				{
 					Image = await App.Database.GetImageForMarkAsAsync(Order.ID,
-						PhotoContext == ImageContext.MarkAsDelivered ? OrderImage.SignatureType.Delivered : OrderImage.SignatureType.Collected);
+						PhotoContext == ImageContext.MarkAsDelivered ? OrderImage.SignatureType.Delivery : OrderImage.SignatureType.Collection);
 					if (Image != null)
 					{
 						// Once a photo is shown, the back button stays hidden until it is kept or
@@ -214,12 +214,12 @@ namespace DalraBex.Mobile.Common
 				var result = new OrderImage();
 				result.ID = Guid.NewGuid();
 				// Photos added from the order's details are marked ClientChanged and given the
-				// OptimoRoute source. Every other context uses DalraBex.
-				result.ImgSource = PhotoContext == ImageContext.OrderDetail ? OrderImage.ImageSource.OptimoRoute : OrderImage.ImageSource.DalraBex;
+				// OrderDetail source. Every other context uses MarkAs.
+				result.ImgSource = PhotoContext == ImageContext.OrderDetail ? OrderImage.ImageSource.OrderDetail : OrderImage.ImageSource.MarkAs;
 				result.ImgType = OrderImage.ImageType.Photo;
 				// Undefined and OrderDetail contexts fall through to Collected, so only
 				// MarkAsDelivered yields Delivered.
-				result.SigType = PhotoContext == ImageContext.MarkAsDelivered ? OrderImage.SignatureType.Delivered : OrderImage.SignatureType.Collected;
+				result.SigType = PhotoContext == ImageContext.MarkAsDelivered ? OrderImage.SignatureType.Delivery : OrderImage.SignatureType.Collection;
 				result.OrderID = Order.ID;
 				result.Timestamp = DateTime.UtcNow;
 				result.ClientChanged = PhotoContext == ImageContext.OrderDetail;

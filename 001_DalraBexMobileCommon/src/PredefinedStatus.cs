@@ -17,5 +17,18 @@ namespace DalraBex.Mobile.Common {
 		public long SyncVersion { get; set; }
 
 		public bool Archived { get; set; }
+
+		/// <summary>
+		/// What choosing this status captures with the order (read by EditOrder's Save).
+		/// </summary>
+		public bool SetDescription { get; set; }
+		public bool SetPhoto { get; set; }
+		public bool SetSignature { get; set; }
+		public bool SetIDCheck { get; set; }
+		public bool SetEmpty { get; set; }
+		public bool SetGPS { get; set; }
+		public bool RequireSignature { get; set; }
+		public bool RequireBarcodeScan { get; set; }
+		public bool RequireIDScan { get; set; }
 	}
 }

@@ -6,6 +6,10 @@ namespace DalraBex.Mobile.Common
     public class RestException 
         : Exception
     {
+        public RestException(HttpResponseMessage response)
+            : base($"The server answered {(int?)response?.StatusCode} {response?.ReasonPhrase}")
+            => Response = response;
+
         #region Instance Properties
 
         /// <summary>

@@ -36,7 +36,7 @@ namespace DalraBex.Mobile.Common
             BindingContext = location;
             Label = "Unknown Location";
             Address = "Address Not Available";
-            Position = new Position();
+            Position = new Xamarin.Forms.Maps.Position();
             StopType = stopType;
 
             if (location != null)

@@ -170,7 +170,7 @@ namespace DalraBex.Mobile.Common
             {
                 // Only Java runtime exceptions are logged; any other exception is swallowed.
                 if (ex.GetType().FullName == "Java.Lang.RuntimeException")
-                    await new ErrorLog(ex, $"{nameof(ScalableLabel)}.{nameof(OnPropertyChanged)}('{propertyName}') threw an exception.").SendAsync(crashed: true);
+                    await new ErrorLog(ex, $"{nameof(ScalableLabel)}.{nameof(OnPropertyChanged)}('{propertyName}') threw an exception.").SendAsync(true);
             }
         }
 

@@ -158,7 +158,7 @@ namespace DalraBex.Mobile.Common
             catch (Exception ex)
             {
                 // Every failure is logged as a crash, with no filtering by exception type.
-                await new ErrorLog(ex).SendAsync(crashed: true);
+                await new ErrorLog(ex).SendAsync(true);
             }
         }
 

@@ -5,7 +5,6 @@ using DevExpress.XamarinForms.Editors;
 using DalraBex.Mobile.Common.Logging;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using static DalraBex.Mobile.Common.AppInterop;
 using static DalraBex.Mobile.Common.Logging.ErrorLog;
 
 namespace DalraBex.Mobile.Common

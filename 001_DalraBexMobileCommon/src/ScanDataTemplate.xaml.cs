@@ -1,5 +1,4 @@
 using DevExpress.XamarinForms.DataGrid;
-using DalraBex.Mobile.Common.Configuration;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 

@@ -21,7 +21,7 @@ namespace DalraBex.Mobile.Common
         public IEnumerable<Order> Orders => ViewModel.Orders;
         public DataSource.OrderContext DataContext => DataSource.OrderContext.Scan;
 
-        public ScanList(IList<Order> orders, string scanResult)
+        public ScanList(IList<Order> orders, string scanResult = null)
         {
             InitializeComponent();
 
@@ -351,7 +351,7 @@ namespace DalraBex.Mobile.Common
                 {
                     // Only a signed-in user whose AllowTransfer is false is blocked; with no user,
                     // the Transfer page still opens.
-                    if (App.User != null && !App.User?.AllowTransfer ?? false)
+                    if (App.User != null && !App.User.AllowTransfer)
                     {
                         await DisplayAlert("Error", "You do not have permission to transfer orders.", "OK");
                         return;

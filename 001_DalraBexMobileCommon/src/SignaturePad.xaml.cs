@@ -1,6 +1,5 @@
 using DevExpress.XamarinForms.Editors;
 using DevExpress.XamarinForms.Navigation;
-using DalraBex.Mobile.Apps;
 using DalraBex.Mobile.Common;
 using SignaturePad.Forms;
 using System;

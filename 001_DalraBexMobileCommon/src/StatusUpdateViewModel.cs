@@ -57,7 +57,7 @@ namespace DalraBex.Mobile.Common
                         if (App.IsNetworkAvailable)
                         {
                             App.DisplayToast("Status update successful!");
-                            App.RequestSynchronization(inBackground: true, syncOrders: true, syncForms: true);
+                            App.RequestSynchronization(true, true, true);
                         }
                         else
                         {
@@ -155,7 +155,7 @@ namespace DalraBex.Mobile.Common
                             if (mruProp is string mruString)
                             {
                                 int oldDelimCount = (mruString.Split(',')).Count();
-                                int newDelimCount = (mruString.Split("||")).Count();
+                                int newDelimCount = (mruString.Split(new[] { "||" }, StringSplitOptions.None)).Count();
                                 // Old comma-separated lists with one or two commas (three or four
                                 // entries) are rewritten to the "||" form. A string with no comma
                                 // or with more commas is left as is, so it is read as one entry.
@@ -164,7 +164,7 @@ namespace DalraBex.Mobile.Common
                                     mruString = mruString.Replace(",", "||");
                                 }
 
-                                foreach (string statusValue in mruString.Split("||", StringSplitOptions.RemoveEmptyEntries))
+                                foreach (string statusValue in mruString.Split(new[] { "||" }, StringSplitOptions.RemoveEmptyEntries))
                                 {
                                     if (Guid.TryParse(statusValue, out Guid id))
                                     {

@@ -1,5 +1,4 @@
 using DalraBex.Mobile.Common.Effects;
-using DalraBex.Mobile.Common.HelperClasses;
 using DalraBex.Mobile.Common.Logging;
 using System;
 using System.Runtime.CompilerServices;

@@ -5,7 +5,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 using Xamarin.Essentials;
 using DalraBex.Mobile.Common.Logging;
-using DalraBex.Mobile.Common.DataSource;
+using static DalraBex.Mobile.Common.DataSource;
 
 namespace DalraBex.Mobile.Common
 {

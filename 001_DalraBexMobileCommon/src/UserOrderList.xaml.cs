@@ -14,7 +14,6 @@ using Xamarin.Essentials;
 using DevExpress.XamarinForms.Core.Filtering;
 using DevExpress.XamarinForms.DataGrid;
 
-using DalraBex.Mobile.Common.Utils;
 using DalraBex.Mobile.Common.Logging;
 
 namespace DalraBex.Mobile.Common

@@ -126,7 +126,7 @@ namespace DalraBex.Mobile.Common
                     var northLat = pins.Max(x => x != null ? x.Position.Latitude : 0);
                     var midLong = (westLong + eastLong) / 2;
                     var midLat = (southLat + northLat) / 2;
-                    var center = new Position(midLat, midLong);
+                    var center = new Xamarin.Forms.Maps.Position(midLat, midLong);
 
                     // Calculate radius
                     var longRadius = Math.Max(Math.Abs(eastLong - westLong), 0.05);

@@ -24,7 +24,7 @@ namespace DalraBex.Mobile.Common
         /// </summary>
         private static bool _IsNavigating = false;
         
-        public static async Task TryPushAsync(Page page)
+        public static async Task TryPushAsync(this Page page)
         {
             await Task.Run(async () =>
             {
@@ -92,6 +92,8 @@ namespace DalraBex.Mobile.Common
                 catch (Exception ex) { await LogExtensions.SendAsync(new ErrorLog(ex), true); }
             });
         }
+        public static Task<Page> TryPopAsync(this Page page) => TryPopAsync();
+        public static Task<Page> TryPopAsync(this INavigation navigation) => TryPopAsync();
         public static async Task<Page> TryPopAsync()
         {
             return await MainThread.InvokeOnMainThreadAsync(async () =>
@@ -123,6 +125,7 @@ namespace DalraBex.Mobile.Common
                 return null;
             });
         }
+        public static Task TryPopToRootAsync(this INavigation navigation) => TryPopToRootAsync();
         public static async Task TryPopToRootAsync()
         {
             await MainThread.InvokeOnMainThreadAsync(async () =>

@@ -33,9 +33,9 @@ namespace DalraBex.Mobile.Common.Logging
         {
         }
 
-        public ActivityLog(bool loggedInNow, uint totaltimeInSeconds)
+        public ActivityLog(bool isLogin, uint totaltimeInSeconds = 0)
         {
-            LoggedInNow = loggedInNow;
+            LoggedInNow = isLogin;
             TotalTimeInSeconds = totaltimeInSeconds;
         }
 
@@ -43,9 +43,9 @@ namespace DalraBex.Mobile.Common.Logging
         /// Carries identity explicitly, for use when the session user is no longer available, such
         /// as after logout.
         /// </summary>
-        public ActivityLog(bool loggedInNow, uint totaltimeInSeconds, Guid userID, string userName, string userFullName, string companyID)
+        public ActivityLog(bool isLogin, uint totaltimeInSeconds, Guid userID, string userName, string userFullName, string companyID)
         {
-            LoggedInNow = loggedInNow;
+            LoggedInNow = isLogin;
             TotalTimeInSeconds = totaltimeInSeconds;
             UserID = userID;
             UserName = userName;

@@ -1,4 +1,3 @@
-using DalraBex.Mobile.DataSource;
 using System;
 using System.Text;
 using Xamarin.Essentials;
