@@ -97,10 +97,10 @@ namespace DalraBex.Mobile.Common
                     ret = ret.ToInverseColor();
 
                 ret = Color.FromHsla(
-                     hue: ret.Hue,
-                     saturation: ret.IsGrayscale() ? ret.Saturation : ret.Saturation + (ret.Saturation * FONT_SATURATION_MULTIPLIER_DARK),
-                     luminosity: ret.Luminosity + (ret.Luminosity * FONT_LUMINOSITY_MULTIPLIER_DARK),
-                     alpha: ret.A);
+                     ret.Hue,
+                     ret.IsGrayscale() ? ret.Saturation : ret.Saturation + (ret.Saturation * FONT_SATURATION_MULTIPLIER_DARK),
+                     ret.Luminosity + (ret.Luminosity * FONT_LUMINOSITY_MULTIPLIER_DARK),
+                     ret.A);
 
                 // Clamp to 0.56..0.95 luminosity. For example, 0.3 becomes 0.56 and 0.98 becomes
                 // 0.95.
@@ -150,10 +150,10 @@ namespace DalraBex.Mobile.Common
                     ret = ret.ToInverseColor();
 
                 ret = Color.FromHsla(
-                     hue: ret.Hue,
-                     saturation: ret.IsGrayscale() ? ret.Saturation : ret.Saturation + (ret.Saturation * ELEMENT_SATURATION_MULTIPLIER_DARK),
-                     luminosity: ret.Luminosity + (ret.Luminosity * ELEMENT_LUMINOSITY_MULTIPLIER_DARK),
-                     alpha: ret.A);
+                     ret.Hue,
+                     ret.IsGrayscale() ? ret.Saturation : ret.Saturation + (ret.Saturation * ELEMENT_SATURATION_MULTIPLIER_DARK),
+                     ret.Luminosity + (ret.Luminosity * ELEMENT_LUMINOSITY_MULTIPLIER_DARK),
+                     ret.A);
 
                 // Clamp to 0.056..0.336 luminosity so every element is dark but stays distinct
                 // from pure black.

@@ -81,7 +81,7 @@ namespace DalraBex.Mobile.Common {
 
 		#region Orders
 
-		public async Task<List<Order>> GetOrdersAsync(DataSource.OrderContext context) => await GetOrdersAsync(context, -1);
+		public Task<List<Order>> GetOrdersAsync(DataSource.OrderContext context) => GetOrdersAsync(context, -1);
 
 		/// <summary>
 		/// Orders of a list context changed since a sync version: newer on the server, or changed
@@ -89,15 +89,14 @@ namespace DalraBex.Mobile.Common {
 		/// splits them into stops.
 		/// </summary>
 		public async Task<List<Order>> GetOrdersAsync(DataSource.OrderContext context, long sinceSyncVersion) {
-			var orders = context == DataSource.OrderContext.Unassigned
-				? await QueryOrdersAsync(Active + " AND CurrentAssignedDriverID = ?1 AND (SyncVersion > ?2 OR ClientChanged = 1)", Guid.Empty, sinceSyncVersion)
-				: await QueryOrdersAsync(Active + " AND CurrentAssignedDriverID = ?1 AND (SyncVersion > ?2 OR ClientChanged = 1)", App.User?.ID ?? Guid.Empty, sinceSyncVersion);
+			var driverId = context == DataSource.OrderContext.Unassigned ? Guid.Empty : App.User?.ID ?? Guid.Empty;
+			var orders = await QueryOrdersAsync(Active + " AND CurrentAssignedDriverID = ?1 AND (SyncVersion > ?2 OR ClientChanged = 1)", driverId, sinceSyncVersion);
 			if (context == DataSource.OrderContext.AssignedStop)
 				orders.SplitOrdersIntoStops();
 			return orders;
 		}
 
-		public Task<List<Order>> GetOrdersAsync(IEnumerable<Guid> ids) => QueryOrdersAsync("ID" + InIds.Replace("?", "?1"), Json(ids));
+		public Task<List<Order>> GetOrdersAsync(IEnumerable<Guid> ids) => QueryOrdersAsync("ID IN (SELECT value FROM json_each(?1))", Json(ids));
 
 		/// <summary>
 		/// The store holds one company's data, so companyId selects nothing more.
@@ -317,9 +316,9 @@ namespace DalraBex.Mobile.Common {
 		}
 
 		/// <summary>
-		/// Stores a downloaded payload. A row still ClientChanged here is kept (its upload is
-		/// pending); orders keep their local-only columns; OrdersToDelete go with their items and
-		/// modifiers.
+		/// Stores a downloaded payload, as not ClientChanged. A row still ClientChanged here is kept
+		/// (its upload is pending); orders keep their local-only columns; OrdersToDelete go with
+		/// their items and modifiers.
 		/// </summary>
 		public async Task WriteAsync(Payload payload) {
 			var orders = payload.Orders ?? new Order[0];
@@ -340,10 +339,13 @@ namespace DalraBex.Mobile.Common {
 				if (!(rows?.Length > 0))
 					continue;
 				var type = rows.GetType().GetElementType();
-				var kept = type.GetProperty(nameof(Order.ClientChanged)) == null
+				var clientChanged = type.GetProperty(nameof(Order.ClientChanged));
+				var kept = clientChanged == null
 					? new List<string>()
 					: await _Connection.QueryScalarsAsync<string>($"SELECT ID FROM \"{type.Name}\" WHERE ClientChanged = 1");
-				await _Connection.InsertAllAsync(rows.Cast<object>().Where(r => !kept.Contains(Id(r).ToString())), "OR REPLACE");
+				var written = rows.Cast<object>().Where(r => !kept.Contains(Id(r).ToString())).ToList();
+				written.ForEach(r => clientChanged?.SetValue(r, false));
+				await _Connection.InsertAllAsync(written, "OR REPLACE");
 			}
 
 			if (payload.OrdersToDelete?.Length > 0) {

@@ -3,8 +3,6 @@ using System.Linq;
 
 using SQLite;
 
-using Position = Xamarin.Forms.Maps.Position;
-
 namespace DalraBex.Mobile.Common {
 	/// <summary>
 	/// A collection or delivery place (Order.CollectionLocationID / DeliveryLocationID). Downloaded
@@ -59,10 +57,10 @@ namespace DalraBex.Mobile.Common {
 		/// <summary>
 		/// LatitudeLongitude as a map position; (0,0) when it is blank or invalid.
 		/// </summary>
-		public Position MapPosition {
+		public Xamarin.Forms.Maps.Position MapPosition {
 			get {
 				var coordinates = LatitudeLongitude.ParseCoordinates();
-				return new Position(coordinates.Latitude, coordinates.Longitude);
+				return new Xamarin.Forms.Maps.Position(coordinates.Latitude, coordinates.Longitude);
 			}
 		}
 

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using Xamarin.Essentials;
 using Xamarin.Forms;
-using Xamarin.Forms.PlatformConfiguration.iOSSpecific;
 using Xamarin.Forms.Xaml;
 using NativeMedia;
 namespace DalraBex.Mobile.Common

@@ -29,7 +29,7 @@ namespace DalraBex.Mobile.Common
             HttpStatusCode.Unauthorized,
             HttpStatusCode.Forbidden,
             HttpStatusCode.RedirectKeepVerb,
-            HttpStatusCode.PermanentRedirect
+            (HttpStatusCode)308 // PermanentRedirect
         });
 
         private static WebExceptionStatus[] errorLogWebExceptionStatusBlacklist;
