@@ -122,7 +122,9 @@ namespace DalraBex.Mobile.Common
                     client.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("YOUR_DIRECTORY_API_KEY");
 
-                    Uri baseUri = new Uri("https://www.dratelor.com/dalrabex/webservices/customerdirectory/api/");
+                    // The directory address is a setting, with the public directory as the default.
+                    Uri baseUri = new Uri(Application.Current?.Properties.TryGetValue("DirectoryUrl", out var directoryUrl) == true && !string.IsNullOrWhiteSpace(directoryUrl as string)
+                        ? (string)directoryUrl : "https://www.dratelor.com/dalrabex/webservices/customerdirectory/api/");
                     string path = "authenticate?companyid=" + WebUtility.UrlEncode(company) + "&username=" + WebUtility.UrlEncode(username) + "&userpass=" + WebUtility.UrlEncode(password) + "&appversion=" + WebUtility.UrlEncode(version);
                     Uri uri = new Uri(baseUri, path);
 

@@ -13,6 +13,8 @@ using File = Java.IO.File;
 using Platform = Xamarin.Essentials.Platform;
 using AndroidX.Work;
 
+[assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.BackgroundService))]
+
 namespace VelleVex.Droid
 {
     internal class BackgroundService : IBackgroundService

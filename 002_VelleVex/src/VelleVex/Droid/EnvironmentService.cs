@@ -4,6 +4,8 @@ using Xamarin.Essentials;
 
 using Platform = Android.OS.Build.VERSION;
 
+[assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.EnvironmentService))]
+
 namespace VelleVex.Droid
 {
     class EnvironmentService : IEnvironmentService

@@ -15,6 +15,8 @@ using static Android.App.DownloadManager;
 using static AndroidX.Core.Content.FileProvider;
 using System.Net.Http;
 
+[assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.FileService))]
+
 namespace VelleVex.Droid
 {
     public class FileService : IFileService

@@ -22,7 +22,7 @@ using Firebase.Messaging;
 
 using DalraBex.Mobile.Common;
 using DalraBex.Mobile.Common.Logging;
-using DalraBex.Mobile.Common.Services;
+using Log = Android.Util.Log;
 
 using Exception = System.Exception;
 using Notification = DalraBex.Mobile.Common.Notification;

@@ -15,7 +15,8 @@ using MetadataExtractor.Formats.Exif;
 using NativeMedia;
 
 using DalraBex.Mobile.Common;
-using DalraBex.Mobile.Common.Services;
+
+[assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.ImageService))]
 
 namespace VelleVex.Droid
 {

@@ -25,6 +25,7 @@ using Xamarin.Forms.Platform.Android;
 
 using DalraBex.Mobile.Common;
 using DalraBex.Mobile.Common.Logging;
+using Log = Android.Util.Log;
 
 using Notification = DalraBex.Mobile.Common.Notification;
 

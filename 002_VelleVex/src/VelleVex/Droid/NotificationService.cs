@@ -17,13 +17,15 @@ using AndroidX.Core.App;
 
 using DalraBex.Mobile.Common;
 using DalraBex.Mobile.Common.Logging;
-using DalraBex.Mobile.Common.Order;
+using static DalraBex.Mobile.Common.Order;
 using static DalraBex.Mobile.Common.Notification;
 
 using Xamarin.Essentials;
 
 using Application = Xamarin.Forms.Application;
 using Int32 = System.Int32;
+
+[assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.NotificationService))]
 
 namespace VelleVex.Droid
 {

@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using Xamarin.Forms.Maps;
 using Xamarin.Essentials;
 
+[assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.StorageService))]
+
 namespace VelleVex.Droid
 {
     /// <summary>

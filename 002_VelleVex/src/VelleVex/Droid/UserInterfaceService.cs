@@ -16,6 +16,8 @@ using Color = Xamarin.Forms.Color;
 using Uri = Android.Net.Uri;
 using Xamarin.CommunityToolkit.Extensions;
 
+[assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.UserInterfaceService))]
+
 namespace VelleVex.Droid
 {
     public class UserInterfaceService : IUserInterfaceService
@@ -167,12 +169,12 @@ namespace VelleVex.Droid
 
             switch (soundEffect)
             {
-                case SoundEffect.SaveSuccess:
+                case SoundEffect.ScanFail:
                     // Raw resource IDs are hard-coded here and must match the generated Resource
                     // class on every rebuild.
                     soundFileId = 2131689475;
                     break;
-                case SoundEffect.ScanSuccess:
+                case SoundEffect.ScanPass:
                     soundFileId = 2131689474;
                     break;
             }

@@ -4,6 +4,9 @@ using Xamarin.Forms;
 using DalraBex.Mobile.Common.Effects;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ResolutionGroupName("DalraBex.Mobile")]
+[assembly: ExportEffect(typeof(VelleVex.Droid.Effects.LongPress), "LongPress")]
+
 namespace VelleVex.Droid.Effects
 {
     public class LongPress : PlatformEffect

@@ -10,7 +10,7 @@ using Android.Views;
 using DalraBex.Mobile.Apps;
 using DalraBex.Mobile.Apps.Droid;
 using DalraBex.Mobile.Common;
-using DalraBex.Mobile.Common.Order;
+using static DalraBex.Mobile.Common.Order;
 
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -136,20 +136,20 @@ namespace DalraBex.Mobile.Apps.Droid
 
                 switch (stopType)
                 {
-                    case RouteStopType.PickUp:
+                    case RouteStopType.Collection:
                         bitmapImage = BitmapFactory.DecodeResource(Resources, Resource.Drawable.pickup_marker_stop);
                         bitmapAdjusted = Bitmap.CreateScaledBitmap(bitmapImage, imageWidth, imageHeight, false);
                         icon = BitmapDescriptorFactory.FromBitmap(bitmapAdjusted);
                         marker.SetIcon(icon);
                         break;
-                    case RouteStopType.DropOff:
+                    case RouteStopType.Delivery:
                         bitmapImage = BitmapFactory.DecodeResource(Resources, Resource.Drawable.dropoff_marker_stop);
                         bitmapAdjusted = Bitmap.CreateScaledBitmap(bitmapImage, imageWidth, imageHeight, false);
                         icon = BitmapDescriptorFactory.FromBitmap(bitmapAdjusted);
                         marker.SetIcon(icon);
                         break;
                     // A stop that is both pickup and drop-off shows the pickup icon.
-                    case RouteStopType.Both:
+                    case RouteStopType.Hybrid:
                         bitmapImage = BitmapFactory.DecodeResource(Resources, Resource.Drawable.pickup_marker_stop);
                         bitmapAdjusted = Bitmap.CreateScaledBitmap(bitmapImage, imageWidth, imageHeight, false);
                         icon = BitmapDescriptorFactory.FromBitmap(bitmapAdjusted);
