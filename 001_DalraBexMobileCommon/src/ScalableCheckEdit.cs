@@ -33,12 +33,12 @@ namespace DalraBex.Mobile.Common
         /// -1 matches the base default, and scaling keeps it negative, so the base sizing is left
         /// to the layout when the value is unset.
         /// </summary>
-        public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(nameof(HeightRequestProperty), typeof(double), typeof(ScalableCheckEdit), -1d, propertyChanged: OnHeightRequestChanged);
-        public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(nameof(WidthRequestProperty), typeof(double), typeof(ScalableCheckEdit), -1d, propertyChanged: OnWidthRequestChanged);
-        public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(nameof(TranslationXProperty), typeof(double), typeof(ScalableCheckEdit), 0d, propertyChanged: OnTranslationXChanged);
-        public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(nameof(TranslationYProperty), typeof(double), typeof(ScalableCheckEdit), 0d, propertyChanged: OnTranslationYChanged);
-        public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColorProperty), typeof(Color), typeof(ScalableCheckEdit), Color.Transparent, propertyChanged: OnBackgroundColorChanged);
-        public static readonly BindableProperty LabelColorProperty = BindableProperty.Create(nameof(LabelColorProperty), typeof(Color), typeof(ScalableCheckEdit), App.Font.Colors.Black, propertyChanged: OnTextColorChanged);
+        public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(nameof(HeightRequest), typeof(double), typeof(ScalableCheckEdit), -1d, propertyChanged: OnHeightRequestChanged);
+        public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(nameof(WidthRequest), typeof(double), typeof(ScalableCheckEdit), -1d, propertyChanged: OnWidthRequestChanged);
+        public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(nameof(TranslationX), typeof(double), typeof(ScalableCheckEdit), 0d, propertyChanged: OnTranslationXChanged);
+        public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(nameof(TranslationY), typeof(double), typeof(ScalableCheckEdit), 0d, propertyChanged: OnTranslationYChanged);
+        public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColor), typeof(Color), typeof(ScalableCheckEdit), Color.Transparent, propertyChanged: OnBackgroundColorChanged);
+        public static readonly BindableProperty LabelColorProperty = BindableProperty.Create(nameof(LabelColor), typeof(Color), typeof(ScalableCheckEdit), App.Font.Colors.Black, propertyChanged: OnTextColorChanged);
 
         static void OnBackgroundColorChanged(BindableObject bindable, object oldValue, object newValue) =>
             bindable.SetValue(VisualElement.BackgroundColorProperty, ((Color)newValue).ToThemeBackColor());

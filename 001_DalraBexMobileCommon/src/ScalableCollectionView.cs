@@ -21,15 +21,15 @@ namespace DalraBex.Mobile.Common
             this.BackgroundColor = ((Color)BackgroundColorProperty.DefaultValue).ToThemeBackColor();
         }
 
-        public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(nameof(HeightRequestProperty), typeof(double), typeof(DXCollectionView), -1d, propertyChanged: OnHeightRequestChanged);
+        public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(nameof(HeightRequest), typeof(double), typeof(DXCollectionView), -1d, propertyChanged: OnHeightRequestChanged);
 
-        public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(nameof(TranslationXProperty), typeof(double), typeof(DXCollectionView), 0d, propertyChanged: OnTranslationXChanged);
+        public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(nameof(TranslationX), typeof(double), typeof(DXCollectionView), 0d, propertyChanged: OnTranslationXChanged);
 
-        public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(nameof(TranslationYProperty), typeof(double), typeof(DXCollectionView), 0d, propertyChanged: OnTranslationYChanged);
+        public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(nameof(TranslationY), typeof(double), typeof(DXCollectionView), 0d, propertyChanged: OnTranslationYChanged);
 
-        public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(nameof(WidthRequestProperty), typeof(double), typeof(DXCollectionView), -1d, propertyChanged: OnWidthRequestChanged);
+        public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(nameof(WidthRequest), typeof(double), typeof(DXCollectionView), -1d, propertyChanged: OnWidthRequestChanged);
 
-        public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColorProperty), typeof(Color), typeof(DXCollectionView), Color.Transparent, propertyChanged: OnBackgroundColorChanged);
+        public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColor), typeof(Color), typeof(DXCollectionView), Color.Transparent, propertyChanged: OnBackgroundColorChanged);
 
 
         /// <summary>

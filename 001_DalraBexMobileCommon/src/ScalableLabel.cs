@@ -20,7 +20,7 @@ namespace DalraBex.Mobile.Common
         /// scaled one. The same pattern applies to each property below.
         /// </summary>
         public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(
-            nameof(FontSizeProperty),
+            nameof(FontSize),
             typeof(double),
             typeof(ScalableLabel),
             -1.0,
@@ -28,7 +28,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnFontSizeChanged);
 
         public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(
-            nameof(HeightRequestProperty),
+            nameof(HeightRequest),
             typeof(double),
             typeof(ScalableLabel),
             -1.0,
@@ -36,7 +36,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnHeightRequestChanged);
 
         public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(
-            nameof(WidthRequestProperty),
+            nameof(WidthRequest),
             typeof(double),
             typeof(ScalableLabel),
             -1.0,
@@ -44,7 +44,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnWidthRequestChanged);
 
         public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(
-            nameof(TranslationXProperty),
+            nameof(TranslationX),
             typeof(double),
             typeof(ScalableLabel),
             0.0,
@@ -52,7 +52,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnTranslationXChanged);
 
         public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(
-            nameof(TranslationYProperty),
+            nameof(TranslationY),
             typeof(double),
             typeof(ScalableLabel),
             0.0,
@@ -60,7 +60,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnTranslationYChanged);
 
         public static readonly BindableProperty FormattedTextProperty = BindableProperty.Create(
-            nameof(FormattedTextProperty),
+            nameof(FormattedText),
             typeof(FormattedString),
             typeof(ScalableLabel),
             null,
@@ -68,7 +68,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnFormattedTextChanged);
 
         public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(
-            nameof(BackgroundColorProperty),
+            nameof(BackgroundColor),
             typeof(Color),
             typeof(ScalableLabel),
             Color.Transparent,
@@ -76,7 +76,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnBackgroundColorChanged);
 
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(
-            nameof(TextColorProperty),
+            nameof(TextColor),
             typeof(Color),
             typeof(ScalableLabel),
             App.Font.Colors.Black,

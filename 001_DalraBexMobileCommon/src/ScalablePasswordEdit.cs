@@ -29,7 +29,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnTextFontSizeChanged);
 
         public static readonly BindableProperty LabelFontSizeProperty = BindableProperty.Create(
-            nameof(LabelFontSizeProperty),
+            nameof(LabelFontSize),
             typeof(double),
             typeof(ScalablePasswordEdit),
             12.0 * App.TextScalingFactor,
@@ -37,7 +37,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnLabelFontSizeChanged);
 
         public static readonly BindableProperty BottomTextFontSizeProperty = BindableProperty.Create(
-            nameof(BottomTextFontSizeProperty),
+            nameof(BottomTextFontSize),
             typeof(double),
             typeof(ScalablePasswordEdit),
             12.0 * App.TextScalingFactor,
@@ -45,7 +45,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnBottomTextFontSizeChanged);
 
         public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(
-            nameof(HeightRequestProperty),
+            nameof(HeightRequest),
             typeof(double),
             typeof(ScalablePasswordEdit),
             -1.0,
@@ -53,7 +53,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnHeightRequestChanged);
 
         public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(
-            nameof(WidthRequestProperty),
+            nameof(WidthRequest),
             typeof(double),
             typeof(ScalablePasswordEdit),
             -1.0,
@@ -64,7 +64,7 @@ namespace DalraBex.Mobile.Common
         /// Unlike ScalableLabel, the default is White.
         /// </summary>
         public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(
-            nameof(BackgroundColorProperty),
+            nameof(BackgroundColor),
             typeof(Color),
             typeof(ScalablePasswordEdit),
             Color.White,
@@ -72,7 +72,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnBackgroundColorChanged);
 
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(
-            nameof(TextColorProperty),
+            nameof(TextColor),
             typeof(Color),
             typeof(ScalablePasswordEdit),
             App.Font.Colors.Black,
@@ -80,7 +80,7 @@ namespace DalraBex.Mobile.Common
             propertyChanged: OnTextColorChanged);
 
         public static readonly BindableProperty PlaceholderColorProperty = BindableProperty.Create(
-            nameof(PlaceholderColorProperty),
+            nameof(PlaceholderColor),
             typeof(Color),
             typeof(ScalablePasswordEdit),
             App.Font.Colors.Gray,

@@ -21,7 +21,7 @@ namespace DalraBex.Mobile.Common
         /// default is evaluated once, when the class is first used.
         /// </summary>
         public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(
-            nameof(FontSizeProperty),
+            nameof(FontSize),
             typeof(double),
             typeof(ScalableSimpleButton),
             defaultValue: 16 * App.TextScalingFactor / App.SystemFontScalingFactor,
@@ -38,7 +38,7 @@ namespace DalraBex.Mobile.Common
         /// own default.
         /// </summary>
         public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(
-            nameof(HeightRequestProperty),
+            nameof(HeightRequest),
             typeof(double),
             typeof(ScalableSimpleButton),
             defaultValue: -1.0D,
@@ -50,7 +50,7 @@ namespace DalraBex.Mobile.Common
             defaultValueCreator: null);
 
         public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(
-            nameof(WidthRequestProperty),
+            nameof(WidthRequest),
             typeof(double),
             typeof(ScalableSimpleButton),
             defaultValue: -1.0D,
@@ -66,7 +66,7 @@ namespace DalraBex.Mobile.Common
         /// the text scale.
         /// </summary>
         public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(
-            nameof(TranslationXProperty),
+            nameof(TranslationX),
             typeof(double),
             typeof(ScalableSimpleButton),
             defaultValue: 0.0D,
@@ -78,7 +78,7 @@ namespace DalraBex.Mobile.Common
             defaultValueCreator: null);
 
         public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(
-            nameof(TranslationYProperty),
+            nameof(TranslationY),
             typeof(double),
             typeof(ScalableSimpleButton),
             defaultValue: 0.0D,
@@ -95,7 +95,7 @@ namespace DalraBex.Mobile.Common
         /// set.
         /// </summary>
         public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(
-            nameof(BackgroundColorProperty),
+            nameof(BackgroundColor),
             typeof(Color),
             typeof(ScalableSimpleButton),
             defaultValue: App.Colors.Button.BackgroundColor,
@@ -111,7 +111,7 @@ namespace DalraBex.Mobile.Common
         /// BackgroundColorProperty, not against the themed base background.
         /// </summary>
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(
-            nameof(TextColorProperty),
+            nameof(TextColor),
             typeof(Color),
             typeof(ScalableSimpleButton),
             defaultValue: App.Colors.Button.TextColorOrange,

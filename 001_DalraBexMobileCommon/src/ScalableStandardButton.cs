@@ -17,7 +17,7 @@ namespace DalraBex.Mobile.Common
         /// base property directly, so this callback does not run until a caller sets this property.
         /// </summary>
         public static readonly BindableProperty FontSizeProperty = BindableProperty.Create(
-            nameof(FontSizeProperty),
+            nameof(FontSize),
             typeof(double),
             typeof(ScalableStandardButton),
             defaultValue: -1.0D,
@@ -29,7 +29,7 @@ namespace DalraBex.Mobile.Common
             defaultValueCreator: null);
 
         public static readonly BindableProperty HeightRequestProperty = BindableProperty.Create(
-            nameof(HeightRequestProperty),
+            nameof(HeightRequest),
             typeof(double),
             typeof(ScalableStandardButton),
             defaultValue: -1.0D,
@@ -41,7 +41,7 @@ namespace DalraBex.Mobile.Common
             defaultValueCreator: null);
 
         public static readonly BindableProperty WidthRequestProperty = BindableProperty.Create(
-            nameof(WidthRequestProperty),
+            nameof(WidthRequest),
             typeof(double),
             typeof(ScalableStandardButton),
             defaultValue: -1.0D,
@@ -53,7 +53,7 @@ namespace DalraBex.Mobile.Common
             defaultValueCreator: null);
 
         public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(
-            nameof(TranslationXProperty),
+            nameof(TranslationX),
             typeof(double),
             typeof(ScalableStandardButton),
             defaultValue: 0.0D,
@@ -65,7 +65,7 @@ namespace DalraBex.Mobile.Common
             defaultValueCreator: null);
 
         public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(
-            nameof(TranslationYProperty),
+            nameof(TranslationY),
             typeof(double),
             typeof(ScalableStandardButton),
             defaultValue: 0.0D,
@@ -81,7 +81,7 @@ namespace DalraBex.Mobile.Common
         /// written to the base property.
         /// </summary>
         public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(
-            nameof(BackgroundColorProperty),
+            nameof(BackgroundColor),
             typeof(Color),
             typeof(ScalableStandardButton),
             defaultValue: Color.White,
@@ -93,7 +93,7 @@ namespace DalraBex.Mobile.Common
             defaultValueCreator: null);
 
         public static readonly BindableProperty TextColorProperty = BindableProperty.Create(
-            nameof(TextColorProperty),
+            nameof(TextColor),
             typeof(Color),
             typeof(ScalableStandardButton),
             defaultValue: App.Font.Colors.Black,

@@ -79,7 +79,7 @@ namespace Android.App
 
 		public virtual void FinishAffinity()
 		{
-			foreach (var activity in Stack.Reverse()) activity.Finish();
+			foreach (var activity in Enumerable.Reverse(Stack)) activity.Finish();
 		}
 
 		/// <summary>The activity on top of the back stack that is not finishing; null when none.</summary>
@@ -135,7 +135,7 @@ namespace Android.App
 			if (!Stack.Contains(activity)) return;
 			bool wasTop = Stack.Last() == activity;
 			activity.Pause();
-			if (wasTop && !_inBackground) Stack.Reverse().Skip(1).FirstOrDefault()?.Resume();
+			if (wasTop && !_inBackground) Enumerable.Reverse(Stack).Skip(1).FirstOrDefault()?.Resume();
 			activity.Destroy(false);
 		}
 
@@ -194,7 +194,8 @@ namespace Android.App
 
 		/// <summary>
 		/// The user opened the app from its icon: the top activity comes back when the app is on the stack, otherwise the
-		/// class marked [Activity(MainLauncher = true)] in the loaded assemblies starts.
+		/// app starts anew (as a new process would) with the class marked [Activity(MainLauncher = true)] in the loaded
+		/// assemblies.
 		/// </summary>
 		internal static void OpenApp()
 		{
@@ -204,6 +205,7 @@ namespace Android.App
 				Top.Resume();
 				return;
 			}
+			DeviceStore.AppStarts++;
 			var launcher = AppDomain.CurrentDomain.GetAssemblies().Where(a => !a.IsDynamic).SelectMany(a =>
 			{
 				try { return a.GetExportedTypes(); }
@@ -216,7 +218,7 @@ namespace Android.App
 		internal static void DestroyAll()
 		{
 			_inBackground = false;
-			foreach (var activity in Stack.Reverse()) activity.Destroy(true);
+			foreach (var activity in Enumerable.Reverse(Stack)) activity.Destroy(true);
 		}
 	}
 

@@ -23,6 +23,9 @@ namespace Android
 		/// <summary>The main screen's size in pixels and its density (pixels per Forms unit).</summary>
 		internal static double DisplayWidth = 1080, DisplayHeight = 2340, DisplayDensity = 2.75;
 
+		/// <summary>How often the app was opened from its icon with no activity alive (a new process on a phone).</summary>
+		internal static int AppStarts;
+
 		internal static string DataFolder
 		{
 			get { lock (_lock) return _dataFolder ?? (_dataFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "android-device-" + Guid.NewGuid().ToString("N"))).FullName); }

@@ -113,7 +113,6 @@ namespace Xamarin.Forms.Platform.Android
 	/// </summary>
 	static class Screen
 	{
-		static readonly PropertyInfo _isPlatformEnabled = typeof(VisualElement).GetProperty("IsPlatformEnabled", BindingFlags.Instance | BindingFlags.NonPublic);
 		static readonly HashSet<ShellContent> _creating = new HashSet<ShellContent>();
 		static List<Page> _shown = new List<Page>();
 
@@ -143,15 +142,15 @@ namespace Xamarin.Forms.Platform.Android
 			if (shown.SequenceEqual(_shown)) return;
 			var old = _shown;
 			_shown = shown;
+			var top = shown.LastOrDefault();
+			if (top != null && top != old.LastOrDefault()) DeviceStore.Record("page", top.GetType().Name + (string.IsNullOrEmpty(top.Title) ? "" : " \"" + top.Title + "\""));
 			foreach (var gone in old.AsEnumerable().Reverse().Where(p => !shown.Contains(p))) gone.SendDisappearing();
 			foreach (var p in shown)
 			{
 				// The platform enables a page when it gives it a native view; pending alerts are sent then.
-				_isPlatformEnabled.SetValue(p, true);
+				((IVisualElementController)p).IsPlatformEnabled = true;
 				if (!old.Contains(p)) p.SendAppearing();
 			}
-			var top = shown.LastOrDefault();
-			if (top != null && top != old.LastOrDefault()) DeviceStore.Record("page", top.GetType().Name + (string.IsNullOrEmpty(top.Title) ? "" : " \"" + top.Title + "\""));
 		}
 	}
 

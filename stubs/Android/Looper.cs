@@ -20,9 +20,8 @@ namespace Android.OS
 	public sealed class Looper
 	{
 		static readonly Lazy<Looper> _main = new Lazy<Looper>(() => new Looper());
-		readonly List<(long Due, long Seq, Action Action)> _queue = new List<(long, long, Action)>();
+		readonly List<(long Due, Action Action)> _queue = new List<(long, Action)>();
 		readonly Stopwatch _clock = Stopwatch.StartNew();
-		long _seq;
 
 		/// <summary>Runs on the main thread whenever its queue has nothing due (Android's IdleHandler).</summary>
 		internal static event Action Idle;
@@ -45,9 +44,9 @@ namespace Android.OS
 		{
 			lock (_queue)
 			{
-				var item = (_clock.ElapsedMilliseconds + Math.Max(0, delayMillis), _seq++, action);
-				int i = _queue.FindIndex(q => q.Due > item.Item1);
-				_queue.Insert(i < 0 ? _queue.Count : i, item);
+				long due = _clock.ElapsedMilliseconds + Math.Max(0, delayMillis);
+				int i = _queue.FindIndex(q => q.Due > due);
+				_queue.Insert(i < 0 ? _queue.Count : i, (due, action));
 				Monitor.Pulse(_queue);
 			}
 		}
@@ -69,7 +68,7 @@ namespace Android.OS
 
 		public Task<T> Invoke<T>(Func<T> function) => Invoke(() => Task.FromResult(function()));
 
-		public Task Invoke(Action action) => Invoke<object>(() => { action(); return null; });
+		public Task Invoke(Action action) => Invoke(() => { action(); return true; });
 
 		/// <summary>
 		/// Blocks the calling thread (not the main thread) until <paramref name="done"/>, checked on the main thread every

@@ -76,6 +76,12 @@ namespace Android.App
 			lock (_shown) _shown.RemoveAll(n => n.Id == id);
 		}
 
+		internal void Forget()
+		{
+			lock (_channels) _channels.Clear();
+			lock (_shown) _shown.Clear();
+		}
+
 		/// <summary>The device's user taps the notification shown under the id: its content intent is sent, and an auto-cancel one goes away.</summary>
 		public void Open(int id)
 		{

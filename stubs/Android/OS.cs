@@ -24,8 +24,6 @@ namespace Android.OS
 		public int GetInt(string key, int defaultValue) => _values.TryGetValue(key, out var v) && v is int i ? i : defaultValue;
 
 		public bool GetBoolean(string key, bool defaultValue) => _values.TryGetValue(key, out var v) && v is bool b ? b : defaultValue;
-
-		internal IEnumerable<string> Keys => _values.Keys;
 	}
 
 	public class Build : Java.Lang.Object

@@ -1,5 +1,5 @@
-// Stand-in for Android.App.Service and its relatives (Mono.Android; there is no Android device here): only the members
-// this app uses.
+// Stand-in for Android.App.Service and its relatives, Android.OS.IBinder and Android.OS.Environment (Mono.Android; there
+// is no Android device here): only the members this app uses.
 using System;
 using System.Collections.Generic;
 using Android.Content;
@@ -8,6 +8,28 @@ using Android.OS;
 namespace Android.OS
 {
 	public interface IBinder { }
+
+	public static class Environment
+	{
+		public static string DirectoryPictures => "Pictures";
+	}
+}
+
+namespace Android
+{
+	/// <summary>
+	/// A new device for the parts of the stand-in outside DeviceStore: forgets the running services, the notifications and
+	/// channels, and the enqueued work (for DeviceState.Reset). The hub's registrations stay: they are in the cloud.
+	/// </summary>
+	internal static class DeviceParts
+	{
+		internal static void Reset()
+		{
+			Android.App.Service.Forget();
+			Android.App.NotificationManager.Instance.Forget();
+			AndroidX.Work.WorkManager.Forget();
+		}
+	}
 }
 
 namespace Android.App
@@ -66,6 +88,8 @@ namespace Android.App
 			}, 0);
 			return _running.ContainsKey(type);
 		}
+
+		internal static void Forget() => Looper.MainLooper.Post(_running.Clear, 0);
 	}
 
 	public abstract class IntentService : Service { }

@@ -24,7 +24,7 @@ namespace Xamarin.Essentials
 				action();
 				return Task.CompletedTask;
 			}
-			return InvokeOnMainThreadAsync<object>(() => { action(); return null; });
+			return InvokeOnMainThreadAsync(() => { action(); return true; });
 		}
 
 		public static Task<T> InvokeOnMainThreadAsync<T>(Func<T> func)
