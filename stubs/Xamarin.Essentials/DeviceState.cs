@@ -62,6 +62,15 @@ namespace Android
 			set => DeviceStore.DataFolder = value;
 		}
 
+		/// <summary>Sets one of the app's stored Application.Properties before it starts (as editing its saved settings would).</summary>
+		public static void SetAppProperty(string key, object value)
+		{
+			var store = new Xamarin.Forms.Platform.Android.Deserializer();
+			var properties = store.DeserializePropertiesAsync().Result ?? new Dictionary<string, object>();
+			properties[key] = value;
+			store.SerializePropertiesAsync(properties).Wait();
+		}
+
 		/// <summary>What SecureStorage holds.</summary>
 		public static ConcurrentDictionary<string, string> SecureStorage { get; } = new ConcurrentDictionary<string, string>();
 
