@@ -43,6 +43,13 @@ namespace Android.App
 
 		public Intent Intent { get; set; }
 
+		Android.Views.Window _window;
+
+		public Android.Views.Window Window => _window ?? (_window = new Android.Views.Window(this));
+
+		/// <summary>No view has the focus: there is no soft keyboard on this device.</summary>
+		public Android.Views.View CurrentFocus => null;
+
 		public bool IsFinishing { get; private set; }
 
 		protected virtual void OnCreate(Bundle savedInstanceState) { }

@@ -9,15 +9,67 @@ namespace Android.Content
 	{
 		public virtual Context ApplicationContext => Android.App.Application.Context;
 
-		/// <summary>Starts the activity the intent names, after the current message, with its lifecycle (see Activity).</summary>
-		public virtual void StartActivity(Intent intent) => Android.App.Activity.Start(intent);
+		public const string NotificationService = "notification";
+		public const string InputMethodService = "input_method";
+
+		/// <summary>Starts the activity the intent names, after the current message, with its lifecycle (see Activity).
+		/// An intent for another app (an action and a URI) is recorded as "launch: action uri [package]".</summary>
+		public virtual void StartActivity(Intent intent)
+		{
+			if (intent.ComponentType != null) Android.App.Activity.Start(intent);
+			else DeviceStore.Record("launch", $"{intent.Action} {intent.Data} {intent.Package}".Trim());
+		}
+
+		public virtual Java.Lang.Object GetSystemService(string name) => name == NotificationService ? Android.App.NotificationManager.Instance
+			: name == InputMethodService ? (Java.Lang.Object)Android.Views.InputMethods.InputMethodManager.Instance : null;
+
+		public virtual ComponentName StartService(Intent service)
+		{
+			Android.App.Service.Start(service);
+			return new ComponentName();
+		}
+
+		public virtual bool StopService(Intent service) => Android.App.Service.Stop(service);
+
+		public virtual Java.IO.File GetExternalFilesDir(string type) => new Java.IO.File(System.IO.Path.Combine(DeviceStore.DataFolder, "external", type ?? ""));
+
+		public virtual Android.Content.Res.Resources Resources => Android.Content.Res.Resources.System;
+
+		/// <summary>Every app the code asks for is installed on this phone.</summary>
+		public virtual Android.Content.PM.PackageManager PackageManager { get; } = new Android.Content.PM.PackageManager();
 	}
 
 	public class ContextWrapper : Context { }
 
+	public class ComponentName : Java.Lang.Object { }
+
+	public class ActivityNotFoundException : Java.Lang.Exception { }
+
 	public class Intent : Java.Lang.Object
 	{
+		public const string ActionView = "android.intent.action.VIEW";
+
 		public Intent(Context packageContext, Type type) => ComponentType = type;
+
+		public Intent(string action, Android.Net.Uri uri)
+		{
+			Action = action;
+			Data = uri;
+		}
+
+		public string Action { get; }
+
+		public Android.Net.Uri Data { get; }
+
+		public string Package { get; private set; }
+
+		public Intent SetPackage(string packageName)
+		{
+			Package = packageName;
+			return this;
+		}
+
+		public ComponentName ResolveActivity(Android.Content.PM.PackageManager pm) => new ComponentName();
 
 		/// <summary>The class the intent starts.</summary>
 		internal Type ComponentType { get; }
@@ -51,6 +103,8 @@ namespace Android.Content
 
 namespace Android.Content.PM
 {
+	public class PackageManager : Java.Lang.Object { }
+
 	public enum Permission
 	{
 		Denied = -1,

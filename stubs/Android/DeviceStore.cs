@@ -28,8 +28,16 @@ namespace Android
 
 		internal static string DataFolder
 		{
-			get { lock (_lock) return _dataFolder ?? (_dataFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "android-device-" + Guid.NewGuid().ToString("N"))).FullName); }
-			set { lock (_lock) _dataFolder = Directory.CreateDirectory(value).FullName; }
+			get { lock (_lock) return _dataFolder ?? UseDataFolder(Path.Combine(Path.GetTempPath(), "android-device-" + Guid.NewGuid().ToString("N"))); }
+			set { lock (_lock) UseDataFolder(value); }
+		}
+
+		/// <summary>As on a phone, the app's personal folder (Environment.SpecialFolder.Personal, i.e. HOME) is its "files" folder.</summary>
+		static string UseDataFolder(string folder)
+		{
+			_dataFolder = Directory.CreateDirectory(folder).FullName;
+			Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(_dataFolder, "files")).FullName);
+			return _dataFolder;
 		}
 
 		internal static string[] Records

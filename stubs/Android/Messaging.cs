@@ -73,9 +73,7 @@ namespace WindowsAzure.Messaging
 	{
 		static readonly List<Registration> _registrations = new List<Registration>();
 
-		public NotificationHub(string notificationHubPath, string connectionString, Context context) => Path = notificationHubPath;
-
-		public string Path { get; }
+		public NotificationHub(string notificationHubPath, string connectionString, Context context) { }
 
 		/// <summary>Stand-in only: the hub's registrations now, oldest first.</summary>
 		public static IReadOnlyList<Registration> Registrations

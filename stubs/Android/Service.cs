@@ -1,5 +1,5 @@
 // Stand-in for Android.App.Service and its relatives, Android.OS.IBinder and Android.OS.Environment (Mono.Android; there
-// is no Android device here): only the members this app uses.
+// is no Android device here): only the members this app uses. Also DeviceParts.Reset, the stand-in's reset for a new device.
 using System;
 using System.Collections.Generic;
 using Android.Content;

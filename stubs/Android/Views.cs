@@ -44,18 +44,10 @@ namespace Android.Views
 		public IBinder WindowToken { get; } = new Token();
 		public bool LongClickable { get; set; }
 
-		public event EventHandler<LongClickEventArgs> LongClick;
+		/// <summary>No native view is pressed here, so it is never raised.</summary>
+		public event EventHandler<LongClickEventArgs> LongClick { add { } remove { } }
 
 		public void ClearFocus() { }
-
-		/// <summary>The device's user long-presses the view; true when a LongClick handler handled it.</summary>
-		public bool PerformLongClick()
-		{
-			if (!LongClickable || LongClick == null) return false;
-			var e = new LongClickEventArgs(true);
-			LongClick(this, e);
-			return e.Handled;
-		}
 
 		public class LongClickEventArgs : EventArgs
 		{

@@ -59,10 +59,10 @@ namespace AndroidX.Work
 			RepeatInterval = repeatInterval;
 		}
 
-		public Type WorkerType { get; }
+		internal Type WorkerType { get; }
 
 		/// <summary>At least 15 minutes, WorkManager's shortest period.</summary>
-		public TimeSpan RepeatInterval { get; }
+		internal TimeSpan RepeatInterval { get; }
 
 		public class Builder : Java.Lang.Object
 		{

@@ -143,6 +143,7 @@ namespace Android
 			if (Looper.MyLooper() == null) Looper.MainLooper.Invoke(Activity.DestroyAll).Wait();
 			else Activity.DestroyAll();
 			DeviceStore.Clear();
+			DeviceParts.Reset();
 			SetDefaults();
 		}
 

@@ -1,0 +1,43 @@
+using System.Linq;
+using DalraBex.Mobile.Common;
+using Xamarin.Forms;
+using Xunit;
+using static DalraBex.Mobile.Tests.AppHost;
+
+namespace DalraBex.Mobile.Tests
+{
+    public class AppStartTests
+    {
+        // SplashActivity -> MainActivity -> Forms -> App: the Login page, with the platform services registered.
+        [Fact]
+        public void LaunchShowsLoginWithThePlatformServices()
+        {
+            Launch();
+            Assert.True(OnMain(() => DependencyService.Get<IBackgroundService>() != null && DependencyService.Get<IEnvironmentService>() != null
+                && DependencyService.Get<IFileService>() != null && DependencyService.Get<IImageService>() != null
+                && DependencyService.Get<INotificationService>() != null && DependencyService.Get<IStorageService>() != null
+                && DependencyService.Get<IUserInterfaceService>() != null));
+            Assert.Contains("activity: MainActivity", Android.DeviceState.Records);
+        }
+    }
+
+    public class SignInTests
+    {
+        [Fact]
+        public void SignInShowsTheDriversOrders()
+        {
+            SignIn("driver1");
+            var tracking = OnMain(() => (App.DisplayStops ? App.MainViewModel.UserStops : App.MainViewModel.UserOrders).Select(o => o.TrackingNumber).ToList());
+            Assert.Contains("ACME-1001", tracking);
+            Assert.DoesNotContain("ACME-1004", tracking);
+        }
+
+        [Fact]
+        public void WrongPasswordStaysOnLoginWithItsError()
+        {
+            var login = TypeSignIn("ACME", "driver1", "wrong");
+            WaitFor(() => !string.IsNullOrEmpty(((LoginViewModel)login.BindingContext).ErrMessage));
+            Assert.True(OnMain(() => !App.IsLoggedIn && CurrentPage is Login));
+        }
+    }
+}
