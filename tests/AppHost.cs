@@ -105,6 +105,38 @@ namespace DalraBex.Mobile.Tests
 
         public static void OnMain(Func<Task> function) => Looper.MainLooper.Invoke(function).GetAwaiter().GetResult();
 
+        public const string Driver1 = "d0000000-0000-0000-0000-000000000001", Driver2 = "d0000000-0000-0000-0000-000000000002";
+
+        /// <summary>The dispatcher adds an order (a copy of seeded ACME-1001 with the fields given) on the server.</summary>
+        public static JObject AddOrder(object fields)
+        {
+            var order = (JObject)ServerState()["Orders"].First(o => (string)o["TrackingNumber"] == "ACME-1001").DeepClone();
+            order["ID"] = Guid.NewGuid();
+            order["TrackingNumber"] = "T-" + Guid.NewGuid().ToString("N").Substring(0, 8).ToUpperInvariant();
+            order.Merge(JObject.FromObject(fields));
+            order.Remove("SyncVersion");
+            return Dispatch("Orders", order);
+        }
+
+        /// <summary>The dispatcher changes a row (its "ID" and the fields given) on the server.</summary>
+        public static JObject Dispatch(string table, object row)
+        {
+            using var client = new HttpClient();
+            var answer = client.PostAsync(ServerUrl + "state/" + table, new StringContent(JObject.FromObject(row).ToString())).Result;
+            return JObject.Parse(answer.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
+        }
+
+        public static JToken ServerOrder(object id) => ServerState()["Orders"].First(o => (string)o["ID"] == id.ToString());
+
+        /// <summary>The app's own sync, as the flyout's Synchronize runs it (again while another one is running).</summary>
+        public static void Sync() => OnMain(async () =>
+        {
+            while (await App.SynchronizeAsync() == null)
+                await Task.Delay(100);
+        });
+
+        public static JObject ServerState() => ServerStateAsync().Result;
+
         public static async Task<JObject> ServerStateAsync()
         {
             using var client = new HttpClient();

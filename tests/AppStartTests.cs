@@ -27,9 +27,9 @@ namespace DalraBex.Mobile.Tests
         public void SignInShowsTheDriversOrders()
         {
             SignIn("driver1");
-            var tracking = OnMain(() => (App.DisplayStops ? App.MainViewModel.UserStops : App.MainViewModel.UserOrders).Select(o => o.TrackingNumber).ToList());
-            Assert.Contains("ACME-1001", tracking);
-            Assert.DoesNotContain("ACME-1004", tracking);
+            var list = OnMain(() => App.DisplayStops ? App.MainViewModel.UserStops : App.MainViewModel.UserOrders);
+            WaitFor(() => list.Any(o => o.TrackingNumber == "ACME-1001"));
+            Assert.True(OnMain(() => list.All(o => o.TrackingNumber != "ACME-1004")));
         }
 
         [Fact]

@@ -550,7 +550,7 @@ namespace DalraBex.Mobile.Common
 
             // These steps run on every login, even when the context was already bound, so lists
             // and pins are rebuilt before the order screen is shown and a full sync is requested.
-            await ViewModel.RefreshUserOrdersList(false);
+            await ViewModel.RefreshListDataAsync(false);
             await UserOrderMap.RefreshPinsAsync();
             await GoToOrderListsAsync();
             App.RequestSynchronization(true, true, true);
