@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Android;
 using Android.OS;
@@ -28,18 +27,16 @@ namespace DalraBex.Mobile.Tests
 
         static (Process, string) StartServer()
         {
-            var project = Path.Combine(RepoRoot(), "stubs", "Server");
-            var process = Process.Start(new ProcessStartInfo("dotnet", $"run --project \"{project}\" -- --port 0")
+            var dll = Path.Combine(AppContext.BaseDirectory, "server", "Server.dll");
+            var process = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" --port 0")
             {
-                RedirectStandardOutput = true, RedirectStandardError = true
+                RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Path.GetDirectoryName(dll)
             });
             process.ErrorDataReceived += (s, e) => { };
             process.BeginErrorReadLine();
             AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { process.Kill(true); } catch { } };
             return (process, process.StandardOutput.ReadLine().Substring("listening ".Length));
         }
-
-        static string RepoRoot([CallerFilePath] string path = "") => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), ".."));
 
         static readonly Lazy<bool> _launched = new Lazy<bool>(() =>
         {

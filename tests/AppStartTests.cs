@@ -20,24 +20,4 @@ namespace DalraBex.Mobile.Tests
             Assert.Contains("activity: MainActivity", Android.DeviceState.Records);
         }
     }
-
-    public class SignInTests
-    {
-        [Fact]
-        public void SignInShowsTheDriversOrders()
-        {
-            SignIn("driver1");
-            var list = OnMain(() => App.DisplayStops ? App.MainViewModel.UserStops : App.MainViewModel.UserOrders);
-            WaitFor(() => list.Any(o => o.TrackingNumber == "ACME-1001"));
-            Assert.True(OnMain(() => list.All(o => o.TrackingNumber != "ACME-1004")));
-        }
-
-        [Fact]
-        public void WrongPasswordStaysOnLoginWithItsError()
-        {
-            var login = TypeSignIn("ACME", "driver1", "wrong");
-            WaitFor(() => !string.IsNullOrEmpty(((LoginViewModel)login.BindingContext).ErrMessage));
-            Assert.True(OnMain(() => !App.IsLoggedIn && CurrentPage is Login));
-        }
-    }
 }

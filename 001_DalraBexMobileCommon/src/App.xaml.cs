@@ -217,11 +217,11 @@ namespace DalraBex.Mobile.Common
         public static bool IsRebuilding { get; set; } = false;
         public static int LastSyncOrderCount { get; set; } = 0;
         /// <summary>
-        /// Reports "None" when there is no Shell. Any page that is exactly a ContentPage is
-        /// reported as "Main", and other pages by their type name. Analytics and the keep-screen-on
-        /// rule both use these strings.
+        /// Reports "None" when there is no Shell. The orders page, which is exactly a
+        /// ThemedContentPage, is reported as "Main", and other pages by their type name. Analytics
+        /// and the keep-screen-on rule both use these strings.
         /// </summary>
-        public static string CurrentPage { get { return ((Shell.Current != null) ? (Shell.Current.CurrentPage is ContentPage ? "Main" : Shell.Current.CurrentPage?.GetType()?.Name) : "None"); } }
+        public static string CurrentPage { get { return ((Shell.Current != null) ? (Shell.Current.CurrentPage?.GetType() == typeof(ThemedContentPage) ? "Main" : Shell.Current.CurrentPage?.GetType()?.Name) : "None"); } }
 
         public static Notification CurrentNotification
         {

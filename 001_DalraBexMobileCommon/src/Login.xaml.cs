@@ -255,10 +255,14 @@ namespace DalraBex.Mobile.Common
                     else if (!unauthorized && upload)
                     {
                         // When the sync prompt returns false, LogOut returns before the user is
-                        // revoked. The finally block still raises LoggedOut and hides the loading
-                        // screen.
+                        // revoked and the user stays signed in. The finally block hides the
+                        // loading screen.
                         if (!await App.SyncManager.TrySynchronizePrompt(false, true))
+                        {
+                            if (App.User != null)
+                                App.User.IsLoggedIn = true;
                             return;
+                        }
                     }
                 }
 
@@ -279,7 +283,8 @@ namespace DalraBex.Mobile.Common
                 // This flag is cleared whether or not the logout succeeded.
                 App.IsRebuilding = false;
 
-                LoggedOut?.Invoke(page, new EventArgs());
+                if (!App.IsLoggedIn)
+                    LoggedOut?.Invoke(page, new EventArgs());
 
                 if (page is ContentPage cp)
                 {

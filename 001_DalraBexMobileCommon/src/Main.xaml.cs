@@ -569,6 +569,10 @@ namespace DalraBex.Mobile.Common
         private void OnAppResume(object sender, EventArgs e)
         {
             ShowNotification(App.CurrentNotification, false);
+
+            // Orders a background sync stored (its completion skips the list refresh) are listed on return.
+            if (App.IsLoggedIn)
+                ViewModel?.RequestListDataRefresh(false);
         }
 
         private void OnAppStart(object sender, EventArgs e)

@@ -49,7 +49,9 @@ namespace DalraBex.Mobile.Common
             for (var i = 0; i < 5; i++)
                 ActionsInnerGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = 120 });
 
-            ReassignmentButton = new ScalableActionButton { Text = "Accept" };
+            ReassignmentButton = new ScalableActionButton();
+            // Set as a bindable value, as XAML would, so that the trigger below falls back to it.
+            ReassignmentButton.SetValue(ScalableActionButton.TextProperty, "Accept");
             // An accepted order offers rejection instead.
             ReassignmentButton.Triggers.Add(new DataTrigger(typeof(ScalableActionButton))
             {

@@ -179,7 +179,9 @@ namespace DalraBex.Mobile.Common
 			// This avoids needless database reads.
 			if (IsVisible && e.Results.HasNewData)
 			{
-				await UpdateOrderAsync();
+				// Update re-reads the order and leaves the page, with its alert, when the sync
+				// removed, completed or reassigned it.
+				await MainThread.InvokeOnMainThreadAsync(() => Update());
 			}
 		}
 

@@ -80,7 +80,9 @@ namespace DalraBex.Mobile.Common
                 // made on pushed pages (Mark As, Transfer, details) show here.
                 List<Order> orders = await App.Database.GetOrdersAsync(ids);
                 // Orders not returned by the database drop out of the list, because the data
-                // source is rebuilt from the query result alone.
+                // source is rebuilt from the query result, plus the rows a scan added while the
+                // query ran (the scanner closing brings this page back as its result comes in).
+                orders.AddRange(ViewModel.Orders.Where(x => !ids.Contains(x.ID)));
                 ViewModel.Orders = new DataSource(DataSource.OrderContext.Scan, orders);
             }
             ViewModel.Refresh();

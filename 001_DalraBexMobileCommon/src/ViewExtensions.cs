@@ -258,6 +258,12 @@ namespace DalraBex.Mobile.Common
                         {
                             var newLayout = new AbsoluteLayout() { StyleId = STYLEID_LOADING_SCREEN };
 
+                            // Moving the content between parents would drop its inherited binding
+                            // context for a moment, resetting bound pickers, switches and sliders
+                            // (and raising their change handlers); holding it on the content keeps
+                            // them as they are.
+                            page.Content.BindingContext = page.BindingContext;
+
                             // Wrap existing content in new absolute layout
                             AbsoluteLayout.SetLayoutFlags(page.Content, AbsoluteLayoutFlags.All);
                             AbsoluteLayout.SetLayoutBounds(page.Content, new Rectangle(0, 0, 1, 1));

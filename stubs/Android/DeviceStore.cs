@@ -23,6 +23,9 @@ namespace Android
 		/// <summary>The main screen's size in pixels and its density (pixels per Forms unit).</summary>
 		internal static double DisplayWidth = 1080, DisplayHeight = 2340, DisplayDensity = 2.75;
 
+		/// <summary>The system theme (light or dark) the device asks apps for.</summary>
+		internal static Xamarin.Forms.OSAppTheme Theme = Xamarin.Forms.OSAppTheme.Light;
+
 		/// <summary>How often the app was opened from its icon with no activity alive (a new process on a phone).</summary>
 		internal static int AppStarts;
 

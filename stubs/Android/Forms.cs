@@ -1,8 +1,9 @@
 // Stand-in for Xamarin.Forms.Platform.Android (the Android platform of Xamarin.Forms; there is no Android device here):
 // Forms.Init, FormsAppCompatActivity and ExportRendererAttribute, with the platform services Xamarin.Forms needs to run
 // on the device's main thread (Android.OS.Looper). Pages get no native views. Instead the platform follows the page the
-// device shows (creating Shell content as Shell's renderer does, enabling the page, sending Appearing/Disappearing and
-// recording "page: ..."), and answers alerts, action sheets and prompts from DeviceState.Answers, recording each.
+// device shows (creating Shell content as Shell's renderer does, enabling the page, sending Appearing/Disappearing,
+// finishing its scroll views' ScrollToAsync and recording "page: ..."), and answers alerts, action sheets and prompts
+// from DeviceState.Answers, recording each.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -149,8 +150,28 @@ namespace Xamarin.Forms.Platform.Android
 			{
 				// The platform enables a page when it gives it a native view; pending alerts are sent then.
 				((IVisualElementController)p).IsPlatformEnabled = true;
-				if (!old.Contains(p)) p.SendAppearing();
+				if (old.Contains(p)) continue;
+				FollowScrolls(p);
+				p.SendAppearing();
 			}
+		}
+
+		static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ScrollView, object> _scrolls = new System.Runtime.CompilerServices.ConditionalWeakTable<ScrollView, object>();
+
+		/// <summary>A shown page's scroll views scroll as their renderer does: to the place asked, then report it finished.</summary>
+		static void FollowScrolls(Element element)
+		{
+			if (element is ScrollView scroll && !_scrolls.TryGetValue(scroll, out _))
+			{
+				_scrolls.Add(scroll, null);
+				scroll.ScrollToRequested += (sender, e) =>
+				{
+					var to = e.Mode == ScrollToMode.Element ? scroll.GetScrollPositionForElement((VisualElement)e.Element, e.Position) : new Point(e.ScrollX, e.ScrollY);
+					scroll.SetScrolledPosition(to.X, to.Y);
+					scroll.SendScrollFinished();
+				};
+			}
+			foreach (var child in ((IElementController)element).LogicalChildren) FollowScrolls(child);
 		}
 	}
 
@@ -195,7 +216,7 @@ namespace Xamarin.Forms.Platform.Android
 
 		public string RuntimePlatform => Device.Android;
 
-		public OSAppTheme RequestedTheme => OSAppTheme.Light;
+		public OSAppTheme RequestedTheme => DeviceStore.Theme;
 
 		public void BeginInvokeOnMainThread(Action action) => _handler.Post(action);
 

@@ -86,8 +86,8 @@ namespace AndroidX.Work
 	}
 
 	/// <summary>
-	/// Keeps unique periodic work by name. Each run creates the worker with (application context, parameters), calls
-	/// DoWork off the main thread and records "work: name result"; an exception is recorded as a crash.
+	/// Keeps unique periodic work by name until it is cancelled. Each run creates the worker with (application context,
+	/// parameters), calls DoWork off the main thread and records "work: name result"; an exception is recorded as a crash.
 	/// </summary>
 	public class WorkManager : Java.Lang.Object
 	{
@@ -105,6 +105,17 @@ namespace AndroidX.Work
 				if (_work.ContainsKey(uniqueWorkName)) return;
 				Android.DeviceStore.Record("work", uniqueWorkName + " enqueued");
 				_work[uniqueWorkName] = new Timer(_ => Run(uniqueWorkName, periodicWork.WorkerType), null, TimeSpan.Zero, periodicWork.RepeatInterval);
+			}
+		}
+
+		public void CancelUniqueWork(string uniqueWorkName)
+		{
+			lock (_work)
+			{
+				if (!_work.TryGetValue(uniqueWorkName, out var timer)) return;
+				_work.Remove(uniqueWorkName);
+				timer.Dispose();
+				Android.DeviceStore.Record("work", uniqueWorkName + " cancelled");
 			}
 		}
 

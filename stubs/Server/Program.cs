@@ -1,6 +1,6 @@
 // Stand-in for the company's servers (not to be had here): the customer directory's authenticate call under /directory/
 // and the company API under /api/ (reference/server-contract.md), with the data of one company seeded from seed.json and
-// kept in memory. GET /state and POST /state/{table} are this replacement's own inspection and dispatcher endpoints, for tests.
+// kept in memory. GET /state, POST /state/{table} and DELETE /state/{table}/{id} are this replacement's own inspection and dispatcher endpoints, for tests.
 // Start: dotnet run --project stubs/Server [-- --port 5080] [--seed file]; port 0 picks a free port. The first line on
 // stdout is "listening http://127.0.0.1:<port>/".
 using System.Net;
@@ -13,6 +13,8 @@ using Microsoft.AspNetCore.Hosting.Server.Features;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
+// No file watching: the server reads its settings and seed once.
+Environment.SetEnvironmentVariable("DOTNET_hostBuilder__reloadConfigOnChange", "false");
 var builder = WebApplication.CreateBuilder(args);
 // Logs go to stderr, so that stdout starts with the address.
 builder.Logging.SetMinimumLevel(LogLevel.Warning).AddConsole(o => o.LogToStandardErrorThreshold = LogLevel.Trace);
@@ -76,6 +78,11 @@ app.MapPost("/state/{table}", async (HttpContext c, string table) => {
 	var body = (JObject)await Body(c);
 	lock (store)
 		return Json(store.Change(table, body));
+});
+
+app.MapDelete("/state/{table}/{id}", (string table, string id) => {
+	lock (store)
+		return Json(store.Remove(table, Store.G(id)));
 });
 
 await app.StartAsync();
@@ -180,6 +187,11 @@ class Store {
 		_Tables[table].Add(row);
 		return row;
 	}
+
+	/// <summary>
+	/// A dispatcher's removal (DELETE /state/{table}/{id}), e.g. of a user's account: whether the row was there.
+	/// </summary>
+	public bool Remove(string table, Guid id) => _Tables[table].RemoveAll(r => G(r["ID"]) == id) > 0;
 
 	void Bump(JObject order) {
 		order["SyncVersion"] = ++_Version;

@@ -22,7 +22,7 @@ namespace Xamarin.Essentials
 
 		public static string VersionString => DeviceState.AppVersion;
 
-		public static AppTheme RequestedTheme => AppTheme.Light;
+		public static AppTheme RequestedTheme => (AppTheme)DeviceStore.Theme;
 
 		public static void ShowSettingsUI() => DeviceState.Record("settings", "app");
 	}

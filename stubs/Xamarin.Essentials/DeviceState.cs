@@ -22,8 +22,8 @@ namespace Android
 	/// for an action sheet the button text; for a prompt the text entered; none left: Cancel). <see cref="OpenApp"/>
 	/// taps the app's icon, <see cref="PressHome"/> and <see cref="PressBack"/> press those buttons.</para>
 	/// <para>State: setters raise the matching Essentials event on the main thread when the value changes. Defaults: a
-	/// 1080x2340 phone at density 2.75, internet on Wi-Fi, battery at 80% discharging, no GPS fix, every permission
-	/// granted, empty secure storage, and a new temporary data folder.</para>
+	/// 1080x2340 phone at density 2.75, light theme, internet on Wi-Fi, battery at 80% discharging, no GPS fix, every
+	/// permission granted, empty secure storage, and a new temporary data folder.</para>
 	/// </summary>
 	public static class DeviceState
 	{
@@ -127,6 +127,22 @@ namespace Android
 			}
 		}
 
+		/// <summary>
+		/// The system theme (the user's dark mode); setting it raises Application.RequestedThemeChanged on the main thread,
+		/// as Xamarin.Forms does on Android when the configuration changes.
+		/// </summary>
+		public static AppTheme RequestedTheme
+		{
+			get => (AppTheme)DeviceStore.Theme;
+			set
+			{
+				if (RequestedTheme == value) return;
+				DeviceStore.Theme = (Xamarin.Forms.OSAppTheme)value;
+				var args = new Xamarin.Forms.AppThemeChangedEventArgs(DeviceStore.Theme);
+				Looper.MainLooper.Post(() => Xamarin.Forms.Application.Current?.TriggerThemeChanged(args), 0);
+			}
+		}
+
 		/// <summary>The installed app, as AppInfo and VersionTracking see it.</summary>
 		public static string AppName { get; set; } = "DalraBex Mobile";
 
@@ -156,6 +172,7 @@ namespace Android
 			BatteryChargeLevel = 0.8;
 			BatteryState = BatteryState.Discharging;
 			BatteryPowerSource = BatteryPowerSource.Battery;
+			DeviceStore.Theme = Xamarin.Forms.OSAppTheme.Light;
 			_display = new DisplayInfo(1080, 2340, 2.75, DisplayOrientation.Portrait, DisplayRotation.Rotation0);
 			DeviceStore.DisplayWidth = _display.Width;
 			DeviceStore.DisplayHeight = _display.Height;

@@ -176,11 +176,7 @@ namespace VelleVex.Droid
             if (syncIntent != null)
                 MainActivity.Instance?.StopService(syncIntent);
             if (SyncWorkerRequest != null)
-            {
-                // Disposing the request object does not cancel work already queued in WorkManager;
-                // the unique work stays scheduled.
-                SyncWorkerRequest.Dispose();
-            }
+                WorkManager.GetInstance(MainActivity.Instance).CancelUniqueWork("SyncWorker");
         }
         public void StopLocationUpdates()
         {
@@ -193,7 +189,7 @@ namespace VelleVex.Droid
             if (locationIntent != null)
                 MainActivity.Instance?.StopService(locationIntent);
             if (LocationWorkerRequest != null)
-                LocationWorkerRequest.Dispose();
+                WorkManager.GetInstance(MainActivity.Instance).CancelUniqueWork("LocationWorkerRequest");
         }
     }
 }

@@ -305,7 +305,8 @@ namespace VelleVex.Droid
                         Unregister();
 
                         // Need to wait for unregistration to Complete before moving forward, we want to Un-Register before continuing
-                        _unregisterTask.Task.Wait(RestService.TimeoutLong);
+                        // (awaited: a blocking wait on the main thread would hold up Unregister's own continuation there)
+                        await Task.WhenAny(_unregisterTask.Task, Task.Delay(RestService.TimeoutLong));
 
                         // Init FireBaseService
                         if (FirebaseService == null) FirebaseService = new FirebaseService();
