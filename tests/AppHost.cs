@@ -75,7 +75,7 @@ namespace DalraBex.Mobile.Tests
             if (OnMain(() => App.IsLoggedIn && App.Username == user && App.InitialSyncCompleted))
                 return;
             TypeSignIn("ACME", user, "secret");
-            WaitFor(() => App.IsLoggedIn && App.InitialSyncCompleted && !App.IsSynchronizing && CurrentPage?.Parent is ShellContent);
+            WaitFor(() => App.IsLoggedIn && App.InitialSyncCompleted && !App.IsSynchronizing && CurrentPage?.Parent is ShellContent && !(CurrentPage is Login));
         }
 
         public static void SignOut()
@@ -137,7 +137,7 @@ namespace DalraBex.Mobile.Tests
         public static async Task<JObject> ServerStateAsync()
         {
             using var client = new HttpClient();
-            return JObject.Parse(await client.GetStringAsync(ServerUrl + "state"));
+            return JObject.Parse(await client.GetStringAsync(ServerUrl + "state").ConfigureAwait(false));
         }
     }
 }
