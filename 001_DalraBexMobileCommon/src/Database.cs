@@ -301,8 +301,13 @@ namespace DalraBex.Mobile.Common {
 		/// OrderActions and logs.
 		/// </summary>
 		public async Task ClearChangesAsync(Payload sent) {
-			foreach (Array rows in new Array[] { sent.Orders, sent.StatusChanges, sent.Images, sent.Transfers, sent.Sessions, sent.Vehicles, sent.UserLocation != null ? new[] { sent.UserLocation } : new UserLocation[0] })
-				await _Connection.ExecuteAsync($"UPDATE \"{rows.GetType().GetElementType().Name}\" SET ClientChanged = 0 WHERE ID" + InIds, Json(rows));
+			foreach (Array rows in new Array[] { sent.Orders, sent.StatusChanges, sent.Images, sent.Transfers, sent.Sessions, sent.Vehicles, sent.UserLocation != null ? new[] { sent.UserLocation } : new UserLocation[0] }) {
+				var map = await _Connection.GetMappingAsync(rows.GetType().GetElementType());
+				// A row changed again while it was being sent stays marked, so that change is sent next time.
+				foreach (var row in rows.Cast<object>())
+					if (JsonConvert.SerializeObject(await _Connection.FindWithQueryAsync(map, $"SELECT * FROM \"{map.TableName}\" WHERE ID = ?", Id(row))) == JsonConvert.SerializeObject(row))
+						await _Connection.ExecuteAsync($"UPDATE \"{map.TableName}\" SET ClientChanged = 0 WHERE ID = ?", Id(row));
+			}
 			foreach (Array rows in new Array[] { sent.OrderActions, sent.ErrorLogs, sent.ActivityLogs })
 				await _Connection.ExecuteAsync($"DELETE FROM \"{rows.GetType().GetElementType().Name}\" WHERE ID" + InIds, Json(rows));
 		}

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Android;
+using DalraBex.Mobile.Common;
+using DevExpress.XamarinForms.DataGrid;
+using Xamarin.Forms;
+using Xunit;
+using static DalraBex.Mobile.Tests.AppHost;
+
+namespace DalraBex.Mobile.Tests
+{
+    public class OrderActionTests
+    {
+        // OrderDetail's Transfer -> Transfer page (drivers from the data) -> Submit: the order leaves my list and is the
+        // other driver's on the server after sync.
+        [Fact]
+        public void TransferMovesTheOrderToTheOtherDriver()
+        {
+            SignIn();
+            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
+            Sync();
+            var detail = OpenDetail(id);
+            TapOn(detail, "Transfer");
+            WaitFor(() => CurrentPage is Transfer);
+            var transfer = OnMain(() => (Transfer)CurrentPage);
+            WaitFor(() => transfer.FindByName<Picker>("DriverPicker").Items.Contains("Baker, Bob"));
+            Tap(() =>
+            {
+                var picker = transfer.FindByName<Picker>("DriverPicker");
+                picker.SelectedIndex = picker.Items.IndexOf("Baker, Bob");
+                transfer.FindByName<Editor>("NotesEditor").Text = "left with Bob";
+            });
+            TapOn(transfer, "Transfer Order");
+            WaitFor(() => CurrentPage?.Parent is ShellContent);
+            Sync();
+            Assert.Equal(Driver2, (string)ServerOrder(id)["CurrentAssignedDriverID"]);
+            Assert.Contains(ServerState()["Transfers"], t => (Guid)t["OrderID"] == id && (string)t["Notes"] == "left with Bob");
+            WaitFor(() => MyOrders().All(o => o.ID != id));
+        }
+
+        // OrderDetail's Edit Order -> EditOrder: a field's scan button fills it from the scanner; a sync bringing the
+        // dispatcher's change of the order shows the Data Changed prompt, whose Yes takes the server's value; Update
+        // Order saves, and both reach the server.
+        [Fact]
+        public void EditOrderScansPromptsOnServerChangeAndSaves()
+        {
+            SignIn();
+            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1, ReferenceNumber = "" })["ID"];
+            Sync();
+            TapOn(OpenDetail(id), "Edit Order");
+            WaitFor(() => CurrentPage is EditOrder);
+            var edit = OnMain(() => (EditOrder)CurrentPage);
+            TapView(OnMain(() => Tree(edit).OfType<Grid>().First(g => Tree(g).OfType<Label>().Any(l => l.Text == "Reference Number")).Children.OfType<ScalableButton>().Single()));
+            ScanText("REF-777");
+            WaitFor(() => CurrentPage == edit && Tree(edit).OfType<Entry>().Any(e => e.Text == "REF-777"));
+
+            Sync(); // the device's own change (opening the order marked it viewed) goes up first
+            DeviceState.Answers.Enqueue("Yes");
+            Dispatch("Orders", new { ID = id, Comments = "Ring twice" });
+            Sync();
+            WaitFor(() => Tree(edit).OfType<Editor>().Any(e => e.Text == "Ring twice"));
+            Assert.Contains(DeviceState.Records, r => r.StartsWith("alert: Data Changed"));
+
+            TapOn(edit, "Update Order");
+            WaitFor(() => CurrentPage is OrderDetail);
+            Sync();
+            Assert.Equal("REF-777", (string)ServerOrder(id)["ReferenceNumber"]);
+            Assert.Equal("Ring twice", (string)ServerOrder(id)["Comments"]);
+            OnMain(() => Shell.Current.Navigation.PopToRootAsync());
+        }
+
+        // OrderDetail's Update Status -> StatusUpdate: a predefined label picked and submitted is stored as the order's
+        // StatusID with a StatusChange row, and both reach the server.
+        [Fact]
+        public void UpdateStatusStoresTheLabelAndReachesTheServer()
+        {
+            SignIn();
+            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
+            Sync();
+            TapOn(OpenDetail(id), "Update Status");
+            WaitFor(() => CurrentPage is StatusUpdate);
+            var page = OnMain(() => (StatusUpdate)CurrentPage);
+            var picker = OnMain(() => page.FindByName<Picker>("StatusPicker"));
+            WaitFor(() => picker.Items.Contains("Waiting at dock"));
+            Tap(() => picker.SelectedIndex = picker.Items.IndexOf("Waiting at dock"));
+            TapOn(page, "Update Status");
+            WaitFor(() => CurrentPage is OrderDetail);
+            var status = Guid.Parse("e0000000-0000-0000-0000-000000000001");
+            WaitFor(() => App.Database.GetOrder(id).StatusID == status);
+            Sync();
+            Assert.Equal(status, (Guid)ServerOrder(id)["StatusID"]);
+            Assert.Contains(ServerState()["StatusChanges"], c => (Guid)c["OrderID"] == id && (string)c["StatusText"] == "Waiting at dock");
+            OnMain(() => Shell.Current.Navigation.PopToRootAsync());
+        }
+
+        // OrderDetail's collection Details -> LocationDetail: Call dials the phone, Map launches navigation, tapping the
+        // e-mail opens a mailto: and a long press on the contact copies the address. The LongPress effect needs a native
+        // view to fire, which the device stand-in has not, so the test runs the bound command as the effect's handler does.
+        [Fact]
+        public void LocationDetailCallsMapsMailsAndCopies()
+        {
+            SignIn();
+            var location = Guid.NewGuid();
+            Dispatch("Locations", new { ID = location, Company = "Fjord Labs", Contact = "Ines", Phone = "613-555-0199", Email = "ines@fjord.example",
+                Address1 = "7 Rideau St", City = "Ottawa", State = "ON", PostalCode = "K1N 5W8", Country = "Canada", LatitudeLongitude = "45.4260,-75.6920", Archived = false });
+            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1, CollectionLocationID = location })["ID"];
+            Sync();
+            var detail = OpenDetail(id);
+            WaitFor(() => Tree(detail).OfType<Label>().Any(l => l.Text == "Fjord Labs"));
+            TapOn(detail, "Details");
+            WaitFor(() => CurrentPage is LocationDetail);
+            var page = OnMain(() => (LocationDetail)CurrentPage);
+            int seen = DeviceState.Records.Count;
+            TapOn(page, "Call");
+            TapOn(page, "Map");
+            TapView(OnMain(() => page.FindByName<Label>("LocationEmailLabel")));
+            var contact = OnMain(() => page.FindByName<Label>("LocationCompanyNameLabel").Parent);
+            OnMain(() => { Common.Effects.LongPress.GetCommand(contact).Execute(Common.Effects.LongPress.GetCommandParameter(contact)); return true; });
+            WaitFor(() => DeviceState.Records.Skip(seen).Any(r => r.StartsWith("clipboard:")));
+            var records = DeviceState.Records.Skip(seen).ToList();
+            Assert.Contains("dial: 613-555-0199", records);
+            Assert.Contains(records, r => r.StartsWith("map: 7 Rideau St, Ottawa, ON K1N 5W8"));
+            Assert.Contains(records, r => r.StartsWith("launch: mailto:") && r.EndsWith("ines@fjord.example"));
+            Assert.Contains(records, r => r.StartsWith("clipboard: 7 Rideau St"));
+            OnMain(() => Shell.Current.Navigation.PopToRootAsync());
+        }
+
+        internal static IList<Order> MyOrders() => OnMain(() => App.DisplayStops ? (IList<Order>)App.MainViewModel.UserStops : App.MainViewModel.UserOrders);
+
+        /// <summary>The user taps the order's row on the My Orders list; returns the detail page.</summary>
+        static OrderDetail OpenDetail(Guid id)
+        {
+            WaitFor(() => MyOrders().Any(o => o.ID == id));
+            // Main keeps its tab contents in private fields (the tab view is no logical parent of them).
+            var list = (UserOrderList)typeof(Main).GetField("UserOrderList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(App.Main);
+            var grid = OnMain(() => list.FindByName<DataGridView>("UserOrderListView"));
+            Tap(() => grid.RaiseTap(MyOrders().First(o => o.ID == id)));
+            WaitFor(() => CurrentPage is OrderDetail);
+            return OnMain(() => (OrderDetail)CurrentPage);
+        }
+
+        /// <summary>The user taps the page's button showing this text (the first one visible and enabled).</summary>
+        internal static void TapOn(Element page, string text) => TapView(OnMain(() => Tree(page).OfType<View>().First(v => v.IsVisible && v.IsEnabled
+            && ((v as ScalableActionButton)?.Text ?? (v as ScalableButton)?.Text ?? (v as DevExpress.XamarinForms.Editors.SimpleButton)?.Text) == text)));
+
+        /// <summary>The user taps the view: a button is clicked, anything else raises its tap gestures.</summary>
+        internal static void TapView(View view) => Tap(() =>
+        {
+            if (view is DevExpress.XamarinForms.Editors.SimpleButton button)
+                button.SendClicked();
+            else
+                foreach (var gesture in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
+                    gesture.SendTapped(view);
+        });
+
+        /// <summary>The user scans this text with the scanner page on top.</summary>
+        internal static void ScanText(string text)
+        {
+            WaitFor(() => CurrentPage is ZXing.Net.Mobile.Forms.ZXingScannerPage);
+            OnMain(() => { ((ZXing.Net.Mobile.Forms.ZXingScannerPage)CurrentPage).Scan(text, ZXing.BarcodeFormat.CODE_128); return true; });
+        }
+
+        internal static IEnumerable<Element> Tree(Element element)
+            => new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Tree));
+    }
+}
