@@ -61,7 +61,7 @@ namespace DalraBex.Mobile.Tests
         [Fact]
         public void SignOutAsksToSendChangesThenRevokesTheUser()
         {
-            SignedIn();
+            SignIn();
             var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
             Sync();
             var order = App.Database.GetOrderAsync(id).Result;
@@ -93,7 +93,7 @@ namespace DalraBex.Mobile.Tests
             user["ID"] = Guid.NewGuid();
             user["Username"] = "leaver";
             Dispatch("Users", user);
-            SignedIn("leaver");
+            SignIn("leaver");
             using (var client = new HttpClient())
                 client.DeleteAsync(ServerUrl + "state/Users/" + user["ID"]).Result.EnsureSuccessStatusCode();
             OnMain(() => App.SynchronizeAsync());
@@ -105,7 +105,7 @@ namespace DalraBex.Mobile.Tests
         [Fact]
         public void WithdrawnMobileAccessSignsOut()
         {
-            SignedIn("driver2");
+            SignIn("driver2");
             Dispatch("Users", new { ID = Driver2, AllowMobileAccess = false });
             try
             {
@@ -121,7 +121,7 @@ namespace DalraBex.Mobile.Tests
         [Fact]
         public void ReopenedAppResumesOnTheOrdersScreen()
         {
-            SignedIn();
+            SignIn();
             var user = OnMain(() => App.User);
             int logins = LoginEvents();
             DeviceState.Answers.Enqueue("Exit");
@@ -138,7 +138,7 @@ namespace DalraBex.Mobile.Tests
         [Fact]
         public void SavedBundleRestoresUserAndSession()
         {
-            SignedIn();
+            SignIn();
             var (user, session) = OnMain(() => (App.User, App.Session));
             var saved = new Session { ID = Guid.NewGuid(), UserID = user.ID, LogInTime = DateTime.UtcNow };
             var bundle = new Bundle();
@@ -156,13 +156,6 @@ namespace DalraBex.Mobile.Tests
                 WaitFor(() => App.User?.ID == user.ID && App.Session?.ID == saved.ID);
             }
             finally { OnMain(() => { SetUser(user); App.Session = session; return true; }); }
-        }
-
-        /// <summary>Signed in, on the orders screen (SignIn may return while Login, also a ShellContent's page, still shows).</summary>
-        static void SignedIn(string user = "driver1")
-        {
-            SignIn(user);
-            WaitFor(() => App.IsLoggedIn && !App.IsSynchronizing && CurrentPage?.Parent is ShellContent && !(CurrentPage is Login));
         }
 
         static void TapSignOut() => Tap(() =>

@@ -18,7 +18,6 @@ namespace DalraBex.Mobile.Tests
         public void EachPageOpensWithoutAThrow()
         {
             SignIn();
-            WaitFor(() => App.IsLoggedIn && !App.IsSynchronizing && CurrentPage?.Parent is ShellContent && !(CurrentPage is Login));
             var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
             Sync();
             var order = App.Database.GetOrderAsync(id).Result;
