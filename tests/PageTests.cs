@@ -22,7 +22,7 @@ namespace DalraBex.Mobile.Tests
             Sync();
             var order = App.Database.GetOrderAsync(id).Result;
             var orders = new List<Order> { order };
-            int errors = ErrorLogs();
+            var errors = ErrorLogs();
             var opens = new (string name, Func<Task> open)[]
             {
                 ("OrderDetail", () => new OrderDetail(Context.Assigned, order).TryPushAsync()),
@@ -55,10 +55,10 @@ namespace DalraBex.Mobile.Tests
             Assert.Equal(errors, ErrorLogs());
         }
 
-        static int ErrorLogs()
+        static List<string> ErrorLogs()
         {
             Sync();
-            return ServerState()["ErrorLogs"].Count();
+            return ServerState()["ErrorLogs"].Select(e => $"{e["Message"]} {e["StackTrace"]}").ToList();
         }
 
         static IEnumerable<Element> Descendants(Element element)

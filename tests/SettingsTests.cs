@@ -85,6 +85,7 @@ namespace DalraBex.Mobile.Tests
             var picker = OnMain(() => page.FindByName<Picker>("VehiclePicker"));
             WaitFor(() => picker.Items.Contains("V-12") && picker.Items.Contains("V-14"));
             Tap(() => picker.SelectedIndex = picker.Items.IndexOf("V-14"));
+            WaitFor(() => ((TimeSessionViewModel)page.BindingContext).Vehicle?.FleetID == "V-14"); // loaded with its odometer
             var entry = OnMain(() => page.FindByName<Entry>("ClockInOdometerEntry"));
             int odometer = OnMain(() => int.Parse(entry.Text));
             int seen = DeviceState.Records.Count;

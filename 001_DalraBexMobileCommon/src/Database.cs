@@ -300,17 +300,17 @@ namespace DalraBex.Mobile.Common {
 		/// After an upload: clears ClientChanged on the rows sent, and deletes the sent
 		/// OrderActions and logs.
 		/// </summary>
-		public async Task ClearChangesAsync(Payload sent) {
+		public Task ClearChangesAsync(Payload sent) => _Connection.RunInTransactionAsync(db => {
 			foreach (Array rows in new Array[] { sent.Orders, sent.StatusChanges, sent.Images, sent.Transfers, sent.Sessions, sent.Vehicles, sent.UserLocation != null ? new[] { sent.UserLocation } : new UserLocation[0] }) {
-				var map = await _Connection.GetMappingAsync(rows.GetType().GetElementType());
+				var map = db.GetMapping(rows.GetType().GetElementType());
 				// A row changed again while it was being sent stays marked, so that change is sent next time.
 				foreach (var row in rows.Cast<object>())
-					if (JsonConvert.SerializeObject(await _Connection.FindWithQueryAsync(map, $"SELECT * FROM \"{map.TableName}\" WHERE ID = ?", Id(row))) == JsonConvert.SerializeObject(row))
-						await _Connection.ExecuteAsync($"UPDATE \"{map.TableName}\" SET ClientChanged = 0 WHERE ID = ?", Id(row));
+					if (JsonConvert.SerializeObject(db.FindWithQuery(map, $"SELECT * FROM \"{map.TableName}\" WHERE ID = ?", Id(row))) == JsonConvert.SerializeObject(row))
+						db.Execute($"UPDATE \"{map.TableName}\" SET ClientChanged = 0 WHERE ID = ?", Id(row));
 			}
 			foreach (Array rows in new Array[] { sent.OrderActions, sent.ErrorLogs, sent.ActivityLogs })
-				await _Connection.ExecuteAsync($"DELETE FROM \"{rows.GetType().GetElementType().Name}\" WHERE ID" + InIds, Json(rows));
-		}
+				db.Execute($"DELETE FROM \"{rows.GetType().GetElementType().Name}\" WHERE ID" + InIds, Json(rows));
+		});
 
 		/// <summary>
 		/// The highest SyncVersion held in any table.
@@ -345,12 +345,15 @@ namespace DalraBex.Mobile.Common {
 					continue;
 				var type = rows.GetType().GetElementType();
 				var clientChanged = type.GetProperty(nameof(Order.ClientChanged));
-				var kept = clientChanged == null
-					? new List<string>()
-					: await _Connection.QueryScalarsAsync<string>($"SELECT ID FROM \"{type.Name}\" WHERE ClientChanged = 1");
-				var written = rows.Cast<object>().Where(r => !kept.Contains(Id(r).ToString())).ToList();
-				written.ForEach(r => clientChanged?.SetValue(r, false));
-				await _Connection.InsertAllAsync(written, "OR REPLACE");
+				// One transaction, so a row the app changes meanwhile is either kept or written after.
+				await _Connection.RunInTransactionAsync(db => {
+					var kept = clientChanged == null
+						? new List<string>()
+						: db.QueryScalars<string>($"SELECT ID FROM \"{type.Name}\" WHERE ClientChanged = 1");
+					var written = rows.Cast<object>().Where(r => !kept.Contains(Id(r).ToString())).ToList();
+					written.ForEach(r => clientChanged?.SetValue(r, false));
+					db.InsertAll(written, "OR REPLACE", false);
+				});
 			}
 
 			if (payload.OrdersToDelete?.Length > 0) {

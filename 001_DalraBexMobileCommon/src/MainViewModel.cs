@@ -37,6 +37,7 @@ namespace DalraBex.Mobile.Common
       private bool _IsRefreshingUserStops = false;
       private bool _IsRefreshingUnassignedOrders = false;
       private bool _allowRefresh = true;
+      private bool _refreshPending = false;
       private bool _IsRefreshing = false;
       private bool _IsImageAttached = false;
       private bool _IsSignatureCollected = false;
@@ -963,8 +964,8 @@ namespace DalraBex.Mobile.Common
       #region Public Methods
 
       /// <summary>
-      /// Runs on a thread-pool task and returns at once. Nothing is started while a full refresh is
-      /// under way.
+      /// Runs on a thread-pool task and returns at once. A request made while a full refresh is
+      /// under way runs once that refresh ends.
       /// </summary>
       public void RequestListDataRefresh(bool forceFullRefresh = false)
       {
@@ -975,6 +976,8 @@ namespace DalraBex.Mobile.Common
                await RefreshListDataAsync(forceFullRefresh);
             });
          }
+         else
+            _refreshPending = true;
       }
 
       /// <summary>
@@ -1009,9 +1012,10 @@ namespace DalraBex.Mobile.Common
          {
             try
             {
-               // While this flag is false, the Request methods drop their calls rather than queue
-               // them. The finally block restores it even when a refresh throws, and it marks the
-               // initial refresh as done whether or not it succeeded.
+               // While this flag is false, RequestListDataRefresh leaves one more refresh pending
+               // and the other Request methods drop their calls. The finally block restores it
+               // even when a refresh throws, and it marks the initial refresh as done whether or
+               // not it succeeded.
                _allowRefresh = false;
 
                // Stops, then assigned orders, then unassigned orders are refreshed one after
@@ -1031,8 +1035,17 @@ namespace DalraBex.Mobile.Common
 
                _allowRefresh = true;
                App.InitialRefreshCompleted = true;
+
+               // Orders a sync stored while this refresh was reading are listed by one more run.
+               if (_refreshPending)
+               {
+                  _refreshPending = false;
+                  RequestListDataRefresh(false);
+               }
             }
          }
+         else if (App.IsInBackground == false)
+            _refreshPending = true;
       }
 
       public async Task RefreshUserStopsList(bool forceFullRefresh = false)
