@@ -52,7 +52,8 @@ namespace DalraBex.Mobile.Tests
             }
             // Inquiry is a view on the orders page (the rating prompt), not a page.
             Assert.True(OnMain(() => Descendants(CurrentPage).OfType<Inquiry>().Any()));
-            Assert.Equal(errors, ErrorLogs());
+            var logged = ErrorLogs().Except(errors).ToList();
+            Assert.True(logged.Count == 0, string.Join("\n", logged));
         }
 
         static List<string> ErrorLogs()

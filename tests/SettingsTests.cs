@@ -97,6 +97,7 @@ namespace DalraBex.Mobile.Tests
             WaitFor(() => CurrentPage?.Parent is ShellContent);
             var id = OnMain(() => App.Session.ID);
             page = OpenFromFlyout<TimeSession>("Clock In/Out");
+            WaitFor(() => ((TimeSessionViewModel)page.BindingContext).ShowVehicle); // the page has loaded the session's vehicle
             Tap(() => { page.FindByName<Entry>("ClockOutOdometerEntry").Text = (odometer + 150).ToString(); page.FindByName<SimpleButton>("SubmitButton").SendClicked(); });
             WaitFor(() => CurrentPage?.Parent is ShellContent && App.Session.ID != id);
             Sync();
