@@ -35,11 +35,14 @@ namespace Android
 			set { lock (_lock) UseDataFolder(value); }
 		}
 
-		/// <summary>As on a phone, the app's personal folder (Environment.SpecialFolder.Personal, i.e. HOME) is its "files" folder.</summary>
+		/// <summary>As on a phone, the app's personal folder (Environment.SpecialFolder.Personal: on .NET for Unix the XDG documents
+		/// folder, else HOME/Documents) and HOME are its "files" folder.</summary>
 		static string UseDataFolder(string folder)
 		{
 			_dataFolder = Directory.CreateDirectory(folder).FullName;
-			Environment.SetEnvironmentVariable("HOME", Directory.CreateDirectory(Path.Combine(_dataFolder, "files")).FullName);
+			string files = Directory.CreateDirectory(Path.Combine(_dataFolder, "files")).FullName;
+			Environment.SetEnvironmentVariable("HOME", files);
+			Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", files);
 			return _dataFolder;
 		}
 
