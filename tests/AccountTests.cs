@@ -160,7 +160,7 @@ namespace DalraBex.Mobile.Tests
 
         static void TapSignOut() => Tap(() =>
         {
-            var button = Descendants((Element)Shell.Current.FlyoutFooter).OfType<ScalableActionButton>().First(b => b.Text == "Sign Out");
+            var button = OrderDetailTests.Tree((Element)Shell.Current.FlyoutFooter).OfType<ScalableActionButton>().First(b => b.Text == "Sign Out");
             button.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(button);
         });
 
@@ -173,8 +173,5 @@ namespace DalraBex.Mobile.Tests
             => typeof(MainActivity).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(MainActivity.Instance, new object[] { bundle });
 
         static void SetUser(User user) => typeof(App).GetProperty(nameof(App.User)).SetValue(null, user);
-
-        static IEnumerable<Element> Descendants(Element element)
-            => ((IElementController)element).LogicalChildren.SelectMany(child => Descendants(child).Prepend(child));
     }
 }

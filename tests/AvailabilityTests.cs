@@ -108,7 +108,7 @@ namespace DalraBex.Mobile.Tests
         {
             var header = OnMain(() =>
             {
-                var view = Descendants(CurrentPage).OfType<DXCollectionView>().First(v => v.ItemsSource is System.Collections.IList list && list.Count == 1 && list[0] is MainViewModel);
+                var view = OrderDetailTests.Tree(CurrentPage).OfType<DXCollectionView>().First(v => v.ItemsSource is System.Collections.IList list && list.Count == 1 && list[0] is MainViewModel);
                 var item = (SwipeContainer)((DataTemplate)view.GetValue(DXCollectionView.ItemTemplateProperty)).CreateContent();
                 item.BindingContext = ((System.Collections.IList)view.ItemsSource)[0];
                 return item.ItemView;
@@ -123,8 +123,5 @@ namespace DalraBex.Mobile.Tests
         static JToken LastPosted() => ServerState()["Availability"].Last(a => (string)a["UserID"] == Driver1);
 
         static JToken ServerUser() => ServerState()["Users"].First(u => (string)u["ID"] == Driver1);
-
-        static System.Collections.Generic.IEnumerable<Element> Descendants(Element element)
-            => new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Descendants));
     }
 }

@@ -1,13 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using Android;
 using DalraBex.Mobile.Common;
-using DevExpress.XamarinForms.DataGrid;
 using Xamarin.Forms;
 using Xunit;
 using static DalraBex.Mobile.Tests.AppHost;
+using static DalraBex.Mobile.Tests.OrderDetailTests;
 
 namespace DalraBex.Mobile.Tests
 {
@@ -37,7 +36,7 @@ namespace DalraBex.Mobile.Tests
             Sync();
             Assert.Equal(Driver2, (string)ServerOrder(id)["CurrentAssignedDriverID"]);
             Assert.Contains(ServerState()["Transfers"], t => (Guid)t["OrderID"] == id && (string)t["Notes"] == "left with Bob");
-            WaitFor(() => MyOrders().All(o => o.ID != id));
+            WaitFor(() => Orders().All(o => o.ID != id));
         }
 
         // OrderDetail's Edit Order -> EditOrder: a field's scan button fills it from the scanner; a sync bringing the
@@ -52,7 +51,7 @@ namespace DalraBex.Mobile.Tests
             TapOn(OpenDetail(id), "Edit Order");
             WaitFor(() => CurrentPage is EditOrder);
             var edit = OnMain(() => (EditOrder)CurrentPage);
-            TapView(OnMain(() => Tree(edit).OfType<Grid>().First(g => Tree(g).OfType<Label>().Any(l => l.Text == "Reference Number")).Children.OfType<ScalableButton>().Single()));
+            Tap(() => Send(Tree(edit).OfType<Grid>().First(g => Tree(g).OfType<Label>().Any(l => l.Text == "Reference Number")).Children.OfType<ScalableButton>().Single()));
             ScanText("REF-777");
             WaitFor(() => CurrentPage == edit && Tree(edit).OfType<Entry>().Any(e => e.Text == "REF-777"));
 
@@ -115,7 +114,7 @@ namespace DalraBex.Mobile.Tests
             int seen = DeviceState.Records.Count;
             TapOn(page, "Call");
             TapOn(page, "Map");
-            TapView(OnMain(() => page.FindByName<Label>("LocationEmailLabel")));
+            Tap(() => Send(page.FindByName<Label>("LocationEmailLabel")));
             var contact = OnMain(() => page.FindByName<Label>("LocationCompanyNameLabel").Parent);
             OnMain(() => { Common.Effects.LongPress.GetCommand(contact).Execute(Common.Effects.LongPress.GetCommandParameter(contact)); return true; });
             WaitFor(() => DeviceState.Records.Skip(seen).Any(r => r.StartsWith("clipboard:")));
@@ -127,34 +126,6 @@ namespace DalraBex.Mobile.Tests
             OnMain(() => Shell.Current.Navigation.PopToRootAsync());
         }
 
-        internal static IList<Order> MyOrders() => OnMain(() => App.DisplayStops ? (IList<Order>)App.MainViewModel.UserStops : App.MainViewModel.UserOrders);
-
-        /// <summary>The user taps the order's row on the My Orders list; returns the detail page.</summary>
-        static OrderDetail OpenDetail(Guid id)
-        {
-            WaitFor(() => MyOrders().Any(o => o.ID == id));
-            // Main keeps its tab contents in private fields (the tab view is no logical parent of them).
-            var list = (UserOrderList)typeof(Main).GetField("UserOrderList", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(App.Main);
-            var grid = OnMain(() => list.FindByName<DataGridView>("UserOrderListView"));
-            Tap(() => grid.RaiseTap(MyOrders().First(o => o.ID == id)));
-            WaitFor(() => CurrentPage is OrderDetail);
-            return OnMain(() => (OrderDetail)CurrentPage);
-        }
-
-        /// <summary>The user taps the page's button showing this text (the first one visible and enabled).</summary>
-        internal static void TapOn(Element page, string text) => TapView(OnMain(() => Tree(page).OfType<View>().First(v => v.IsVisible && v.IsEnabled
-            && ((v as ScalableActionButton)?.Text ?? (v as ScalableButton)?.Text ?? (v as DevExpress.XamarinForms.Editors.SimpleButton)?.Text) == text)));
-
-        /// <summary>The user taps the view: a button is clicked, anything else raises its tap gestures.</summary>
-        internal static void TapView(View view) => Tap(() =>
-        {
-            if (view is DevExpress.XamarinForms.Editors.SimpleButton button)
-                button.SendClicked();
-            else
-                foreach (var gesture in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
-                    gesture.SendTapped(view);
-        });
-
         /// <summary>The user scans this text with the scanner page on top.</summary>
         internal static void ScanText(string text)
         {
@@ -162,7 +133,5 @@ namespace DalraBex.Mobile.Tests
             OnMain(() => { ((ZXing.Net.Mobile.Forms.ZXingScannerPage)CurrentPage).Scan(text, ZXing.BarcodeFormat.CODE_128); return true; });
         }
 
-        internal static IEnumerable<Element> Tree(Element element)
-            => new[] { element }.Concat(((IElementController)element).LogicalChildren.SelectMany(Tree));
     }
 }

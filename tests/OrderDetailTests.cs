@@ -108,7 +108,7 @@ namespace DalraBex.Mobile.Tests
 
         /// <summary>The user taps the visible, enabled button showing this text.</summary>
         internal static void TapOn(Element page, string text) => Tap(() => Send(Tree(page).OfType<View>().First(v => Shown(v) && v.IsEnabled
-            && ((v as ScalableActionButton)?.Text == text || (v as DevExpress.XamarinForms.Editors.SimpleButton)?.Text == text))));
+            && ((v as ScalableActionButton)?.Text ?? (v as ScalableButton)?.Text ?? (v as DevExpress.XamarinForms.Editors.SimpleButton)?.Text) == text)));
 
         internal static void Send(View view)
         {

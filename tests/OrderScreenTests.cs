@@ -8,6 +8,7 @@ using DevExpress.XamarinForms.DataGrid;
 using Xamarin.Forms;
 using Xunit;
 using static DalraBex.Mobile.Tests.AppHost;
+using static DalraBex.Mobile.Tests.OrderDetailTests;
 
 namespace DalraBex.Mobile.Tests
 {
@@ -184,7 +185,7 @@ namespace DalraBex.Mobile.Tests
             OnMain(() => Tabs().SelectedItem = Tab("UnassignedOrderListTab"));
             Select(unassigned, free);
             DeviceState.Answers.Enqueue("Synchronize");
-            Tap(() => Press(Field<ScalableActionButton>("ReassignmentButton")));
+            Tap(() => Send(Field<ScalableActionButton>("ReassignmentButton")));
             WaitFor(() => Rows(unassigned).All(o => o.ID != free));
             Assert.Contains(DeviceState.Records, r => r.StartsWith("alert:") && r.Contains("assigned to another driver"));
             Assert.Equal(Driver2, (string)ServerOrder(free)["CurrentAssignedDriverID"]);
@@ -204,16 +205,16 @@ namespace DalraBex.Mobile.Tests
             Select(mine, a, b);
             Assert.Equal("Reject Assignments", OnMain(() => App.MainViewModel.ReassignmentActionText));
             DeviceState.Answers.Enqueue("Yes");
-            Tap(() => Press(Field<ScalableActionButton>("ReassignmentButton")));
+            Tap(() => Send(Field<ScalableActionButton>("ReassignmentButton")));
             WaitFor(() => !App.MainViewModel.IsSelecting && Rows(mine).All(o => o.ID != a && o.ID != b));
-            WaitForServer(() => ServerState()["Orders"].Count(o => ((string)o["ID"] == a.ToString() || (string)o["ID"] == b.ToString())
+            Until(() => ServerState()["Orders"].Count(o => ((string)o["ID"] == a.ToString() || (string)o["ID"] == b.ToString())
                 && (Guid)o["CurrentAssignedDriverID"] == Guid.Empty) == 2);
 
             OnMain(() => Tabs().SelectedItem = Tab("UnassignedOrderListTab"));
             Select(Grid<UnassignedOrderList>("UnassignedOrderListView"), a);
             DeviceState.Answers.Enqueue("Yes");
-            Tap(() => Press(Field<ScalableActionButton>("ReassignmentButton")));
-            WaitForServer(() => (string)ServerOrder(a)["CurrentAssignedDriverID"] == Driver1);
+            Tap(() => Send(Field<ScalableActionButton>("ReassignmentButton")));
+            Until(() => (string)ServerOrder(a)["CurrentAssignedDriverID"] == Driver1);
             OnMain(() => Tabs().SelectedItem = Tab("UserOrderListTab"));
 
             var c = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
@@ -221,7 +222,7 @@ namespace DalraBex.Mobile.Tests
             foreach (var (button, page) in new[] { ("TransferButton", typeof(Transfer)), ("MarkAsButton", typeof(MarkAs)) })
             {
                 Select(mine, a, c);
-                Tap(() => Press(Field<ScalableActionButton>(button)));
+                Tap(() => Send(Field<ScalableActionButton>(button)));
                 WaitFor(() => page.IsInstanceOfType(CurrentPage) && !App.MainViewModel.IsSelecting);
                 var orders = OnMain(() => (IEnumerable<Order>)page.GetProperty("Orders").GetValue(CurrentPage));
                 Assert.Equal(new[] { a, c }, orders.Select(o => o.ID).Distinct());
@@ -245,7 +246,7 @@ namespace DalraBex.Mobile.Tests
             Dispatch("Orders", new { ID = taken, CurrentAssignedDriverID = Driver2 });
             var added = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
             System.Threading.Thread.Sleep(2000);
-            Tap(() => Press(Field<ScalableActionButton>("SynchronizeButton")));
+            Tap(() => Send(Field<ScalableActionButton>("SynchronizeButton")));
             WaitFor(() => Rows(grid).Any(o => o.ID == added) && Rows(grid).All(o => o.ID != taken));
             OnMain(() => Shell.Current.FlyoutIsPresented = false);
 
@@ -278,18 +279,18 @@ namespace DalraBex.Mobile.Tests
             var inquiry = OnMain(() => Field<Inquiry>("RatingInquiry"));
             var requests = Plugin.StoreReview.CrossStoreReview.Requests.Count;
             AwaitPrompt(inquiry);
-            Tap(() => Press(inquiry.FindByName<View>("PositiveResponse")));
+            Tap(() => Send(inquiry.FindByName<View>("PositiveResponse")));
             WaitFor(() => !inquiry.IsVisible && Plugin.StoreReview.CrossStoreReview.Requests.Count == requests + 1);
             Assert.True(OnMain(() => App.NextRatingPromptDate) > DateTime.UtcNow.AddDays(364));
 
             AwaitPrompt(inquiry);
-            Tap(() => Press(inquiry.FindByName<View>("NegativeResponse")));
+            Tap(() => Send(inquiry.FindByName<View>("NegativeResponse")));
             WaitFor(() => CurrentPage is Support && !inquiry.IsVisible);
             Assert.True(OnMain(() => App.NextRatingPromptDate) > DateTime.UtcNow.AddDays(13));
             Back();
 
             AwaitPrompt(inquiry);
-            Tap(() => Press(inquiry.FindByName<View>("IgnoreButton")));
+            Tap(() => Send(inquiry.FindByName<View>("IgnoreButton")));
             WaitFor(() => !inquiry.IsVisible);
             Assert.InRange(OnMain(() => App.NextRatingPromptDate).Value, DateTime.UtcNow.AddDays(13), DateTime.UtcNow.AddDays(15));
             Assert.Equal(requests + 1, Plugin.StoreReview.CrossStoreReview.Requests.Count);
@@ -316,19 +317,6 @@ namespace DalraBex.Mobile.Tests
             }
         }
 
-        /// <summary>WaitFor runs its condition on the main thread, where a blocking call to the server would hang.</summary>
-        static void WaitForServer(Func<bool> condition)
-        {
-            var until = DateTime.UtcNow.AddSeconds(20);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < until, "timed out");
-                System.Threading.Thread.Sleep(100);
-            }
-        }
-
-        static void Press(View view) => view.GestureRecognizers.OfType<TapGestureRecognizer>().First().SendTapped(view);
-
         static (string, Guid) NewLocation()
         {
             var place = "Depot " + Guid.NewGuid().ToString("N").Substring(0, 6);
@@ -339,11 +327,6 @@ namespace DalraBex.Mobile.Tests
 
         /// <summary>The pins on the map tab.</summary>
         static IList<Xamarin.Forms.Maps.Pin> Pins() => View<UserOrderMap>().FindByName<DriverMap>("Map").Pins;
-
-        static void Back() => OnMain(async () =>
-        {
-            await Shell.Current.Navigation.PopToRootAsync();
-        });
 
         static List<Order> Rows(DataGridView grid) => grid.VisibleItems.Cast<Order>().ToList();
 

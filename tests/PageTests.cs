@@ -51,7 +51,7 @@ namespace DalraBex.Mobile.Tests
                 Assert.Empty(Android.DeviceState.Crashes);
             }
             // Inquiry is a view on the orders page (the rating prompt), not a page.
-            Assert.True(OnMain(() => Descendants(CurrentPage).OfType<Inquiry>().Any()));
+            Assert.True(OnMain(() => OrderDetailTests.Tree(CurrentPage).OfType<Inquiry>().Any()));
             var logged = ErrorLogs().Except(errors).ToList();
             Assert.True(logged.Count == 0, string.Join("\n", logged));
         }
@@ -61,8 +61,5 @@ namespace DalraBex.Mobile.Tests
             Sync();
             return ServerState()["ErrorLogs"].Select(e => $"{e["Message"]} {e["StackTrace"]}").ToList();
         }
-
-        static IEnumerable<Element> Descendants(Element element)
-            => ((IElementController)element).LogicalChildren.SelectMany(child => Descendants(child).Prepend(child));
     }
 }

@@ -8,6 +8,7 @@ using Xamarin.Forms;
 using Xunit;
 using static DalraBex.Mobile.Tests.AppHost;
 using static DalraBex.Mobile.Tests.OrderActionTests;
+using static DalraBex.Mobile.Tests.OrderDetailTests;
 
 namespace DalraBex.Mobile.Tests
 {
@@ -35,7 +36,7 @@ namespace DalraBex.Mobile.Tests
 
             // The grid shows each row through a ScanDataTemplate whose BindingContext is the row's CellData.
             var row = OnMain(() => new ScanDataTemplate { Parent = list.FindByName<DataGridView>("ScanListView"), BindingContext = new CellData(Rows(list).Single(o => o.ID == (Guid)first["ID"])) });
-            TapView(OnMain(() => row.FindByName<View>("RemoveButton")));
+            Tap(() => Send(row.FindByName<View>("RemoveButton")));
             Assert.Equal(new[] { (Guid)second["ID"] }, OnMain(() => Rows(list).Select(o => o.ID)));
             OnMain(() => Shell.Current.Navigation.PopToRootAsync());
         }
