@@ -55,7 +55,7 @@ namespace DalraBex.Mobile.Tests
             ScanText("REF-777");
             WaitFor(() => CurrentPage == edit && Tree(edit).OfType<Entry>().Any(e => e.Text == "REF-777"));
 
-            Sync(); // the device's own change (opening the order marked it viewed) goes up first
+            // The dispatcher edits while the device's own change (opening the order marked it viewed) is not yet sent.
             DeviceState.Answers.Enqueue("Yes");
             Dispatch("Orders", new { ID = id, Comments = "Ring twice" });
             Sync();

@@ -102,7 +102,7 @@ namespace DalraBex.Mobile.Tests
             order.CollectionLocationID = Guid.NewGuid();
             App.Database.InsertOrReplaceAsync(order).Wait();
             Tap(() => markers.ClickInfoWindow(markers.Markers.First(m => m.Title == gone)));
-            WaitFor(() => Toasts().Contains("No upcoming orders found for this location."));
+            WaitFor(() => DeviceState.Records.Contains("toast: No upcoming orders found for this location."));
 
             Tap(() => markers.ClickInfoWindow(markers.Markers.First(m => m.Title == place)));
             WaitFor(() => (CurrentPage?.BindingContext as OrderDetailViewModel)?.Order?.ID == id);
@@ -159,10 +159,12 @@ namespace DalraBex.Mobile.Tests
 
             FilterBy("Today's Orders");
             WaitFor(() => page.Title == "Today" && Rows(grid).All(o => o.IsDueToday) && Rows(grid).Any(o => o.ID == unread) && Rows(grid).All(o => o.ID != read)
-                && Pins().All(p => p.Label != place));
+                && Rows(grid).All(o => o.TrackingNumber != "ACME-1003") && Pins().All(p => p.Label != place));
 
+            // Seeded ACME-1003 is due tomorrow.
             FilterBy("All Orders");
-            WaitFor(() => page.Title == "Orders" && Rows(grid).Any(o => o.ID == read) && Pins().Any(p => p.Label == place));
+            WaitFor(() => page.Title == "Orders" && Rows(grid).Any(o => o.ID == read) && Rows(grid).Any(o => o.TrackingNumber == "ACME-1003")
+                && Pins().Any(p => p.Label == place));
         }
 
         static void FilterBy(string answer)
@@ -238,17 +240,19 @@ namespace DalraBex.Mobile.Tests
             SignIn();
             var grid = Grid<UserOrderList>("UserOrderListView");
             var taken = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
-            Dispatch("Users", new { ID = Driver1, SyncIntervalActive = 2 });
             Sync();
-            WaitFor(() => Rows(grid).Any(o => o.ID == taken) && App.SyncIntervalForeground == 2000);
+            WaitFor(() => Rows(grid).Any(o => o.ID == taken));
 
-            // Synchronize in the flyout, once the 2 s cooldown since the last sync has passed.
+            // Synchronize in the flyout, a few seconds after the last sync, with the seeded sync interval.
             Dispatch("Orders", new { ID = taken, CurrentAssignedDriverID = Driver2 });
             var added = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
-            System.Threading.Thread.Sleep(2000);
+            System.Threading.Thread.Sleep(3000);
             Tap(() => Send(Field<ScalableActionButton>("SynchronizeButton")));
             WaitFor(() => Rows(grid).Any(o => o.ID == added) && Rows(grid).All(o => o.ID != taken));
             OnMain(() => Shell.Current.FlyoutIsPresented = false);
+            Dispatch("Users", new { ID = Driver1, SyncIntervalActive = 2 });
+            Sync();
+            WaitFor(() => App.SyncIntervalForeground == 2000);
 
             // In the background the WorkManager job syncs; back in front, the list shows what it brought.
             var background = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
@@ -268,6 +272,44 @@ namespace DalraBex.Mobile.Tests
             DeviceState.PressHome();
             DeviceState.OpenApp();
             WaitFor(() => !App.IsInBackground && !App.IsSynchronizing);
+        }
+
+        // A failed sync shows: the header's data sync reads OFF while the network is off and ON after the next good sync;
+        // an error answer to the upload reads "Update failed (Error Code 503)" in the sync tray.
+        [Fact]
+        public void FailedSyncShowsInTheHeaderAndTheTray()
+        {
+            SignIn();
+            string DataSync() => OnMain(() => App.MainViewModel.BackgroundServiceStatusText.Spans.Last().Text);
+            DeviceState.NetworkAccess = Xamarin.Essentials.NetworkAccess.None;
+            try
+            {
+                Sync();
+                Assert.Equal("OFF", DataSync());
+            }
+            finally { DeviceState.NetworkAccess = Xamarin.Essentials.NetworkAccess.Internet; }
+            Sync();
+            Assert.Equal("ON", DataSync());
+
+            var order = App.Database.GetOrderAsync(Orders()[0].ID).Result;
+            order.ClientChanged = true;
+            App.Database.InsertOrReplaceAsync(order).Wait();
+            Outage(503);
+            try
+            {
+                Sync();
+                WaitFor(() => Field<Label>("SyncTrayLabel").Text == "Update failed (Error Code 503)");
+            }
+            finally { Outage(0); }
+            Sync();
+            WaitFor(() => Field<Label>("SyncTrayLabel").Text == "Update complete");
+        }
+
+        /// <summary>The company API answers every call with this status (0: as usual again).</summary>
+        static void Outage(int status)
+        {
+            using var client = new System.Net.Http.HttpClient();
+            client.PostAsync(ServerUrl + "state/outage/" + status, null).Result.EnsureSuccessStatusCode();
         }
 
         // After a sync, once NextRatingPromptDate has passed, "Enjoying DalraBex Mobile?" shows: Yes asks the store for a
@@ -329,12 +371,6 @@ namespace DalraBex.Mobile.Tests
         static IList<Xamarin.Forms.Maps.Pin> Pins() => View<UserOrderMap>().FindByName<DriverMap>("Map").Pins;
 
         static List<Order> Rows(DataGridView grid) => grid.VisibleItems.Cast<Order>().ToList();
-
-        static List<string> Toasts()
-        {
-            lock (Xamarin.CommunityToolkit.Extensions.VisualElementExtension.Toasts)
-                return Xamarin.CommunityToolkit.Extensions.VisualElementExtension.Toasts.ToList();
-        }
 
         /// <summary>The user taps the orders page's toolbar item bound to this command.</summary>
         static void Toolbar(Command command)

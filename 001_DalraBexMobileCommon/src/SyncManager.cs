@@ -35,6 +35,11 @@ namespace DalraBex.Mobile.Common {
 
 		const string URL_POSITIONS = "positions";
 
+		/// <summary>
+		/// A sync asked for this soon after the last one is skipped unless ignoreCooldown (repeated taps).
+		/// </summary>
+		const int COOLDOWN_SECONDS = 3;
+
 		int _Running;
 		bool _Requested;
 
@@ -51,11 +56,12 @@ namespace DalraBex.Mobile.Common {
 
 		/// <summary>
 		/// Uploads the local changes, then downloads what is new. Returns null without syncing when
-		/// no user is signed in, within the cooldown (App.SyncIntervalForeground since the last
-		/// sync) unless ignoreCooldown, or while a sync runs (it runs once more when that ends).
+		/// no user is signed in, within COOLDOWN_SECONDS of the last sync unless ignoreCooldown,
+		/// or while a sync runs (it runs once more when that ends). Sets
+		/// MainViewModel.LastSyncSuccessful: false when the sync could not complete.
 		/// </summary>
 		public async Task<SyncResult> TrySynchronize(bool download, bool upload, bool ignoreCooldown) {
-			if (App.User == null || (!ignoreCooldown && DateTime.UtcNow - LastSyncDate < TimeSpan.FromMilliseconds(App.SyncIntervalForeground)))
+			if (App.User == null || (!ignoreCooldown && DateTime.UtcNow - LastSyncDate < TimeSpan.FromSeconds(COOLDOWN_SECONDS)))
 				return null;
 			if (Interlocked.Exchange(ref _Running, 1) == 1) {
 				_Requested = true;
@@ -63,6 +69,7 @@ namespace DalraBex.Mobile.Common {
 			}
 
 			var result = new SyncResult();
+			bool completed = false;
 			try {
 				SyncStarted?.Invoke(this, EventArgs.Empty);
 				Progress(0);
@@ -77,11 +84,13 @@ namespace DalraBex.Mobile.Common {
 					if (download)
 						await DownloadAsync(userId, result);
 					LastSyncDate = DateTime.UtcNow;
+					completed = true;
 				}
 			} catch (Exception ex) {
 				await new ErrorLog(ex, "Synchronization failed").SendAsync();
 			} finally {
 				_Running = 0;
+				App.MainViewModel.LastSyncSuccessful = completed;
 				Progress(100);
 				SyncCompleted?.Invoke(this, new SyncCompletedEventArgs(result));
 			}

@@ -22,11 +22,16 @@ builder.WebHost.ConfigureKestrel(k => k.Listen(IPAddress.Loopback, builder.Confi
 var store = new Store(builder.Configuration["seed"] ?? Path.Combine(AppContext.BaseDirectory, "seed.json"));
 var app = builder.Build();
 
+// An outage a test sets (POST /state/outage/{status}, 0 ends it): the company API answers that status.
+int outage = 0;
+
 // The app sends fixed keys: YOUR_DIRECTORY_API_KEY to the directory, YOUR_API_KEY to the company API.
 app.Use(async (c, next) => {
 	string key = c.Request.Path.StartsWithSegments("/api") ? "YOUR_API_KEY" : c.Request.Path.StartsWithSegments("/directory") ? "YOUR_DIRECTORY_API_KEY" : null;
 	if (key != null && c.Request.Headers.Authorization != key)
 		c.Response.StatusCode = 401;
+	else if (outage != 0 && c.Request.Path.StartsWithSegments("/api"))
+		c.Response.StatusCode = outage;
 	else
 		await next();
 });
@@ -79,6 +84,8 @@ app.MapPost("/state/{table}", async (HttpContext c, string table) => {
 	lock (store)
 		return Json(store.Change(table, body));
 });
+
+app.MapPost("/state/outage/{status:int}", (int status) => Results.Ok(outage = status));
 
 app.MapDelete("/state/{table}/{id}", (string table, string id) => {
 	lock (store)
@@ -133,6 +140,11 @@ class Store {
 	/// Orders each user's device holds (sent and not yet deleted), for OrdersToDelete.
 	/// </summary>
 	readonly HashSet<(Guid User, Guid Order)> _Held = new();
+
+	/// <summary>
+	/// Each order row as last sent to each user, so that an upload applies only the edit fields the driver changed.
+	/// </summary>
+	readonly Dictionary<(Guid User, Guid Order), JObject> _Sent = new();
 
 	long _Version;
 
@@ -285,7 +297,8 @@ class Store {
 
 	/// <summary>
 	/// Applies an upload under the rules: the driver changes come from OrderActions 2 (accept) and 6 (reject) and from
-	/// OrderTransfers, never from the order rows; rows then bring the driver's fields and the status; OrderActions 3 and 4
+	/// OrderTransfers, never from the order rows; rows then bring the driver's fields, the status, and with
+	/// EnableOrderEditing the edit fields that differ from what this user was last sent (the driver's own edits); OrderActions 3 and 4
 	/// collect and deliver orders whose row was not sent. Every order touched goes back with a new SyncVersion.
 	/// </summary>
 	public bool Upload(JObject payload, JObject user) {
@@ -311,8 +324,12 @@ class Store {
 			var order = Touch(row["ID"]);
 			if (!Mine(order, user))
 				continue;
-			foreach (string field in Flag(user, "EnableOrderEditing") ? DriverFields.Concat(EditFields) : DriverFields)
+			foreach (string field in DriverFields)
 				if (row.TryGetValue(field, out var value))
+					order[field] = value;
+			_Sent.TryGetValue((me, G(order["ID"])), out var sent);
+			foreach (string field in Flag(user, "EnableOrderEditing") ? EditFields : new string[0])
+				if (row.TryGetValue(field, out var value) && !JToken.DeepEquals(value, sent?[field] ?? JValue.CreateNull()))
 					order[field] = value;
 			order["LastModifiedBy"] = me.ToString();
 			Advance(order, user, Status(row));
@@ -412,8 +429,10 @@ class Store {
 				payload["UserLocation"] = row.DeepClone();
 			else
 				((JArray)payload[name]).Add(row.DeepClone());
-			if (name == "Orders")
+			if (name == "Orders") {
 				_Held.Add((me, G(row["ID"])));
+				_Sent[(me, G(row["ID"]))] = (JObject)row.DeepClone();
+			}
 		}
 		foreach (var held in _Held.Where(h => h.User == me && !visible.Contains(h.Order)).ToList()) {
 			((JArray)payload["OrdersToDelete"]).Add(held.Order);

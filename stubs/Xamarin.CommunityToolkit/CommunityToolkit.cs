@@ -1,6 +1,5 @@
 // Stand-in for Xamarin.CommunityToolkit (not served by the package registry): only the members this app uses.
 using System;
-using System.Collections.Generic;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
@@ -38,13 +37,10 @@ namespace Xamarin.CommunityToolkit.Extensions
 
     public static class VisualElementExtension
     {
-        /// <summary>Every toast shown, oldest first: the device's user reads them here.</summary>
-        public static readonly List<string> Toasts = new List<string>();
-
-        /// <summary>Records the toast and completes at once.</summary>
+        /// <summary>Records the toast with the device ("toast: message") and completes at once.</summary>
         public static Task DisplayToastAsync(this VisualElement element, string message, int durationMilliseconds = 3000)
         {
-            Toasts.Add(message);
+            Android.DeviceStore.Record("toast", message);
             return Task.CompletedTask;
         }
     }

@@ -16,7 +16,7 @@ namespace Android
 	/// do: activity (started), page (the page on top changed), alert, actionsheet, prompt (each with its answer), launch
 	/// (Launcher, Device.OpenUri), map, dial, clipboard, vibrate, settings (AppInfo.ShowSettingsUI), permission (requests
 	/// and their answers), crash (an exception a main thread message threw; also in <see cref="Crashes"/>), and what the
-	/// rest of the Android stand-in records (toasts, notifications...). <see cref="Recorded"/> is raised for each line, on
+	/// other stand-ins record (toasts, notifications...). <see cref="Recorded"/> is raised for each line, on
 	/// the thread that records it.</para>
 	/// <para>The user: <see cref="Answers"/> answers the next dialogs (for an alert the button text, its Accept giving true;
 	/// for an action sheet the button text; for a prompt the text entered; none left: Cancel). <see cref="OpenApp"/>
