@@ -298,8 +298,8 @@ class Store {
 	/// <summary>
 	/// Applies an upload under the rules: the driver changes come from OrderActions 2 (accept) and 6 (reject) and from
 	/// OrderTransfers, never from the order rows; rows then bring the driver's fields, the status, and with
-	/// EnableOrderEditing the edit fields that differ from what this user was last sent (the driver's own edits); OrderActions 3 and 4
-	/// collect and deliver orders whose row was not sent. Every order touched goes back with a new SyncVersion.
+	/// EnableOrderEditing the edit fields that differ from what this user was last sent (the driver's own edits);
+	/// OrderActions 3 and 4 collect and deliver orders whose row was not sent. Every order touched goes back with a new SyncVersion.
 	/// </summary>
 	public bool Upload(JObject payload, JObject user) {
 		Guid me = G(user["ID"]);
@@ -327,10 +327,12 @@ class Store {
 			foreach (string field in DriverFields)
 				if (row.TryGetValue(field, out var value))
 					order[field] = value;
-			_Sent.TryGetValue((me, G(order["ID"])), out var sent);
-			foreach (string field in Flag(user, "EnableOrderEditing") ? EditFields : new string[0])
-				if (row.TryGetValue(field, out var value) && !JToken.DeepEquals(value, sent?[field] ?? JValue.CreateNull()))
-					order[field] = value;
+			if (Flag(user, "EnableOrderEditing")) {
+				_Sent.TryGetValue((me, G(order["ID"])), out var sent);
+				foreach (string field in EditFields)
+					if (row.TryGetValue(field, out var value) && !JToken.DeepEquals(value, sent?[field] ?? JValue.CreateNull()))
+						order[field] = value;
+			}
 			order["LastModifiedBy"] = me.ToString();
 			Advance(order, user, Status(row));
 		}
