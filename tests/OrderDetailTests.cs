@@ -42,12 +42,16 @@ namespace DalraBex.Mobile.Tests
             SignIn();
             var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
             Sync();
-            OpenDetail(id);
+            var errors = PageTests.ErrorLogs();
+            var detail = OpenDetail(id);
             Until(() => (bool)ServerOrder(id)["Viewed"]);
             int mark = DeviceState.Records.Count;
             Dispatch("Orders", new { ID = id, CurrentAssignedDriverID = Driver2 });
             Sync();
             WaitFor(() => CurrentPage?.Parent is ShellContent && Recorded(mark, "alert: DalraBex Mobile | This order has been"));
+            // The reload after the viewed post, still under way when the order left, logs no error.
+            WaitFor(() => !((OrderDetailViewModel)detail.BindingContext).UpdatingOrderViewed);
+            Assert.Empty(PageTests.ErrorLogs().Except(errors));
         }
 
         // Accept on an unassigned order (canAlterOrderDriver asked, confirmed), then Reject: each reaches the server on sync.

@@ -56,7 +56,7 @@ namespace DalraBex.Mobile.Tests
             Assert.True(logged.Count == 0, string.Join("\n", logged));
         }
 
-        static List<string> ErrorLogs()
+        internal static List<string> ErrorLogs()
         {
             Sync();
             return ServerState()["ErrorLogs"].Select(e => $"{e["Message"]} {e["StackTrace"]}").ToList();

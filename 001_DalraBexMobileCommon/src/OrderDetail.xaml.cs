@@ -53,7 +53,8 @@ namespace DalraBex.Mobile.Common
 				// from the local database.
 				await Task.Delay(100);
 				
-				if (ViewModel != null)
+				// No order: a sync removed it meanwhile and Update has already left the page.
+				if (Order != null)
 				{
 					// Reloads by ID so edits saved by other pages or by a sync appear here. If the
 					// database has no row for this ID, the current order object is kept.
