@@ -62,6 +62,22 @@ namespace DalraBex.Mobile.Tests
             Toggle(true);
         }
 
+        // Saving as available (the page, or the availability call the header makes) while both services run leaves them running.
+        [Fact]
+        public void StayingAvailableKeepsTheServicesRunning()
+        {
+            SignIn();
+            Toggle(true);
+            WaitFor(() => App.IsSyncServiceRunning && App.IsLocationServiceRunning);
+            int seen = DeviceState.Records.Count;
+            var page = OpenAvailabilityPage();
+            Tap(() => page.FindByName<SimpleButton>("SubmitButton").SendClicked());
+            WaitFor(() => CurrentPage?.Parent is ShellContent);
+            OnMain(() => App.TryUpdateAvailabilityAsync(new UserAvailability { ID = Guid.NewGuid(), UserID = App.User.ID, IsAvailable = true }));
+            Assert.DoesNotContain("service: SyncService stopped", DeviceState.Records.Skip(seen));
+            Assert.True(App.IsSyncServiceRunning && App.IsLocationServiceRunning);
+        }
+
         // Without "Always" location the page shows the when-in-use banner; without any location permission the restricted
         // banner and the permission message in place of the map. A tap on a banner opens the app's system settings.
         [Fact]

@@ -15,52 +15,59 @@ namespace DalraBex.Mobile.Tests
     {
         // OrderDetail -> Mark As (collected, with a predefined status label and a camera photo) -> Mark As (delivered; the
         // signature-required prompt answered No keeps the page, Yes submits): the server shows each status after sync,
-        // with the status change, the driver's position and location, and the photo.
+        // with the status change, the driver's position (at collection only, as delivery positions are ignored) and
+        // location, and the photo.
         [Fact]
         public void MarkCollectedThenDeliveredReachesTheServer()
         {
             SignIn();
             DeviceState.Location = new Xamarin.Essentials.Location(45.4215, -75.6972);
-            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
-            Sync();
-            var detail = OpenDetail(id);
-            var markAs = OpenMarkAs(detail, "Mark as Collected");
-            Tap(() =>
+            OnMain(() => App.User.IgnoreDeliveryStopCoordinates = true);
+            try
             {
-                var picker = markAs.FindByName<Picker>("StatusPicker");
-                picker.SelectedIndex = picker.Items.IndexOf("Picked up");
-            });
-            TapOn(markAs, "Attach Photo");
-            var photo = Wait<Photo>();
-            MediaGallery(Jpeg(1600, 1200));
-            Tap(() => Send(photo.FindByName<View>("CameraButton")));
-            TapOn(photo, "Attach");
-            WaitFor(() => CurrentPage == markAs && Text(markAs, "View Photo") != null);
-            TapOn(markAs, "Mark as Collected");
-            WaitFor(() => CurrentPage == detail);
-            Sync();
-            var state = ServerState();
-            var order = state["Orders"].First(o => (Guid)o["ID"] == id);
-            Assert.Equal(2, (int)order["Status"]);
-            Assert.Equal("Dana Lee", (string)order["CollectedFrom"]);
-            Assert.Equal("45.4215,-75.6972", (string)order["DriverCoordinatesOnCollection"]);
-            Assert.Equal(state["PredefinedStatuses"].First(s => (string)s["Name"] == "Picked up")["ID"], order["StatusID"]);
-            Assert.Contains(state["StatusChanges"], c => (Guid)c["OrderID"] == id && (string)c["StatusText"] == "Picked up" && (int)c["Status"] == 2);
-            Assert.Contains(state["Images"], i => (Guid)i["OrderID"] == id && (int)i["ImgType"] == 0 && (int)i["SigType"] == 0);
-            Assert.Contains(state["UserLocations"], l => (string)l["UserID"] == Driver1 && (string)l["LocationID"] == (string)order["CollectionLocationID"]);
+                var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1 })["ID"];
+                Sync();
+                var detail = OpenDetail(id);
+                var markAs = OpenMarkAs(detail, "Mark as Collected");
+                Tap(() =>
+                {
+                    var picker = markAs.FindByName<Picker>("StatusPicker");
+                    picker.SelectedIndex = picker.Items.IndexOf("Picked up");
+                });
+                TapOn(markAs, "Attach Photo");
+                var photo = Wait<Photo>();
+                MediaGallery(Jpeg(1600, 1200));
+                Tap(() => Send(photo.FindByName<View>("CameraButton")));
+                TapOn(photo, "Attach");
+                WaitFor(() => CurrentPage == markAs && Text(markAs, "View Photo") != null);
+                TapOn(markAs, "Mark as Collected");
+                WaitFor(() => CurrentPage == detail);
+                Sync();
+                var state = ServerState();
+                var order = state["Orders"].First(o => (Guid)o["ID"] == id);
+                Assert.Equal(2, (int)order["Status"]);
+                Assert.Equal("Dana Lee", (string)order["CollectedFrom"]);
+                Assert.Equal("45.4215,-75.6972", (string)order["DriverCoordinatesOnCollection"]);
+                Assert.Equal(state["PredefinedStatuses"].First(s => (string)s["Name"] == "Picked up")["ID"], order["StatusID"]);
+                Assert.Contains(state["StatusChanges"], c => (Guid)c["OrderID"] == id && (string)c["StatusText"] == "Picked up" && (int)c["Status"] == 2);
+                Assert.Contains(state["Images"], i => (Guid)i["OrderID"] == id && (int)i["ImgType"] == 0 && (int)i["SigType"] == 0);
+                Assert.Contains(state["UserLocations"], l => (string)l["UserID"] == Driver1 && (string)l["LocationID"] == (string)order["CollectionLocationID"]);
 
-            markAs = OpenMarkAs(detail, "Mark as Delivered");
-            int mark = DeviceState.Records.Count;
-            DeviceState.Answers.Enqueue("No");
-            TapOn(markAs, "Mark as Delivered");
-            WaitFor(() => Recorded(mark, "alert: Signature | You have not collected a signature for this order. This order requires a signature. Do you wish to continue? [Yes/No] -> No"));
-            Assert.True(OnMain(() => CurrentPage == markAs));
-            DeviceState.Answers.Enqueue("Yes");
-            TapOn(markAs, "Mark as Delivered");
-            WaitFor(() => CurrentPage?.Parent is ShellContent);
-            Sync();
-            Assert.Equal(3, (int)ServerOrder(id)["Status"]);
-            Assert.Equal("Receiving", (string)ServerOrder(id)["DeliveredTo"]);
+                markAs = OpenMarkAs(detail, "Mark as Delivered");
+                int mark = DeviceState.Records.Count;
+                DeviceState.Answers.Enqueue("No");
+                TapOn(markAs, "Mark as Delivered");
+                WaitFor(() => Recorded(mark, "alert: Signature | You have not collected a signature for this order. This order requires a signature. Do you wish to continue? [Yes/No] -> No"));
+                Assert.True(OnMain(() => CurrentPage == markAs));
+                DeviceState.Answers.Enqueue("Yes");
+                TapOn(markAs, "Mark as Delivered");
+                WaitFor(() => CurrentPage?.Parent is ShellContent);
+                Sync();
+                Assert.Equal(3, (int)ServerOrder(id)["Status"]);
+                Assert.Equal("Receiving", (string)ServerOrder(id)["DeliveredTo"]);
+                Assert.Null((string)ServerOrder(id)["DriverCoordinatesOnDelivery"]);
+            }
+            finally { OnMain(() => App.User.IgnoreDeliveryStopCoordinates = false); }
         }
 
         // Signature page: strokes saved as a PNG signature on the order when the page closes; a cleared pad removes it; with

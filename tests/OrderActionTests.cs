@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using Android;
@@ -41,12 +42,13 @@ namespace DalraBex.Mobile.Tests
 
         // OrderDetail's Edit Order -> EditOrder: a field's scan button fills it from the scanner; a sync bringing the
         // dispatcher's change of the order shows the Data Changed prompt, whose Yes takes the server's value; Update
-        // Order saves, and both reach the server.
+        // Order saves, and both reach the server. A status the picker does not list (another level's) is kept.
+        const string PickedUp = "e0000000-0000-0000-0000-000000000002";
         [Fact]
         public void EditOrderScansPromptsOnServerChangeAndSaves()
         {
             SignIn();
-            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1, ReferenceNumber = "" })["ID"];
+            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1, ReferenceNumber = "", StatusID = PickedUp })["ID"];
             Sync();
             TapOn(OpenDetail(id), "Edit Order");
             WaitFor(() => CurrentPage is EditOrder);
@@ -67,7 +69,44 @@ namespace DalraBex.Mobile.Tests
             Sync();
             Assert.Equal("REF-777", (string)ServerOrder(id)["ReferenceNumber"]);
             Assert.Equal("Ring twice", (string)ServerOrder(id)["Comments"]);
+            Assert.Equal(PickedUp, (string)ServerOrder(id)["StatusID"]);
             OnMain(() => Shell.Current.Navigation.PopToRootAsync());
+        }
+
+        // On a device whose language writes decimal commas, Map on LocationDetail still reads the location's stored
+        // coordinates and hands the navigation app "lat,lon" with decimal points.
+        [Fact]
+        public void MapLinksKeepDecimalPointsUnderACommaCulture()
+        {
+            SignIn();
+            var location = Guid.NewGuid();
+            Dispatch("Locations", new { ID = location, Company = "Quai Nord", Address1 = "1 Quai", City = "Ottawa", LatitudeLongitude = "45.4260,-75.6920", Archived = false });
+            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1, CollectionLocationID = location })["ID"];
+            Sync();
+            var detail = OpenDetail(id);
+            WaitFor(() => Tree(detail).OfType<Label>().Any(l => l.Text == "Quai Nord"));
+            TapOn(detail, "Details");
+            WaitFor(() => CurrentPage is LocationDetail);
+            var page = OnMain(() => (LocationDetail)CurrentPage);
+            var (culture, preference) = (CultureInfo.DefaultThreadCurrentCulture, OnMain(() => App.User.NavigationPreference));
+            try
+            {
+                CultureInfo.DefaultThreadCurrentCulture = CultureInfo.GetCultureInfo("de-DE");
+                OnMain(() => { App.User.NavigationPreference = User.NavigationLocationPreference.Coordinates; App.NavigationProvider = App.NavigationApi.Waze; return true; });
+                int seen = DeviceState.Records.Count;
+                TapOn(page, "Map");
+                OnMain(() => App.NavigationProvider = App.NavigationApi.GoogleMaps);
+                TapOn(page, "Map");
+                WaitFor(() => DeviceState.Records.Skip(seen).Count(r => r.StartsWith("launch:")) == 2);
+                var records = DeviceState.Records.Skip(seen).Where(r => r.StartsWith("launch:")).ToList();
+                Assert.Contains("ll=45.426,-75.692&", records[0]);
+                Assert.Contains("destination=45.426,-75.692&", records[1]);
+            }
+            finally
+            {
+                CultureInfo.DefaultThreadCurrentCulture = culture;
+                OnMain(() => { App.User.NavigationPreference = preference; App.NavigationProvider = App.NavigationApi.Default; return Shell.Current.Navigation.PopToRootAsync(); });
+            }
         }
 
         // OrderDetail's Update Status -> StatusUpdate: a predefined label picked and submitted is stored as the order's

@@ -195,7 +195,7 @@ namespace DalraBex.Mobile.Tests
         }
 
         // Multi-select (toolbar) on My Orders: two orders rejected at once reach the server unassigned; one accepted
-        // from Unassigned is mine again; Transfer and Mark As open for the whole selection, and selection mode ends.
+        // from Unassigned (selecting it tells the view Accept now shows) is mine again; Transfer and Mark As open for the whole selection, and selection mode ends.
         [Fact]
         public void MultiSelectRejectsAcceptsAndOpensActionsForTheSelection()
         {
@@ -213,7 +213,12 @@ namespace DalraBex.Mobile.Tests
                 && (Guid)o["CurrentAssignedDriverID"] == Guid.Empty) == 2);
 
             OnMain(() => Tabs().SelectedItem = Tab("UnassignedOrderListTab"));
+            var notified = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            System.ComponentModel.PropertyChangedEventHandler handler = (s, e) => notified.Enqueue(e.PropertyName);
+            App.MainViewModel.PropertyChanged += handler;
             Select(Grid<UnassignedOrderList>("UnassignedOrderListView"), a);
+            App.MainViewModel.PropertyChanged -= handler;
+            Assert.Contains("ShowAccept", notified);
             DeviceState.Answers.Enqueue("Yes");
             Tap(() => Send(Field<ScalableActionButton>("ReassignmentButton")));
             Until(() => (string)ServerOrder(a)["CurrentAssignedDriverID"] == Driver1);
@@ -306,7 +311,7 @@ namespace DalraBex.Mobile.Tests
         }
 
         /// <summary>The company API answers every call with this status (0: as usual again).</summary>
-        static void Outage(int status)
+        internal static void Outage(int status)
         {
             using var client = new System.Net.Http.HttpClient();
             client.PostAsync(ServerUrl + "state/outage/" + status, null).Result.EnsureSuccessStatusCode();

@@ -53,7 +53,7 @@ namespace DalraBex.Mobile.Tests
         }
 
         // Rebuild Data File (confirmed) drops the local data and downloads it again: a local change the server never had is
-        // gone, the order is listed again, and the page stays open.
+        // gone, the order is listed again, and the page stays open; once closed, its settings no longer follow each sync.
         [Fact]
         public void RebuildDataFileDownloadsTheDataAgain()
         {
@@ -73,6 +73,10 @@ namespace DalraBex.Mobile.Tests
             Assert.Same(page, OnMain(() => CurrentPage));
             OnMain(() => Shell.Current.Navigation.PopToRootAsync());
             WaitFor(() => CurrentPage?.Parent is ShellContent);
+            int changes = 0;
+            ((System.ComponentModel.INotifyPropertyChanged)page.BindingContext).PropertyChanged += (s, e) => changes++;
+            Sync();
+            Assert.Equal(0, changes);
         }
 
         // Clock In/Out (flyout), for a driver allowed vehicles: the picker lists the vehicles; a reading below the vehicle's
@@ -108,8 +112,9 @@ namespace DalraBex.Mobile.Tests
             Assert.Equal(odometer + 150, (int)state["Vehicles"].Single(v => (string)v["FleetID"] == "V-14")["Odometer"]);
         }
 
-        // Support (flyout): Cancel with a message asks first, and "No" keeps it; Submit, confirmed, posts the message with the
-        // user's name and e-mail, the server stores the request, and the page closes with the thank-you alert.
+        // Support (flyout): Cancel with a message asks first, and "No" keeps it; during a server outage Submit fails with the
+        // status and the page stays; Submit, confirmed, posts the message with the user's name and e-mail, the server stores
+        // the request, and the page closes with the thank-you alert.
         [Fact]
         public void SupportRequestIsStoredOnTheServer()
         {
@@ -121,6 +126,16 @@ namespace DalraBex.Mobile.Tests
             DeviceState.Answers.Enqueue("No");
             Tap(() => page.FindByName<SimpleButton>("CancelButton").SendClicked());
             WaitFor(() => DeviceState.Records.Skip(seen).Any(r => r.Contains("Are you sure you want to cancel") && r.EndsWith("-> No")));
+            Assert.Same(page, OnMain(() => CurrentPage));
+
+            OrderScreenTests.Outage(503);
+            try
+            {
+                DeviceState.Answers.Enqueue("Yes");
+                Tap(() => page.FindByName<SimpleButton>("SubmitButton").SendClicked());
+                WaitFor(() => DeviceState.Records.Skip(seen).Any(r => r.StartsWith("alert: Submit Failed") && r.Contains("H-503")));
+            }
+            finally { OrderScreenTests.Outage(0); }
             Assert.Same(page, OnMain(() => CurrentPage));
 
             DeviceState.Answers.Enqueue("Yes");

@@ -1224,6 +1224,7 @@ namespace DalraBex.Mobile.Common
                 {
                     // Remove resume/pause handlers in case this is being called while the app is running...
                     _Main.UnregisterEventHandlers();
+                    _Main.UnregisterViewEventHandlers();
                 }
 
                 _Main = new Main();
@@ -1246,6 +1247,7 @@ namespace DalraBex.Mobile.Common
                 {
                     // Remove resume/pause handlers in case this is being called while the app is running...
                     _Main.UnregisterEventHandlers();
+                    _Main.UnregisterViewEventHandlers();
                 }
 
                 _Main = new Main();
@@ -2005,7 +2007,7 @@ namespace DalraBex.Mobile.Common
 
                 if (availability.IsAvailable && (!IsSyncServiceRunning || !IsLocationServiceRunning))
                     StartBackgroundServices();
-                else if (IsSyncServiceRunning || IsLocationServiceRunning)
+                else if (!availability.IsAvailable && (IsSyncServiceRunning || IsLocationServiceRunning))
                     StopBackgroundServices();
 
                 return true;
@@ -2125,7 +2127,7 @@ namespace DalraBex.Mobile.Common
         {
             Xamarin.Essentials.Location location = await TryGetLastKnownGeolocationAsync();
             // The order is longitude, then latitude. Null means no location could be found.
-            return location != null ? $"{location.Longitude},{location.Latitude}" : null;
+            return location != null ? FormattableString.Invariant($"{location.Longitude},{location.Latitude}") : null;
         }
 
         public static async Task DisplayAlert(string title, string message, string accept)

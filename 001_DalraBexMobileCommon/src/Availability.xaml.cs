@@ -49,17 +49,17 @@ namespace DalraBex.Mobile.Common
             // 23:10 it is 00:00.
             TimeSpan midnightTimeSpan = (currentDateTime.Hour < 23) ? TimeSpan.FromHours(currentDateTime.Hour + 1) : TimeSpan.FromHours(0);
             NextAvailableDatePicker.MinimumDate = currentDateTime.Date;
-            // When the current hour is 23, the date moves forward one day so that it pairs with
-            // the 00:00 time. For example, at 23:10 with no future change stored, the pickers show
+            // When the current hour is 23 and no future change is stored, the date moves forward
+            // one day so that it pairs with the 00:00 time. For example, at 23:10 the pickers show
             // tomorrow at 00:00.
-            NextAvailableDatePicker.Date = (midnightTimeSpan.Hours == 0) ? nextAvailableDateTime.AddDays(1) : nextAvailableDateTime;
+            NextAvailableDatePicker.Date = (midnightTimeSpan.Hours == 0 && nextAvailableDateTime <= currentDateTime) ? nextAvailableDateTime.AddDays(1) : nextAvailableDateTime;
             // A future stored change keeps its own time of day. Otherwise the pickers suggest the
             // next whole hour. At 14:20 with nothing stored, this shows today at 15:00.
             NextAvailableTimePicker.Time = (nextAvailableDateTime > currentDateTime) ? nextAvailableDateTime.TimeOfDay : midnightTimeSpan;
             StatusEntry.Text = App.User?.AvailabilityStatus;
 
             // Only iOS subscribes to resume so the map refreshes after returning from Settings,
-            // where the warning taps lead. The finalizer removes the subscription.
+            // where the warning taps lead. Leaving the page removes the subscription.
             if (Device.RuntimePlatform == Device.iOS)
             {
                 App.Resume += OnAppResume;
@@ -95,6 +95,7 @@ namespace DalraBex.Mobile.Common
         protected override void OnDisappearing()
         {
             base.OnDisappearing();
+            App.Resume -= OnAppResume;
             // When leaving the page, services are started if either one is stopped. This happens
             // whatever the saved availability is.
             if (!App.IsSyncServiceRunning || !App.IsLocationServiceRunning)
@@ -125,6 +126,7 @@ namespace DalraBex.Mobile.Common
                                 // add the shared pin again.
                                 if (!MapContainer.Children.Contains(_userMap))
                                 {
+                                    MapContainer.GestureRecognizers.Clear();
                                     _userMap.Pins.Clear();
                                     MapContainer.Children.Clear();
                                     MapContainer.Children.Add(_userMap);
@@ -403,7 +405,7 @@ namespace DalraBex.Mobile.Common
                     // sent as null.
                     if (_currentPosition != default(Xamarin.Forms.Maps.Position))
                     {
-                        availability.LastStatusChangePosition = $"{_currentPosition.Latitude.ToString()},{_currentPosition.Longitude.ToString()}";
+                        availability.LastStatusChangePosition = FormattableString.Invariant($"{_currentPosition.Latitude},{_currentPosition.Longitude}");
                     }
                     else
                     {
@@ -499,13 +501,13 @@ namespace DalraBex.Mobile.Common
                     }
                     await App.StorageService.UpdateUserAsync(App.User);
                     // Services are started when the user is available and either service is
-                    // stopped.
+                    // stopped, and stopped when the user is unavailable.
                     if ((App.User?.IsAvailable ?? false) &&
                         (!App.IsSyncServiceRunning || !App.IsLocationServiceRunning))
                     {
                         App.StartBackgroundServices();
                     }
-                    else if (App.IsSyncServiceRunning || App.IsLocationServiceRunning)
+                    else if (!(App.User?.IsAvailable ?? false) && (App.IsSyncServiceRunning || App.IsLocationServiceRunning))
                     {
                         App.StopBackgroundServices();
                     }

@@ -120,7 +120,7 @@ namespace DalraBex.Mobile.Common
             this.ListChanged += OnBaseListChanged;
 
             // Enable sync on the collection-object it self (IList)
-            BindingBase.EnableCollectionSynchronization(this.Items, _syncContext, SyncCallback);
+            BindingBase.EnableCollectionSynchronization(this, _syncContext, SyncCallback);
         }
 
         public DataSource(OrderContext context, OrderFilter filter)
@@ -135,7 +135,7 @@ namespace DalraBex.Mobile.Common
             this.ListChanged += OnBaseListChanged;
 
             // Enable sync on the collection-object it self (IList)
-            BindingBase.EnableCollectionSynchronization(this.Items, _syncContext, SyncCallback);
+            BindingBase.EnableCollectionSynchronization(this, _syncContext, SyncCallback);
         }
 
         public DataSource(OrderContext context, OrderFilter filter, IList<Order> collection)
@@ -148,7 +148,7 @@ namespace DalraBex.Mobile.Common
             this.ListChanged += OnBaseListChanged;
 
             // Enable sync on the collection-object it self (IList)
-            BindingBase.EnableCollectionSynchronization(this.Items, _syncContext, SyncCallback);
+            BindingBase.EnableCollectionSynchronization(this, _syncContext, SyncCallback);
         }
 
         #endregion

@@ -1,6 +1,7 @@
 using DevExpress.XamarinForms.DataForm;
 using Newtonsoft.Json;
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
@@ -84,8 +85,9 @@ namespace DalraBex.Mobile.Common
             statusUpdate.ClientChanged = true;
             statusUpdate.Status = ViewModel.Order.Status;
 
-            // Index 0 is the free-text entry; picker index N maps to _statuses[N - 1]. A free-text
-            // status is recorded only when no archived status is present, and clears StatusID.
+            // Index 0 is the free-text entry; picker index N maps to the Nth unarchived status. A
+            // free-text status is recorded only when no archived status is present, and clears StatusID.
+            var picked = StatusPicker.SelectedIndex > 0 ? _statuses.Where(s => !s.Archived).ElementAt(StatusPicker.SelectedIndex - 1) : null;
             if (StatusPicker.SelectedIndex <= 0)
             {
                 if (!_hasArchivedStatus)
@@ -95,12 +97,12 @@ namespace DalraBex.Mobile.Common
                     await App.Database.InsertOrReplaceAsync(statusUpdate);
                 }
             }
-            else if (ViewModel.Order.StatusID != _statuses[StatusPicker.SelectedIndex - 1].ID)
+            else if (ViewModel.Order.StatusID != picked.ID)
             {
-                statusUpdate.StatusText = _statuses[StatusPicker.SelectedIndex - 1].Name;
-                statusUpdate.StatusID = _statuses[StatusPicker.SelectedIndex - 1].ID;
+                statusUpdate.StatusText = picked.Name;
+                statusUpdate.StatusID = picked.ID;
 
-                ViewModel.Order.StatusID = _statuses[StatusPicker.SelectedIndex - 1].ID;
+                ViewModel.Order.StatusID = picked.ID;
 
                 await App.Database.InsertOrReplaceAsync(statusUpdate);
             }

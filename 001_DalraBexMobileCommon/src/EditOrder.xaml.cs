@@ -153,8 +153,8 @@ namespace DalraBex.Mobile.Common
             // duplicated.
             if (_statuses == null)
             {
-                // "None" sits at index 0, so a status at list index i is expected at picker index
-                // i + 1.
+                // "None" sits at index 0, so a status is expected at picker index 1 + the number
+                // of unarchived statuses before it.
                 StatusPicker.Items.Add("None");
 
                 _statuses = await App.Database.GetPredefinedStatusesAsync((int)ViewModel.Order.Status);
@@ -175,15 +175,16 @@ namespace DalraBex.Mobile.Common
                     {
                         if (_statuses[i].ID == ViewModel.Order.StatusID)
                         {
-                            StatusPicker.SelectedIndex = i + 1;
+                            if (!_statuses[i].Archived)
+                                StatusPicker.SelectedIndex = _statuses.Take(i).Count(s => !s.Archived) + 1;
                             break;
                         }
                     }
                 }
 
                 // Example: the order has a StatusID but no loop match set a selection, so
-                // SelectedIndex is 0 and the flag becomes true.
-                _hasArchivedStatus = StatusPicker.SelectedIndex == 0 && ViewModel.Order.StatusID != Guid.Empty;
+                // SelectedIndex is still 0 or -1 and the flag becomes true.
+                _hasArchivedStatus = StatusPicker.SelectedIndex <= 0 && ViewModel.Order.StatusID != Guid.Empty;
             }
         }
 

@@ -593,7 +593,7 @@ namespace DalraBex.Mobile.Common
                     var lon = latLong.Split(',')[1];
 
                     // Did the client give us valid numbers?
-                    if (double.TryParse(lat, out double latitude) && double.TryParse(lon, out double longitude))
+                    if (double.TryParse(lat, NumberStyles.Float, CultureInfo.InvariantCulture, out double latitude) && double.TryParse(lon, NumberStyles.Float, CultureInfo.InvariantCulture, out double longitude))
                     {
                         if (IsValidCoordinates(latitude, longitude))
                         {
@@ -774,10 +774,9 @@ namespace DalraBex.Mobile.Common
                 {
                     url.Append(QUERY_SCHEME_GOOGLE);
                     url.Append("?daddr=");
-                    // Doubles are appended with the current culture's number format.
-                    url.Append(coordinates.Latitude);
+                    url.Append(coordinates.Latitude.ToString(CultureInfo.InvariantCulture));
                     url.Append(",");
-                    url.Append(coordinates.Longitude);
+                    url.Append(coordinates.Longitude.ToString(CultureInfo.InvariantCulture));
                     url.Append("&directionsmode=");
                     // Any mode other than bicycling, transit or walking, including Default and
                     // None, is sent as driving.
@@ -809,9 +808,9 @@ namespace DalraBex.Mobile.Common
                 {
                     url.Append(URL_GOOGLE_MAPS_DIR);
                     url.Append("&destination=");
-                    url.Append(coordinates.Latitude);
+                    url.Append(coordinates.Latitude.ToString(CultureInfo.InvariantCulture));
                     url.Append(",");
-                    url.Append(coordinates.Longitude);
+                    url.Append(coordinates.Longitude.ToString(CultureInfo.InvariantCulture));
                     url.Append("&travelmode=");
                     switch (mode)
                     {
@@ -859,11 +858,11 @@ namespace DalraBex.Mobile.Common
             try
             {
                 var url = new StringBuilder();
-                // Any null address part throws here, which is logged and returns the bare scheme.
-                var state = placemark.AdminArea.ToLower();
-                var country = placemark.CountryName.ToLower();
-                var city = placemark.Locality.ToLower();
-                var street = placemark.Thoroughfare.ToLower();
+                // A missing address part counts as empty.
+                var state = placemark.AdminArea?.ToLower() ?? string.Empty;
+                var country = placemark.CountryName?.ToLower() ?? string.Empty;
+                var city = placemark.Locality?.ToLower() ?? string.Empty;
+                var street = placemark.Thoroughfare?.ToLower() ?? string.Empty;
 
                 // Each part is trimmed and reserved characters are removed before spaces and
                 // underscores become '+'.
@@ -878,7 +877,7 @@ namespace DalraBex.Mobile.Common
                 var address = string.Empty;
 
                 // Parts are joined as street, city, state, country. A ",+" goes before a part only
-                // when the part just before it is present, so "12 Main St." in "Springfield" gives
+                // when a part before it is present, so "12 Main St." in "Springfield" gives
                 // "12+main+st,+springfield".
                 if (!string.IsNullOrWhiteSpace(street))
                 {
@@ -886,17 +885,17 @@ namespace DalraBex.Mobile.Common
                 }
                 if (!string.IsNullOrWhiteSpace(city))
                 {
-                    if (!string.IsNullOrWhiteSpace(street)) address += ",+";
+                    if (address.Length > 0) address += ",+";
                     address += city.Replace(' ', '+').Replace('_', '+');
                 }
                 if (!string.IsNullOrWhiteSpace(state))
                 {
-                    if (!string.IsNullOrWhiteSpace(city)) address += ",+";
+                    if (address.Length > 0) address += ",+";
                     address += state.Replace(' ', '+').Replace('_', '+');
                 }
                 if (!string.IsNullOrWhiteSpace(country))
                 {
-                    if (!string.IsNullOrWhiteSpace(state)) address += ",+";
+                    if (address.Length > 0) address += ",+";
                     address += country.Replace(' ', '+').Replace('_', '+');
                 }
 
@@ -979,9 +978,9 @@ namespace DalraBex.Mobile.Common
                 var url = new StringBuilder();
                 url.Append(URL_WAZE);
                 url.Append("?ll=");
-                url.Append(coordinates.Latitude);
+                url.Append(coordinates.Latitude.ToString(CultureInfo.InvariantCulture));
                 url.Append(",");
-                url.Append(coordinates.Longitude);
+                url.Append(coordinates.Longitude.ToString(CultureInfo.InvariantCulture));
                 url.Append("&navigate=yes");
 
                 return url.ToString();
@@ -996,41 +995,41 @@ namespace DalraBex.Mobile.Common
 
         /// <summary>
         /// Builds a Waze search link from the address parts, joined by single spaces. A space goes
-        /// before a part only when the part just before it is present.
+        /// before a part only when a part before it is present.
         /// </summary>
         public static string ToWazeUrl(this Placemark placemark)
         {
             try
             {
                 var url = new StringBuilder();
-                // Any null address part throws here, which is logged and returns the bare Waze
-                // URL.
-                var state = placemark.AdminArea.ToLower();
-                var country = placemark.CountryName.ToLower();
-                var city = placemark.Locality.ToLower();
-                var street = placemark.Thoroughfare.ToLower();
+                // A missing address part counts as empty.
+                var state = placemark.AdminArea?.ToLower() ?? string.Empty;
+                var country = placemark.CountryName?.ToLower() ?? string.Empty;
+                var city = placemark.Locality?.ToLower() ?? string.Empty;
+                var street = placemark.Thoroughfare?.ToLower() ?? string.Empty;
 
                 url.Append(URL_WAZE);
                 url.Append("?q=");
+                int start = url.Length;
 
                 if (!string.IsNullOrWhiteSpace(street))
                 {
-                    url.Append(street);
+                    url.Append(Uri.EscapeDataString(street));
                 }
                 if (!string.IsNullOrWhiteSpace(city))
                 {
-                    if (!string.IsNullOrWhiteSpace(street)) url.Append(" ");
-                    url.Append(city);
+                    if (url.Length > start) url.Append(" ");
+                    url.Append(Uri.EscapeDataString(city));
                 }
                 if (!string.IsNullOrWhiteSpace(state))
                 {
-                    if (!string.IsNullOrWhiteSpace(city)) url.Append(" ");
-                    url.Append(state);
+                    if (url.Length > start) url.Append(" ");
+                    url.Append(Uri.EscapeDataString(state));
                 }
                 if (!string.IsNullOrWhiteSpace(country))
                 {
-                    if (!string.IsNullOrWhiteSpace(state)) url.Append(" ");
-                    url.Append(country);
+                    if (url.Length > start) url.Append(" ");
+                    url.Append(Uri.EscapeDataString(country));
                 }
 
                 url.Append("&navigate=yes");

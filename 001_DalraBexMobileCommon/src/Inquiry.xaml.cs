@@ -22,7 +22,7 @@ namespace DalraBex.Mobile.Common
         /// Bound with OneTime, so the source is read once and later source changes are not applied.
         /// </summary>
         public static readonly BindableProperty
-            QuestionTextProperty = BindableProperty.Create("QuestionText", typeof(string), typeof(string),
+            QuestionTextProperty = BindableProperty.Create("QuestionText", typeof(string), typeof(Inquiry),
             string.Empty, BindingMode.OneTime, propertyChanged: OnQuestionTextChanged);
 
         public string QuestionText
@@ -47,7 +47,7 @@ namespace DalraBex.Mobile.Common
         /// value is set.
         /// </summary>
         public static readonly BindableProperty
-            PositiveResponseTextProperty = BindableProperty.Create("PositiveResponseText", typeof(string), typeof(string),
+            PositiveResponseTextProperty = BindableProperty.Create("PositiveResponseText", typeof(string), typeof(Inquiry),
             "Yes", BindingMode.OneTime, propertyChanged: OnPositiveResponseTextChanged);
 
         public string PositiveResponseText
@@ -65,7 +65,7 @@ namespace DalraBex.Mobile.Common
         }
 
         public static readonly BindableProperty
-            NegativeResponseTextProperty = BindableProperty.Create("NegativeResponseText", typeof(string), typeof(string),
+            NegativeResponseTextProperty = BindableProperty.Create("NegativeResponseText", typeof(string), typeof(Inquiry),
             "No", BindingMode.OneTime, propertyChanged: OnNegativeResponseTextChanged);
         public string NegativeResponseText
         {
@@ -82,7 +82,7 @@ namespace DalraBex.Mobile.Common
         }
 
         public static readonly BindableProperty
-            QuestionImageSourceProperty = BindableProperty.Create("QuestionImageSource", typeof(ImageSource), typeof(ImageSource), null, BindingMode.OneTime, propertyChanged: OnQuestionImageSourceChanged);
+            QuestionImageSourceProperty = BindableProperty.Create("QuestionImageSource", typeof(ImageSource), typeof(Inquiry), null, BindingMode.OneTime, propertyChanged: OnQuestionImageSourceChanged);
 
         public ImageSource QuestionImageSource
         {
@@ -141,10 +141,11 @@ namespace DalraBex.Mobile.Common
 
         private static void OnQuestionImageSourceChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            if (!(bindable is Inquiry view) || !(newValue is ImageSource image))
+            if (!(bindable is Inquiry view))
             {
                 return;
             }
+            var image = newValue as ImageSource;
             // A file source with a blank path counts as no image, so the image stays hidden rather
             // than showing an empty frame.
             if (newValue is FileImageSource fileImageSource)

@@ -120,9 +120,9 @@ namespace DalraBex.Mobile.Common
                                         ViewModel.Status = "Loading DalraBex Mobile...";
                                     }
                                 });
-                                // LoggedIn is raised from the background task, before the login
-                                // activity log is sent.
-                                LoggedIn?.Invoke(this, new EventArgs());
+                                // LoggedIn is raised on the main thread, before the login activity
+                                // log is sent.
+                                await MainThread.InvokeOnMainThreadAsync(() => LoggedIn?.Invoke(this, new EventArgs()));
                                 await TrySendLoginActivityLogAsync();
                                 return true;
 

@@ -364,17 +364,16 @@ namespace DalraBex.Mobile.Common
             }
         }
 
-        private void OnAppRatingRequested(object sender, EventArgs e)
+        private async void OnAppRatingRequested(object sender, EventArgs e)
         {
             if (!_isRatingInquiryPending)
                 try
                 {
                     _isRatingInquiryPending = true;
 
-                    // Fire-and-forget: the task is not awaited, so the finally clears
-                    // _isRatingInquiryPending almost at once. The catch sees only errors raised
-                    // while starting the task.
-                    Task.Run(async () =>
+                    // Awaited, so _isRatingInquiryPending stays set until the prompt is decided and
+                    // the catch sees errors raised inside the task.
+                    await Task.Run(async () =>
                     {
                         do
                         {
@@ -521,13 +520,14 @@ namespace DalraBex.Mobile.Common
             {
                 base.OnPropertyChanging(propertyName);
 
-                // On iOS the status bar is shown only while the flyout is open.
+                // On iOS the status bar is shown only while the flyout is open. FlyoutIsPresented
+                // still holds the value before the change.
                 if (Device.RuntimePlatform == Device.iOS
                     && propertyName is not null)
                     switch (propertyName)
                     {
                         case nameof(FlyoutIsPresented):
-                            if (FlyoutIsPresented)
+                            if (!FlyoutIsPresented)
                                 App.UserInterfaceService.ShowStatusBar();
                             else
                                 App.UserInterfaceService.HideStatusBar();

@@ -441,6 +441,16 @@ namespace DalraBex.Mobile.Common
             Login.LoggedOut -= OnLoggedOut;
         }
 
+        /// <summary>
+        /// Called when App replaces this page: the map and the order lists hold static handlers too.
+        /// </summary>
+        public void UnregisterViewEventHandlers()
+        {
+            UserOrderMap?.UnregisterEventHandlers();
+            UserOrderList?.UnregisterEventHandlers();
+            UnassignedOrderList?.UnregisterEventHandlers();
+        }
+
         private void ShowNotification(Notification notification, bool requestSync)
         {
             // Notifications are shown only to a logged-in user while the app is in the foreground,

@@ -1136,7 +1136,7 @@ namespace DalraBex.Mobile.Common
                   {
                      List<Order> updatedOrders = await App.Database.GetOrdersAsync(DataSource.OrderContext.Assigned);
 
-                     UserOrders = new DataSource(DataSource.OrderContext.AssignedStop, App.CurrentOrderFilter, updatedOrders);
+                     UserOrders = new DataSource(DataSource.OrderContext.Assigned, App.CurrentOrderFilter, updatedOrders);
                   }
                   else
                   {
@@ -1366,6 +1366,8 @@ namespace DalraBex.Mobile.Common
          OnPropertyChanged(nameof(ShowMarkAs));
          OnPropertyChanged(nameof(ShowStatus));
          OnPropertyChanged(nameof(ShowTransfer));
+         OnPropertyChanged(nameof(ShowAccept));
+         OnPropertyChanged(nameof(ShowReject));
       }
 
       /// <summary>

@@ -198,7 +198,7 @@ namespace DalraBex.Mobile.Common
 
 			LocationAddressLabel.TextColor = _location != null ? App.Font.Colors.Black.ToThemeFontColor() : App.Font.Colors.LightGray.ToThemeFontColor();
 
-			SubmitButton.IsEnabled = _locationProximityBehavior != User.RestrictionBehavior.DisplayAndEnforce;
+			SubmitButton.IsEnabled = AllowSubmit && _locationProximityBehavior != User.RestrictionBehavior.DisplayAndEnforce;
 
 			// Photos can be attached to a single order only.
 			CameraButton.IsVisible = orders?.Count() == 1;
@@ -892,9 +892,9 @@ namespace DalraBex.Mobile.Common
 								
 								Xamarin.Essentials.Location driverGeolocation = null;
 
-								// A position is fetched only when neither the collection nor the
-								// delivery coordinate flag is set to ignore.
-								if (!App.User.IgnoreCollectionStopCoordinates && !App.User.IgnoreDeliveryStopCoordinates)
+								// A position is fetched unless both the collection and the
+								// delivery coordinate flags are set to ignore.
+								if (!App.User.IgnoreCollectionStopCoordinates || !App.User.IgnoreDeliveryStopCoordinates)
 									driverGeolocation = await App.TryGetLastKnownGeolocationAsync();
 
 								switch (order.Status)
@@ -909,7 +909,7 @@ namespace DalraBex.Mobile.Common
 										order.CollectedFrom = ContactEntry.Text;
 
 										if (!App.User.IgnoreCollectionStopCoordinates && driverGeolocation != null)
-											order.DriverCoordinatesOnCollection = $"{driverGeolocation.Latitude},{driverGeolocation.Longitude}";
+											order.DriverCoordinatesOnCollection = FormattableString.Invariant($"{driverGeolocation.Latitude},{driverGeolocation.Longitude}");
 
 										await App.Database.InsertOrReplaceAsync(new UserLocation() { ID = driverLocation?.ID ?? Guid.NewGuid(), UserID = userId, LocationID = order.CollectionLocationID, ClientChanged = true, Timestamp = DateTime.UtcNow });
 
@@ -934,7 +934,7 @@ namespace DalraBex.Mobile.Common
 										order.DeliveredTo = ContactEntry.Text;
 
 										if (!App.User.IgnoreDeliveryStopCoordinates && driverGeolocation != null)
-											order.DriverCoordinatesOnDelivery = $"{driverGeolocation.Latitude},{driverGeolocation.Longitude}";
+											order.DriverCoordinatesOnDelivery = FormattableString.Invariant($"{driverGeolocation.Latitude},{driverGeolocation.Longitude}");
 
 										// Only delivered orders are removed from the selection.
 										ViewModel.UnselectOrder(order);

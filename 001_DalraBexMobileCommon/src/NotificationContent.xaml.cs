@@ -79,7 +79,7 @@ namespace DalraBex.Mobile.Common
                     await ViewExtensions.TryPopToRootAsync();
                     // Pop to the root and open the order lists first, so the detail page pushed
                     // next sits above the order lists.
-                    await App.Main?.GoToOrderListsAsync();
+                    if (App.Main != null) await App.Main.GoToOrderListsAsync();
                     await ViewExtensions.TryPushAsync(new OrderDetail(OrderContext.Notification, Order));
                     return;
                 }

@@ -193,6 +193,7 @@ namespace DalraBex.Mobile.Common
         /// </summary>
         protected override async void OnDisappearing()
         {
+            (BindingContext as OptionsViewModel)?.UnregisterEventHandlers();
             try
             {
                 // The controls are read only after this pause. The saved values are whatever the

@@ -107,8 +107,8 @@ namespace DalraBex.Mobile.Common
 
         public OptionsViewModel() : base()
         {
-            // App.SyncManager keeps a reference to this instance through these handlers for as
-            // long as they stay attached.
+            // App.SyncManager keeps a reference to this instance through these handlers until
+            // UnregisterEventHandlers detaches them when the page closes.
             App.SyncManager.SyncStarted += new EventHandler(OnSyncStarted);
             App.SyncManager.SyncCompleted += new SyncManager.SyncCompletedEventHandler(OnSyncCompleted);
         }
@@ -122,12 +122,12 @@ namespace DalraBex.Mobile.Common
 
         #endregion
 
-        #region Destructors..
+        #region Cleanup..
 
         /// <summary>
-        /// Runs only when the garbage collector finalizes the object, on the finalizer thread.
+        /// Called when the Options page closes; until then App.SyncManager keeps this instance.
         /// </summary>
-        ~OptionsViewModel()
+        public void UnregisterEventHandlers()
         {
             App.SyncManager.SyncStarted -= new EventHandler(OnSyncStarted);
             App.SyncManager.SyncCompleted -= new SyncManager.SyncCompletedEventHandler(OnSyncCompleted);

@@ -372,7 +372,7 @@ namespace DalraBex.Mobile.Common
 					OnPropertyChanged(nameof(RouteStopDueDate));
 					OnPropertyChanged(nameof(DeliveryDueDateText));
 					OnPropertyChanged(nameof(DataTemplateIndicatorColor));
-					OnPropertyChanged(nameof(DataTemplateCollectionDueDateTextColor));
+					OnPropertyChanged(nameof(DataTemplateDeliveryDueDateTextColor));
 					OnPropertyChanged(nameof(DataTemplateRouteStopDueDateTextColor));
 				}
 			}

@@ -297,6 +297,7 @@ namespace DalraBex.Mobile.Common
         {
             // Initialize the object that we will populate
             T result = default;
+            HttpResponseMessage response = null;
 
             // Build the handler to be used to make the request
             using (HttpClientHandler handler = GetHandler())
@@ -313,7 +314,7 @@ namespace DalraBex.Mobile.Common
                     message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     message.Headers.Add("Authorization", API_KEY);
 
-                    LastGetResponse = await client.SendAsync(message);
+                    LastGetResponse = response = await client.SendAsync(message);
                 }
                 catch (HttpRequestException hrex)
                 {
@@ -357,17 +358,17 @@ namespace DalraBex.Mobile.Common
                     throw ex;
                 }
 
-                string json = await LastGetResponse?.Content?.ReadAsStringAsync();
+                string json = await response?.Content?.ReadAsStringAsync();
 
                 try
                 {
-                    if (LastGetResponse == null) { }
-                    else if (LastGetResponse.IsSuccessStatusCode)
+                    if (response == null) { }
+                    else if (response.IsSuccessStatusCode)
                     {
                         result = JsonConvert.DeserializeObject<T>(json, new JsonSerializerSettings() { DateTimeZoneHandling = DateTimeZoneHandling.Utc, DateParseHandling = DateParseHandling.DateTimeOffset });
                     }
-                    else if (LastGetResponse.StatusCode == HttpStatusCode.Unauthorized) await Login.LogOut(false);
-                    else if (!ErrorLogHttpStatusCodeBlacklist.Contains(LastGetResponse.StatusCode)) throw new RestException(LastGetResponse);
+                    else if (response.StatusCode == HttpStatusCode.Unauthorized) await Login.LogOut(false);
+                    else throw new RestException(response);
                 }
                 catch (JsonReaderException jrex)
                 {
@@ -458,6 +459,7 @@ namespace DalraBex.Mobile.Common
         {
             // Initialize the object that we will populate
             T result = default;
+            HttpResponseMessage postResponse = null;
 
             // Build the handler to be used to make the request
             using (HttpClientHandler handler = GetHandler())
@@ -479,7 +481,7 @@ namespace DalraBex.Mobile.Common
                     message.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
                     message.Headers.Add("Authorization", API_KEY);
 
-                    LastPostResponse = await client.SendAsync(message);
+                    LastPostResponse = postResponse = await client.SendAsync(message);
                 }
                 catch (HttpRequestException hrex)
                 {
@@ -527,17 +529,17 @@ namespace DalraBex.Mobile.Common
                 }
 
                 // Parse results
-                string response = await LastPostResponse?.Content?.ReadAsStringAsync();
+                string response = await postResponse?.Content?.ReadAsStringAsync();
 
                 try
                 {
-                    if (LastPostResponse == null) { }
-                    else if (LastPostResponse.IsSuccessStatusCode)
+                    if (postResponse == null) { }
+                    else if (postResponse.IsSuccessStatusCode)
                     {
                         result = JsonConvert.DeserializeObject<T>(response, new JsonSerializerSettings() { DateTimeZoneHandling = DateTimeZoneHandling.Utc, DateParseHandling = DateParseHandling.DateTimeOffset });
                     }
-                    else if (LastPostResponse.StatusCode == HttpStatusCode.Unauthorized) await Login.LogOut(false);
-                    else if (!ErrorLogHttpStatusCodeBlacklist.Contains(LastPostResponse.StatusCode)) throw new RestException(LastPostResponse);
+                    else if (postResponse.StatusCode == HttpStatusCode.Unauthorized) await Login.LogOut(false);
+                    else throw new RestException(postResponse);
                 }
                 catch (JsonReaderException jrex)
                 {

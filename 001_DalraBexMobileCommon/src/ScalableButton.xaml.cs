@@ -95,7 +95,7 @@ namespace DalraBex.Mobile.Common
                 // The text colour is adjusted against the background as it is at this moment.
                 var color = (Color)button.GetValue(ScalableFrame.BackgroundColorProperty);
                 var other = ((Color)newValue).ToThemeFontColor(color);
-                button.SetValue(TextColorProperty, other);
+                button.Label.TextColor = other;
             }
         }
 

@@ -96,12 +96,15 @@ namespace DalraBex.Mobile.Common
 
         private static void OnBackgroundChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            // Stops are recoloured in place, so a brush shared by several elements is changed for
-            // all of them, and setting it twice converts its colours twice.
+            // Stops are recoloured on a copy, so a brush shared by several elements, or set twice,
+            // keeps its own colours.
             if (newValue is GradientBrush gradientBrush)
             {
+                var stops = new GradientStopCollection();
                 foreach (var stop in gradientBrush.GradientStops)
-                    stop.Color = stop.Color.ToThemeBackColor();
+                    stops.Add(new GradientStop(stop.Color.ToThemeBackColor(), stop.Offset));
+                newValue = gradientBrush is RadialGradientBrush radial ? new RadialGradientBrush(stops, radial.Center, radial.Radius)
+                    : (Brush)new LinearGradientBrush(stops, ((LinearGradientBrush)gradientBrush).StartPoint, ((LinearGradientBrush)gradientBrush).EndPoint);
             }
 
             bindable.SetValue(VisualElement.BackgroundProperty, (Brush)newValue);

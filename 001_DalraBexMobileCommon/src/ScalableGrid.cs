@@ -35,7 +35,7 @@ namespace DalraBex.Mobile.Common
             = BindableProperty.Create(
                 propertyName: "BackgroundColorProperty",
                 returnType: typeof(Color),
-                declaringType: typeof(ScalableImage),
+                declaringType: typeof(ScalableGrid),
                 defaultValue: Color.Transparent,
                 defaultBindingMode: BindingMode.TwoWay, propertyChanged: OnBackgroundColorChanged);
 

@@ -138,9 +138,7 @@ namespace DalraBex.Mobile.Common
             // Defaults are mapped by hand because their callbacks never run.
             BackgroundColor = ((Color)BackgroundColorProperty.DefaultValue).ToThemeBackColor();
             TextColor = ((Color)TextColorProperty.DefaultValue).ToThemeFontColor(BackgroundColor);
-            // This default is assigned without the theme mapping that OnPlaceholderColorChanged
-            // applies.
-            PlaceholderColor = (Color)PlaceholderColorProperty.DefaultValue;
+            PlaceholderColor = ((Color)PlaceholderColorProperty.DefaultValue).ToThemeFontColor(BackgroundColor);
         }
 
         /// <summary>

@@ -79,9 +79,9 @@ namespace DalraBex.Mobile.Common
                                                 points.Add(new Point(point.X / scaleFactor, point.Y));
                                             }
                                             break;
-                                        // For other orientations the list stays empty, and
-                                        // assigning it still replaces Points.
+                                        // Other orientations keep the points as they are.
                                         default:
+                                            points.AddRange(this.Points);
                                             break;
                                     }
 

@@ -132,8 +132,7 @@ namespace DalraBex.Mobile.Common
         /// </summary>
         public ScalableSimpleButton()
         {
-            // This padding is set before any FontSize change. The first font change scales it
-            // once.
+            // This padding is set before any FontSize change. Each font change scales it from 10.
             Padding = new Thickness(10);
             BorderThickness = 1;
 
@@ -184,15 +183,9 @@ namespace DalraBex.Mobile.Common
             bindable.SetValue(SimpleButton.FontSizeProperty,
                               (double) newValue * App.TextScalingFactor / App.SystemFontScalingFactor);
 
-            // The current padding, not the constructor value, is scaled. Each font change
-            // multiplies it again, e.g. 10 becomes 15 and then 22.5 with a factor of 1.5.
-            var currentPadding = (Thickness) bindable.GetValue(PaddingProperty);
-
-            bindable.SetValue(PaddingProperty,
-                              new Thickness(currentPadding.Left * App.TextScalingFactor,
-                                            currentPadding.Top * App.TextScalingFactor,
-                                            currentPadding.Right * App.TextScalingFactor,
-                                            currentPadding.Bottom * App.TextScalingFactor));
+            // The constructor's padding of 10 is scaled, so a factor of 1.5 gives 15 however often
+            // the font changes.
+            bindable.SetValue(PaddingProperty, new Thickness(10 * App.TextScalingFactor));
         }
 
         /// <summary>

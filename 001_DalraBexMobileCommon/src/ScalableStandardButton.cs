@@ -111,7 +111,7 @@ namespace DalraBex.Mobile.Common
         public ScalableStandardButton()
         {
             // No FontSize callback has run yet, so this padding stays unscaled until this class's
-            // FontSizeProperty is set.
+            // FontSizeProperty is set; each change then scales it from 15.
             Padding = new Thickness(15);
             FontSize = 14;
 
@@ -166,21 +166,15 @@ namespace DalraBex.Mobile.Common
         }
 
         /// <summary>
-        /// Each call rescales the current padding, so repeated font changes compound, e.g. 15
-        /// becomes 22.5 and then 33.75 with a factor of 1.5.
+        /// Each call scales the constructor's padding of 15, e.g. to 22.5 with a factor of 1.5,
+        /// however often the font changes.
         /// </summary>
         private static void OnFontSizeChanged(BindableObject bindable, object oldValue, object newValue)
         {
             bindable.SetValue(Button.FontSizeProperty,
                               (double) newValue * App.TextScalingFactor / App.SystemFontScalingFactor);
 
-            var currentPadding = (Thickness) bindable.GetValue(PaddingProperty);
-
-            bindable.SetValue(PaddingProperty,
-                              new Thickness(currentPadding.Left * App.TextScalingFactor,
-                                            currentPadding.Top * App.TextScalingFactor,
-                                            currentPadding.Right * App.TextScalingFactor,
-                                            currentPadding.Bottom * App.TextScalingFactor));
+            bindable.SetValue(PaddingProperty, new Thickness(15 * App.TextScalingFactor));
         }
 
         #endregion

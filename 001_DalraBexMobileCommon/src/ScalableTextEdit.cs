@@ -149,10 +149,10 @@ namespace DalraBex.Mobile.Common
 
         #region TextColorProperty
         public static readonly BindableProperty TextColorProperty =
-            BindableProperty.Create("TextColorProperty", typeof(Color), typeof(ScalableEntry), App.Font.Colors.VibrantRed, BindingMode.OneWay, propertyChanged: OnTextColorChanged);
+            BindableProperty.Create("TextColorProperty", typeof(Color), typeof(ScalableEntry), Color.Default, BindingMode.OneWay, propertyChanged: OnTextColorChanged);
 
         /// <summary>
-        /// Allows ScalableTextEdit objects to be created with a default Text color of all zero (which is the same as Color.Transparent), but to have the object's text color will automatically be set to
+        /// Allows ScalableTextEdit objects to be created with a default Text color of Color.Default, but to have the object's text color will automatically be set to
         /// the appropriate theme color
         /// </summary>
         /// <param name="bindable"></param>
@@ -162,7 +162,7 @@ namespace DalraBex.Mobile.Common
         {
             // The text colour is chosen against this class's own stored background value, not the
             // themed base value. Setting the background later does not recompute the text colour.
-            bindable.SetValue(Entry.TextColorProperty, ((Color)newValue).ToThemeFontColor((Color)bindable.GetValue(BackgroundColorProperty)));
+            bindable.SetValue(EditBase.TextColorProperty, ((Color)newValue).ToThemeFontColor((Color)bindable.GetValue(BackgroundColorProperty)));
         }
         #endregion
         #endregion

@@ -190,12 +190,12 @@ namespace DalraBex.Mobile.Common
                             foreach (Order order in ViewModel.Orders)
                             {
                                 // A collected order stops the loop at that point: orders earlier
-                                // in the list have already been unassigned and saved, and the sync
-                                // request below is skipped.
+                                // in the list have already been unassigned and saved, and are
+                                // synchronized below.
                                 if (order.Status == Order.StatusBase.AssignedInRoute)
                                 {
                                     await DisplayAlert("Error", "You cannot reject an order that you have already collected. Transfer to another user or contact dispatch.", "OK");
-                                    return;
+                                    break;
                                 }
                                 await MainThread.InvokeOnMainThreadAsync(async () =>
                                 {

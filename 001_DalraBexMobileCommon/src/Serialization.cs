@@ -25,9 +25,7 @@ namespace DalraBex.Mobile.Common
                     var binaryFormatter = new BinaryFormatter();
                     binaryFormatter.AssemblyFormat = FormatterAssemblyStyle.Simple;
                     binaryFormatter.Serialize(memoryStream, obj);
-                    // GetBuffer returns the whole internal buffer, so the array can be longer than
-                    // the serialized data and end in unused bytes.
-                    buffer = memoryStream.GetBuffer();
+                    buffer = memoryStream.ToArray();
                 }
             }
             catch (Exception)

@@ -223,10 +223,10 @@ namespace DalraBex.Mobile.Common
         "Are you sure you want to cancel this support request? The current message will be " +
         "discarded.";
 
-      // The first test is implied by the second, so the confirmation is asked whenever the message
-      // has any non-whitespace text. An empty or blank message is discarded without asking.
+      // The confirmation is asked whenever the message has any non-whitespace text. An empty or
+      // blank message is discarded without asking.
       if (
-        !String.IsNullOrEmpty(this.MessageEditor.Text) ||
+        !String.IsNullOrEmpty(this.MessageEditor.Text) &&
         !String.IsNullOrWhiteSpace(this.MessageEditor.Text))
       {
         if (await this.DisplayAlert(CONFIRM_TITLE, CONFIRM_MESSAGE, "Yes", "No"))

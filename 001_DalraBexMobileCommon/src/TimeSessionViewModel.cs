@@ -47,9 +47,7 @@ namespace DalraBex.Mobile.Common
         {
             get
             {
-                // This reads App.Session without a null check, unlike the other session
-                // properties.
-                return App.Session.StartMileage != null ? "Odometer reading at start: " + App.Session.StartMileage.Value.ToString("N0") : $"Odometer reading at start: Not Available";
+                return App.Session?.StartMileage != null ? "Odometer reading at start: " + App.Session.StartMileage.Value.ToString("N0") : $"Odometer reading at start: Not Available";
             }
         }
 

@@ -227,6 +227,8 @@ namespace DalraBex.Mobile.Common
                     {
                         var errorLog = new ErrorLog(ex);
                         await errorLog.SendAsync(true);
+                        await this.HideLoadingScreenAsync();
+                        SetControlsEnabled(true);
                     }
                     finally
                     {

@@ -328,10 +328,10 @@ namespace DalraBex.Mobile.Common
         }
 
         /// <summary>
-        /// The handlers are removed only in the finalizer. The static App and Login events hold
-        /// this view, so this runs only after both handlers have been unsubscribed by other code.
+        /// The static App and Login events hold this view, so Main removes the handlers when it
+        /// is replaced.
         /// </summary>
-        ~UnassignedOrderList()
+        public void UnregisterEventHandlers()
         {
             App.SettingChanged -= OnAppSettingChanged;
             Login.LoggedIn -= OnLoggedIn;

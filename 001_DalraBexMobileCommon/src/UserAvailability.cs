@@ -34,10 +34,7 @@ namespace DalraBex.Mobile.Common {
 		/// <summary>
 		/// Timestamp when the status last changed, in Coordinated Universal Time (UTC).
 		/// </summary>
-		public DateTime LastStatusChange {
-			// Always returns the current UTC time on each read; nothing is stored.
-			get { return DateTime.UtcNow; }
-		}
+		public DateTime LastStatusChange { get; set; } = DateTime.UtcNow;
 
 		/// <summary>
 		/// Recorded GPS position of the driver when the status last changed.

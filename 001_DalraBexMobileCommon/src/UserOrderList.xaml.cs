@@ -441,10 +441,10 @@ namespace DalraBex.Mobile.Common
 		}
 
 		/// <summary>
-		/// Static events would keep this view alive while subscribed, so the finalizer only runs
-		/// once nothing else holds the view.
+		/// Static events would keep this view alive while subscribed, so Main removes the handlers
+		/// when it is replaced.
 		/// </summary>
-		~UserOrderList()
+		public void UnregisterEventHandlers()
 		{
 			App.SettingChanged -= OnAppSettingChanged;
 			Login.LoggedIn -= OnLoggedIn;

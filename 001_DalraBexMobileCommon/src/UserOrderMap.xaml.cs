@@ -168,7 +168,7 @@ namespace DalraBex.Mobile.Common
             await ClearPinsAsync();
         }
 
-        ~UserOrderMap()
+        public void UnregisterEventHandlers()
         {
             App.SyncManager.SyncCompleted -= SyncManager_SyncCompleted;
             App.SettingChanged -= App_SettingChanged;

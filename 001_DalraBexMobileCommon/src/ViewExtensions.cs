@@ -40,6 +40,9 @@ namespace DalraBex.Mobile.Common
 
                         await MainThread.InvokeOnMainThreadAsync(async () =>
                         {
+                            // Checked again here, where the flag is set, so a second push queued
+                            // meanwhile is dropped too.
+                            if (_IsNavigating) { return; }
                             try
                             {
                                 _IsNavigating = true;
@@ -74,6 +77,7 @@ namespace DalraBex.Mobile.Common
                         if (_IsNavigating) { return; }
                         await MainThread.InvokeOnMainThreadAsync(async () =>
                         {
+                            if (_IsNavigating) { return; }
                             try
                             {
                                 _IsNavigating = true;

@@ -240,9 +240,7 @@ namespace DalraBex.Mobile.Common.Logging
                 sbSesssion.AppendLine($"{nameof(App.User.Company)}: {App.User?.Company}");
                 sbSesssion.AppendLine($"{nameof(App.User.CompanyID)}: {App.User?.CompanyID}");
                 sbSesssion.AppendLine($"{nameof(App.User.Email)}: {App.User?.Email}");
-                // The indexer throws if the "Expiration" key was never stored in the application
-                // properties.
-                sbSesssion.AppendLine($"Expiration: {Application.Current.Properties["Expiration"]}");
+                sbSesssion.AppendLine($"Expiration: {(Application.Current.Properties.TryGetValue("Expiration", out var expiration) ? expiration : null)}");
                 sbSesssion.AppendLine($"{nameof(App.User.FirstName)}: {App.User?.FirstName}");
                 sbSesssion.AppendLine($"{nameof(App.User.IsAvailable)}: {App.User?.IsAvailable}");
                 sbSesssion.AppendLine($"{nameof(App.User.LastName)}: {App.User?.LastName}");
