@@ -79,15 +79,7 @@ namespace DalraBex.Mobile.Tests
         public void MapLinksKeepDecimalPointsUnderACommaCulture()
         {
             SignIn();
-            var location = Guid.NewGuid();
-            Dispatch("Locations", new { ID = location, Company = "Quai Nord", Address1 = "1 Quai", City = "Ottawa", LatitudeLongitude = "45.4260,-75.6920", Archived = false });
-            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1, CollectionLocationID = location })["ID"];
-            Sync();
-            var detail = OpenDetail(id);
-            WaitFor(() => Tree(detail).OfType<Label>().Any(l => l.Text == "Quai Nord"));
-            TapOn(detail, "Details");
-            WaitFor(() => CurrentPage is LocationDetail);
-            var page = OnMain(() => (LocationDetail)CurrentPage);
+            var page = OpenLocationDetail(id => new { ID = id, Company = "Quai Nord", Address1 = "1 Quai", City = "Ottawa", LatitudeLongitude = "45.4260,-75.6920", Archived = false });
             var (culture, preference) = (CultureInfo.DefaultThreadCurrentCulture, OnMain(() => App.User.NavigationPreference));
             try
             {
@@ -140,16 +132,8 @@ namespace DalraBex.Mobile.Tests
         public void LocationDetailCallsMapsMailsAndCopies()
         {
             SignIn();
-            var location = Guid.NewGuid();
-            Dispatch("Locations", new { ID = location, Company = "Fjord Labs", Contact = "Ines", Phone = "613-555-0199", Email = "ines@fjord.example",
+            var page = OpenLocationDetail(id => new { ID = id, Company = "Fjord Labs", Contact = "Ines", Phone = "613-555-0199", Email = "ines@fjord.example",
                 Address1 = "7 Rideau St", City = "Ottawa", State = "ON", PostalCode = "K1N 5W8", Country = "Canada", LatitudeLongitude = "45.4260,-75.6920", Archived = false });
-            var id = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1, CollectionLocationID = location })["ID"];
-            Sync();
-            var detail = OpenDetail(id);
-            WaitFor(() => Tree(detail).OfType<Label>().Any(l => l.Text == "Fjord Labs"));
-            TapOn(detail, "Details");
-            WaitFor(() => CurrentPage is LocationDetail);
-            var page = OnMain(() => (LocationDetail)CurrentPage);
             int seen = DeviceState.Records.Count;
             TapOn(page, "Call");
             TapOn(page, "Map");
@@ -172,5 +156,19 @@ namespace DalraBex.Mobile.Tests
             OnMain(() => { ((ZXing.Net.Mobile.Forms.ZXingScannerPage)CurrentPage).Scan(text, ZXing.BarcodeFormat.CODE_128); return true; });
         }
 
+        // The dispatcher adds a location (its fields made from its new ID) and an order collected there; the user opens the
+        // order and its collection Details, which show the location's company.
+        static LocationDetail OpenLocationDetail(Func<Guid, object> location)
+        {
+            var id = Guid.NewGuid();
+            var row = Dispatch("Locations", location(id));
+            var order = (Guid)AddOrder(new { CurrentAssignedDriverID = Driver1, CollectionLocationID = id })["ID"];
+            Sync();
+            var detail = OpenDetail(order);
+            WaitFor(() => Tree(detail).OfType<Label>().Any(l => l.Text == (string)row["Company"]));
+            TapOn(detail, "Details");
+            WaitFor(() => CurrentPage is LocationDetail);
+            return OnMain(() => (LocationDetail)CurrentPage);
+        }
     }
 }
