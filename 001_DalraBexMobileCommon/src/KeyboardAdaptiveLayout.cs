@@ -28,18 +28,19 @@ namespace DalraBex.Mobile.Common
             set => SetValue(ToolBarProperty, value);
         }
 
-        public new ColumnDefinitionCollection ColumnDefinitions => new ColumnDefinitionCollection() {
+        public new ColumnDefinitionCollection ColumnDefinitions { get; } = new ColumnDefinitionCollection() {
             new ColumnDefinition() { Width = GridLength.Star },
         };
 
-        public new RowDefinitionCollection RowDefinitions => new RowDefinitionCollection() { 
+        public new RowDefinitionCollection RowDefinitions { get; } = new RowDefinitionCollection() { 
                     new RowDefinition { Height = GridLength.Star },
                     new RowDefinition { Height = GridLength.Auto }
                 };
 
         public KeyboardAdaptiveLayout()
         {
-
+            base.ColumnDefinitions = ColumnDefinitions;
+            base.RowDefinitions = RowDefinitions;
         }
 
         public void InitializeLayout()
