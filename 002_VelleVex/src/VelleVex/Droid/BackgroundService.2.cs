@@ -10,7 +10,7 @@ using Common = DalraBex.Mobile.Common;
 
 namespace VelleVex.Droid
 {
-    [Service(Exported = true)]
+    [Service(Exported = false)]
     class SyncService : Service
     {
         public override IBinder OnBind(Intent intent) => null;

@@ -20,7 +20,7 @@ namespace VelleVex.Droid
     /// Starts the shared location and sync timer tasks on the BackgroundService timer. It does not
     /// bind.
     /// </summary>
-    [Service(Exported = true)]
+    [Service(Exported = false)]
     class GeolocationService : Service
     {
         #region Methods
