@@ -9,6 +9,7 @@ using Android.Content;
 using DalraBex.Mobile.Common;
 using DevExpress.XamarinForms.Editors;
 using Firebase.Messaging;
+using SkiaSharp;
 using WindowsAzure.Messaging;
 using Xamarin.Essentials;
 using Xamarin.Forms;
@@ -163,6 +164,27 @@ namespace DalraBex.Mobile.Tests
                 DeviceState.RequestedTheme = AppTheme.Light;
                 WaitFor(() => Application.Current.MainPage != main && CurrentPage?.Parent is ShellContent && !App.IsSynchronizing);
             }
+        }
+
+        // The photo service brings a detailed photo to 200 KB or less, and reads a photo whose metadata it cannot parse.
+        [Fact]
+        public void PhotosAreResizedToAtMost200KB()
+        {
+            var random = new Random(1);
+            using var noise = new SKBitmap(800, 800);
+            for (int i = 0; i < noise.Width * noise.Height; i++) noise.SetPixel(i % 800, i / 800, new SKColor((uint)random.Next() | 0xFF000000));
+            Assert.True(Resize(SKImage.FromBitmap(noise).Encode(SKEncodedImageFormat.Jpeg, 90).ToArray()).Length <= 200 * 1024);
+            var jpeg = SKImage.FromBitmap(new SKBitmap(40, 30)).Encode(SKEncodedImageFormat.Jpeg, 90).ToArray().ToList();
+            jpeg.InsertRange(4 + (jpeg[4] << 8 | jpeg[5]), new byte[] { 0xFF, 0xEF, 0, 0 }); // an empty APP15 segment
+            Assert.NotNull(Resize(jpeg.ToArray()));
+        }
+
+        static byte[] Resize(byte[] picture)
+        {
+            NativeMedia.MediaGallery.NextResult = picture;
+            var resize = Task.Run(async () => await new VelleVex.Droid.ImageService().ResizeImageAsync(await NativeMedia.MediaGallery.CapturePhotoAsync(), 800, 800));
+            Assert.True(resize.Wait(TimeSpan.FromSeconds(30)), "timed out");
+            return resize.Result;
         }
 
         /// <summary>SignIn, then the orders screen (after a sign-out SignIn can return while Login still shows).</summary>

@@ -80,6 +80,9 @@ namespace VelleVex.Droid
                         double widthRatio = width / originalImage.Width;
                         double heightRatio = height / originalImage.Height;
                         float scaleFactor = Convert.ToSingle(Math.Min(widthRatio, heightRatio));
+                        // The last output already fits, so later passes shrink it by a tenth to
+                        // bring its size down.
+                        if (result != null) scaleFactor *= 0.9f;
 
                         // Set resizing
                         Matrix matrix = new Matrix();
@@ -151,7 +154,7 @@ namespace VelleVex.Droid
                     }
                 }
             }
-            catch (ImageProcessingException) { System.Diagnostics.Debug.WriteLine("MetadataExtractor.ImageProcessingException"); }
+            catch (ImageProcessingException) { stream.Position = 0; System.Diagnostics.Debug.WriteLine("MetadataExtractor.ImageProcessingException"); }
 
             return ExifOrientation.Undefined;
         }
