@@ -81,6 +81,21 @@ namespace DalraBex.Mobile.Tests
             Assert.DoesNotContain(NotificationHub.Registrations, r => r.PNSHandle == FirebaseMessaging.DeviceToken);
         }
 
+        // J27: with the app closed (Back, Exit), a tapped notification opens it; a second one tapped then is the one shown.
+        [Fact]
+        public void SecondNotificationTappedIsTheOneShown()
+        {
+            SignInToOrders();
+            DeviceState.Answers.Enqueue("Exit");
+            DeviceState.PressBack();
+            WaitFor(() => App.IsInBackground);
+            OpenPush(new Dictionary<string, string> { ["message"] = "First" });
+            OpenPush(new Dictionary<string, string> { ["message"] = "Second" });
+            WaitFor(() => CurrentPage is NotificationContent page && page.Notification.Message == "Second" && App.CurrentNotification.Message == "Second");
+            OnMain(() => Shell.Current.Navigation.PopToRootAsync());
+            WaitFor(() => CurrentPage?.Parent is ShellContent);
+        }
+
         /// <summary>Firebase delivers the message; the user opens the notification it posted.</summary>
         static void OpenPush(Dictionary<string, string> data)
         {

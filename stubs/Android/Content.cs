@@ -90,6 +90,13 @@ namespace Android.Content
 			Extras = extras;
 			return this;
 		}
+
+		/// <summary>Null removes them all.</summary>
+		public Intent ReplaceExtras(Bundle extras)
+		{
+			Extras = extras;
+			return this;
+		}
 	}
 
 	[Flags]

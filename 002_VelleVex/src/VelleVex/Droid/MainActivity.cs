@@ -88,8 +88,8 @@ namespace VelleVex.Droid
         protected override void OnResume()
         {
             base.OnResume();
-            // Reads the same intent again on each resume, so the notification that started the
-            // activity is applied again every time.
+            // Reads the intent that started the activity again on each resume; its notification
+            // was taken by OnCreate, so nothing is applied again.
             ProcessNotification(Intent);
         }
 
@@ -226,6 +226,8 @@ namespace VelleVex.Droid
                 Guid[] orderIds = Notification.GetOrderIds(intent.Extras.GetString("orderId", string.Empty));
 
                 App.CurrentNotification = new Notification(type, eventType, title, message, pending, orderIds);
+                // Taken once: OnResume then finds no extras to apply again.
+                intent.ReplaceExtras((Bundle)null);
             }
         }
     }
