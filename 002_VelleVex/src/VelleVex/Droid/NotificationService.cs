@@ -305,8 +305,9 @@ namespace VelleVex.Droid
                         Unregister();
 
                         // Need to wait for unregistration to Complete before moving forward, we want to Un-Register before continuing
-                        // (awaited: a blocking wait on the main thread would hold up Unregister's own continuation there)
-                        await Task.WhenAny(_unregisterTask.Task, Task.Delay(RestService.TimeoutLong));
+                        // (awaited: a blocking wait on the main thread would hold up Unregister's own continuation there;
+                        // awaited to the end, so a late Unregister cannot clear the tags stored below)
+                        await _unregisterTask.Task;
 
                         // Init FireBaseService
                         if (FirebaseService == null) FirebaseService = new FirebaseService();
