@@ -181,6 +181,25 @@ namespace DalraBex.Mobile.Tests
             }
         }
 
+        // Signed in, the user is kept on the device (secure storage) with all their settings, contact and list type too.
+        [Fact]
+        public void SignedInUserIsStoredWithItsSettings()
+        {
+            Dispatch("Users", new { ID = Driver2, MyOrdersListType = 2 });
+            try
+            {
+                SignIn(); // so that driver2 signs in anew
+                SignIn("driver2");
+                var stored = App.StorageService.GetUserAsync().Result;
+                Assert.Equal((true, User.ListDisplayPreference.RouteStops), (stored.CoerceOrderContact, stored.OrderListType));
+            }
+            finally
+            {
+                Dispatch("Users", new { ID = Driver2, MyOrdersListType = 0 });
+                SignIn();
+            }
+        }
+
         // The photo service brings a detailed photo to 200 KB or less, and reads a photo whose metadata it cannot parse.
         [Fact]
         public void PhotosAreResizedToAtMost200KB()

@@ -56,6 +56,8 @@ namespace VelleVex.Droid
                     user.AllowVehicle = tmpBool;
                 if (bool.TryParse(await SecureStorage.GetAsync("AutoStartLocationUpdates"), out tmpBool))
                     user.AutoStartLocationUpdates = tmpBool;
+                if (bool.TryParse(await SecureStorage.GetAsync("CoerceOrderContact"), out tmpBool))
+                    user.CoerceOrderContact = tmpBool;
                 if (bool.TryParse(await SecureStorage.GetAsync("IsAvailable"), out tmpBool))
                     user.IsAvailable = tmpBool;
                 if (bool.TryParse(await SecureStorage.GetAsync("IsLoggedIn"), out tmpBool))
@@ -76,8 +78,6 @@ namespace VelleVex.Droid
                     user.LocationUpdateInterval = tmpInt;
                 if (int.TryParse(await SecureStorage.GetAsync("NavigationPreference"), out tmpInt))
                     user.NavigationPreference = (User.NavigationLocationPreference)tmpInt;
-                // OrderListType is written with the enum's name, not its number, so int.TryParse
-                // fails here and the default stays in place.
                 if (int.TryParse(await SecureStorage.GetAsync("OrderListType"), out tmpInt))
                     user.OrderListType = (User.ListDisplayPreference)tmpInt;
                 if (int.TryParse(await SecureStorage.GetAsync("SyncIntervalBackground"), out tmpInt))
@@ -128,7 +128,6 @@ namespace VelleVex.Droid
                             // BaseUrl has no null fallback; a null value makes SetAsync throw and
                             // that key is skipped.
                             try { await SecureStorage.SetAsync("BaseUrl", user.BaseUrl); } catch { }
-                            // CoerceOrderContact is saved but GetUserAsync never reads it back.
                             try { await SecureStorage.SetAsync("CoerceOrderContact", user.CoerceOrderContact.ToString()); } catch { }
                             try { await SecureStorage.SetAsync("CollectionProximityRestriction", ((int)user.CollectionProximityRestriction).ToString()); } catch { }
                             try { await SecureStorage.SetAsync("CollectionVerificationScanRestriction", ((int)user.CollectionVerificationScanRestriction).ToString()); } catch { }
@@ -147,7 +146,7 @@ namespace VelleVex.Droid
                             try { await SecureStorage.SetAsync("NavigationPreference", ((int)user.NavigationPreference).ToString()); } catch { }
                             try { await SecureStorage.SetAsync("NextAvailabilityChange", user.NextAvailabilityChange.ToString()); } catch { }
                             try { await SecureStorage.SetAsync("OrderDimensions", user.OrderDimensions ?? string.Empty); } catch { }
-                            try { await SecureStorage.SetAsync("OrderListType", user.OrderListType.ToString()); } catch { }
+                            try { await SecureStorage.SetAsync("OrderListType", ((int)user.OrderListType).ToString()); } catch { }
                             try { await SecureStorage.SetAsync("SyncIntervalBackground", user.SyncIntervalBackground.ToString()); } catch { }
                             try { await SecureStorage.SetAsync("SyncIntervalForeground", user.SyncIntervalForeground.ToString()); } catch { }
                         }
@@ -221,7 +220,7 @@ namespace VelleVex.Droid
                 try { await SecureStorage.SetAsync("NavigationPreference", ((int)user.NavigationPreference).ToString()); } catch { }
                 try { await SecureStorage.SetAsync("NextAvailabilityChange", user.NextAvailabilityChange.ToString()); } catch { }
                 try { await SecureStorage.SetAsync("OrderDimensions", user.OrderDimensions ?? string.Empty); } catch { }
-                try { await SecureStorage.SetAsync("OrderListType", user.OrderListType.ToString()); } catch { }
+                try { await SecureStorage.SetAsync("OrderListType", ((int)user.OrderListType).ToString()); } catch { }
                 // A null password or userName makes SetAsync throw, so that key is left absent.
                 try { await SecureStorage.SetAsync("Password", password); } catch { }
                 try { await SecureStorage.SetAsync("SyncIntervalBackground", user.SyncIntervalBackground.ToString()); } catch { }
