@@ -38,10 +38,10 @@ namespace VelleVex.Droid
 
         public void HideKeyboard()
         {
-            var context = Application.Context;
+            var context = Platform.CurrentActivity ?? Application.Context;
             var inputMethodManager = context.GetSystemService(Context.InputMethodService) as InputMethodManager;
-            // Application.Context is the application, not an Activity, so this check normally
-            // fails and the keyboard stays open.
+            // Only an activity has a focused view; without a current activity the application
+            // context is used and nothing is hidden.
             if (inputMethodManager != null && context is Activity)
             {
                 var activity = context as Activity;
