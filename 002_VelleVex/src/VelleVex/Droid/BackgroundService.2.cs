@@ -172,9 +172,8 @@ namespace VelleVex.Droid
                 var timeoutTask = DalraBex.Mobile.Common.RestService.TimeoutLong;
 
                 var task = Task.Run(() => SynchronizeAsync());
-                // The sync catches its own errors, so a retry is requested only when waiting
-                // itself throws.
-                task.Wait(timeoutTask);
+                // A sync that times out or fails (-1) asks for a retry, as does a wait that throws.
+                if (!task.Wait(timeoutTask) || task.Result < 0) return Result.InvokeRetry();
             }
             catch { return Result.InvokeRetry(); }
 

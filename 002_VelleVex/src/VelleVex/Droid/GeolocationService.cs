@@ -46,7 +46,9 @@ namespace VelleVex.Droid
                     catch (IllegalArgumentException)
                     {
                         // An invalid delay or period comes from the configured intervals, so the
-                        // new tasks fall back to a fixed 60 000 ms (one minute) delay and period.
+                        // new tasks fall back to a fixed 60 000 ms (one minute) delay and period. A
+                        // location task the first Schedule took is cancelled, not left running.
+                        BackgroundService.LocationTimerTask.Cancel();
                         BackgroundService.LocationTimerTask = new LocationTimerTask();
                         BackgroundService.LocationSyncTimerTask = new LocationSyncTimerTask();
 
