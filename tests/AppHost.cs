@@ -123,6 +123,13 @@ namespace DalraBex.Mobile.Tests
             return JObject.Parse(answer.EnsureSuccessStatusCode().Content.ReadAsStringAsync().Result);
         }
 
+        /// <summary>The company API answers every call with this status (0: as usual again).</summary>
+        public static void Outage(int status)
+        {
+            using var client = new HttpClient();
+            client.PostAsync(ServerUrl + "state/outage/" + status, null).Result.EnsureSuccessStatusCode();
+        }
+
         public static JToken ServerOrder(object id) => ServerState()["Orders"].First(o => (string)o["ID"] == id.ToString());
 
         /// <summary>The app's own sync, as the flyout's Synchronize runs it (again while another one is running).</summary>

@@ -310,13 +310,6 @@ namespace DalraBex.Mobile.Tests
             WaitFor(() => Field<Label>("SyncTrayLabel").Text == "Update complete");
         }
 
-        /// <summary>The company API answers every call with this status (0: as usual again).</summary>
-        internal static void Outage(int status)
-        {
-            using var client = new System.Net.Http.HttpClient();
-            client.PostAsync(ServerUrl + "state/outage/" + status, null).Result.EnsureSuccessStatusCode();
-        }
-
         // After a sync, once NextRatingPromptDate has passed, "Enjoying DalraBex Mobile?" shows: Yes asks the store for a
         // review (and waits a year), No opens Support, Ignore waits 14 days.
         [Fact]

@@ -128,14 +128,14 @@ namespace DalraBex.Mobile.Tests
             WaitFor(() => DeviceState.Records.Skip(seen).Any(r => r.Contains("Are you sure you want to cancel") && r.EndsWith("-> No")));
             Assert.Same(page, OnMain(() => CurrentPage));
 
-            OrderScreenTests.Outage(503);
+            Outage(503);
             try
             {
                 DeviceState.Answers.Enqueue("Yes");
                 Tap(() => page.FindByName<SimpleButton>("SubmitButton").SendClicked());
                 WaitFor(() => DeviceState.Records.Skip(seen).Any(r => r.StartsWith("alert: Submit Failed") && r.Contains("H-503")));
             }
-            finally { OrderScreenTests.Outage(0); }
+            finally { Outage(0); }
             Assert.Same(page, OnMain(() => CurrentPage));
 
             DeviceState.Answers.Enqueue("Yes");
