@@ -34,6 +34,6 @@ namespace DevExpress.XamarinForms.Core
 
 namespace DevExpress.XamarinForms.DataForm
 {
-    // The app imports this namespace (EditOrder.4.xaml.cs) but uses nothing from it.
+    // The app imports this namespace (EditOrder.Changes.xaml.cs) but uses nothing from it.
     internal static class DataFormNamespace { }
 }
