@@ -2,7 +2,7 @@ using Android.OS;
 using DalraBex.Mobile.Common;
 using Xamarin.Essentials;
 
-using Platform = Android.OS.Build.VERSION;
+using BuildVersion = Android.OS.Build.VERSION;
 
 [assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.EnvironmentService))]
 
@@ -12,7 +12,7 @@ namespace VelleVex.Droid
     {
         public bool CheckVersion(int major, int minor)
         {
-            return (int)Platform.SdkInt >= major;
+            return (int)BuildVersion.SdkInt >= major;
         }
 
         public void Exit()

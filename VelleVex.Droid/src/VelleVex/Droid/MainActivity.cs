@@ -166,28 +166,28 @@ namespace VelleVex.Droid
         {
             if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
             {
-                NotificationChannel channel = new NotificationChannel("dalrabex.mobile.push", "DalraBex Mobile Push Notifications", NotificationImportance.High)
+                NotificationChannel pushChannel = new NotificationChannel("dalrabex.mobile.push", "DalraBex Mobile Push Notifications", NotificationImportance.High)
                 {
                     Description = string.Empty
                 };
-                channel.EnableVibration(true);
-                channel.EnableLights(true);
-                channel.SetSound(RingtoneManager.GetDefaultUri(RingtoneType.Notification), new AudioAttributes.Builder().SetUsage(AudioUsageKind.Notification).Build());
+                pushChannel.EnableVibration(true);
+                pushChannel.EnableLights(true);
+                pushChannel.SetSound(RingtoneManager.GetDefaultUri(RingtoneType.Notification), new AudioAttributes.Builder().SetUsage(AudioUsageKind.Notification).Build());
 
                 // Status channel: quiet, and allowed through Do Not Disturb.
-                NotificationChannel channel2 = new NotificationChannel("dalrabex.mobile.sticky", "DalraBex Mobile Status Notifications", NotificationImportance.Default)
+                NotificationChannel statusChannel = new NotificationChannel("dalrabex.mobile.sticky", "DalraBex Mobile Status Notifications", NotificationImportance.Default)
                 {
                     Description = string.Empty
                 };
-                channel2.EnableVibration(false);
-                channel2.EnableLights(false);
-                channel2.SetBypassDnd(true);
+                statusChannel.EnableVibration(false);
+                statusChannel.EnableLights(false);
+                statusChannel.SetBypassDnd(true);
 
                 // Channels only exist from Android O on, so on older versions this property stays
                 // null.
                 NotificationManager = (NotificationManager)GetSystemService(Context.NotificationService);
-                NotificationManager.CreateNotificationChannel(channel);
-                NotificationManager.CreateNotificationChannel(channel2);
+                NotificationManager.CreateNotificationChannel(pushChannel);
+                NotificationManager.CreateNotificationChannel(statusChannel);
             }
         }
 

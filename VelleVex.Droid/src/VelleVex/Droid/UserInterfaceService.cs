@@ -81,14 +81,14 @@ namespace VelleVex.Droid
             if (MainActivity.Instance != null)
             {
                 var convertedColor = Android.Graphics.Color.Argb(color.GetByteAlpha(), color.GetByteRed(), color.GetByteGreen(), color.GetByteBlue());
-                var NavColor = Android.Graphics.Color.Argb(App.Colors.BaseDarkGray.GetByteAlpha(), App.Colors.BaseDarkGray.GetByteRed(), App.Colors.BaseDarkGray.GetByteGreen(), App.Colors.BaseDarkGray.GetByteBlue());
+                var dividerColor = Android.Graphics.Color.Argb(App.Colors.BaseDarkGray.GetByteAlpha(), App.Colors.BaseDarkGray.GetByteRed(), App.Colors.BaseDarkGray.GetByteGreen(), App.Colors.BaseDarkGray.GetByteBlue());
                 MainActivity.Instance.Window.SetStatusBarColor(convertedColor);
                 // The navigation bar gets the same color as the status bar; only its divider uses
                 // BaseDarkGray.
                 MainActivity.Instance.Window.SetNavigationBarColor(convertedColor);
                 // NavigationBarDividerColor exists only from API 28, so older devices would fail
                 // here.
-                MainActivity.Instance.Window.NavigationBarDividerColor = NavColor;
+                MainActivity.Instance.Window.NavigationBarDividerColor = dividerColor;
             }
         }
 

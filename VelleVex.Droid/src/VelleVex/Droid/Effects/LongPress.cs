@@ -34,9 +34,9 @@ namespace VelleVex.Droid.Effects
             {
                 for (var parent = Element?.Parent; parent != null; parent = parent.Parent)
                 {
-                    if (parent.Parent is ScrollView autoWidthParent)
+                    if (parent.Parent is ScrollView scrollView)
                     {
-                        _scrollView = autoWidthParent;
+                        _scrollView = scrollView;
                         _scrollView.Scrolled += OnScrolled;
                         break;
                     }
