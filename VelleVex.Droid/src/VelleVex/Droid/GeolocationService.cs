@@ -46,14 +46,14 @@ namespace VelleVex.Droid
                     catch (IllegalArgumentException)
                     {
                         // An invalid delay or period comes from the configured intervals, so the
-                        // new tasks fall back to a fixed 60 000 ms (one minute) delay and period. A
+                        // new tasks fall back to the default intervals (one minute) as delay and period. A
                         // location task the first Schedule took is cancelled, not left running.
                         BackgroundService.LocationTimerTask.Cancel();
                         BackgroundService.LocationTimerTask = new LocationTimerTask();
                         BackgroundService.LocationSyncTimerTask = new LocationSyncTimerTask();
 
-                        BackgroundService.TrackingTimer?.Schedule(BackgroundService.LocationTimerTask, 60000, 60000);
-                        BackgroundService.TrackingTimer?.Schedule(BackgroundService.LocationSyncTimerTask, 60000, 60000);
+                        BackgroundService.TrackingTimer?.Schedule(BackgroundService.LocationTimerTask, App.DEFAULT_INTERVAL_LOCATION, App.DEFAULT_INTERVAL_LOCATION);
+                        BackgroundService.TrackingTimer?.Schedule(BackgroundService.LocationSyncTimerTask, App.DEFAULT_INTERVAL_LOCATION_SYNC, App.DEFAULT_INTERVAL_LOCATION_SYNC);
                     }
                     catch (IllegalStateException)
                     {

@@ -116,7 +116,7 @@ namespace VelleVex.Droid
                         originalImage = default;
                     }
                 }
-                while (result != null && result.Length > 200 * 1024); // Rinse and repeat, doing further compression if necessary
+                while (result != null && result.Length > App.MAX_ORDER_ATTACHMENT_SIZE_BYTES); // Rinse and repeat, doing further compression if necessary
             }
             finally
             {

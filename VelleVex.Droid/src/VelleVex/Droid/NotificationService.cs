@@ -185,7 +185,7 @@ namespace VelleVex.Droid
             try
             {
                 // Create our Notification for Android 8.0+ (Oreo / SDK 26 / Android.OS.Build.VERSION_CODES.O)
-                if ((int)Build.VERSION.SdkInt >= 26)
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     var notificationIcon = Resource.Drawable.dalrabex_icon_message_push;
                     var notfificationBitmap = BitmapFactory.DecodeResource(MainActivity.Instance.Resources, notificationIcon);
@@ -378,17 +378,17 @@ namespace VelleVex.Droid
                     // two configuration errors below turn it off.
                     Retry = true;
                     // Service not available, retry
-                    if (jioex.Message.Contains("SERVICE_NOT_AVAILABLE"))
+                    if (jioex.Message.Contains(FirebaseService.GCM_ERROR_SERVICE_NOT_AVAILABLE))
                     {
                     }
                     // Too many registrations
-                    else if (jioex.Message.Contains("TOO_MANY_REGISTRATIONS"))
+                    else if (jioex.Message.Contains(FirebaseService.GCM_ERROR_TOO_MANY_REGISTRATIONS))
                     {
                         // Do not retry for this type of error
                         Retry = false;
                     }
                     // Phone configuration issue, do not retry
-                    else if (jioex.Message.Contains("MISSING_INSTANCEID_SERVICE"))
+                    else if (jioex.Message.Contains(FirebaseService.GCM_ERROR_MISSING_INSTANCEID_SERVICE))
                     {
                         // Do not retry for this type of error
                         Retry = false;

@@ -39,10 +39,10 @@ namespace VelleVex.Droid
                             catch (Java.Lang.IllegalArgumentException)
                             {
                                 // java.util.Timer rejects a negative delay or a non-positive
-                                // period, so a fresh task falls back to a fixed one-minute
-                                // interval.
+                                // period, so a fresh task falls back to the default interval of
+                                // one minute.
                                 BackgroundService.SyncTimerTask = new SyncTimerTask();
-                                BackgroundService.SyncTimer.Schedule(BackgroundService.SyncTimerTask, 60000, 60000);
+                                BackgroundService.SyncTimer.Schedule(BackgroundService.SyncTimerTask, Common.App.DEFAULT_INTERVAL_SYNC_FOREGROUND, Common.App.DEFAULT_INTERVAL_SYNC_FOREGROUND);
                             }
                             catch (Java.Lang.IllegalStateException)
                             {
