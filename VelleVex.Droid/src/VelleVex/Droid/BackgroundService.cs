@@ -82,7 +82,7 @@ namespace VelleVex.Droid
                     // The interval is App.SyncIntervalBackground read as milliseconds, e.g. 900000
                     // gives 15 minutes; WorkManager raises anything shorter to its own periodic
                     // minimum.
-                    SyncWorkerRequest = PeriodicWorkRequest.Builder.From<SyncWorker>(TimeSpan.FromMilliseconds((double)App.SyncIntervalBackground)).SetConstraints(Constraints.None).Build();
+                    SyncWorkerRequest = PeriodicWorkRequest.Builder.From<SyncWorker>(TimeSpan.FromMilliseconds(App.SyncIntervalBackground)).SetConstraints(Constraints.None).Build();
                     // Keep leaves an already queued "SyncWorker" in place, so repeated calls do
                     // not reset its schedule.
                     WorkManager.GetInstance(MainActivity.Instance).EnqueueUniquePeriodicWork("SyncWorker", ExistingPeriodicWorkPolicy.Keep, SyncWorkerRequest);
@@ -141,7 +141,7 @@ namespace VelleVex.Droid
                     {
                         if (MainActivity.Instance != null)
                         {
-                            LocationWorkerRequest = PeriodicWorkRequest.Builder.From<GeolocationWorker>(TimeSpan.FromMilliseconds((double)App.LocationInterval)).SetConstraints(Constraints.None).Build();
+                            LocationWorkerRequest = PeriodicWorkRequest.Builder.From<GeolocationWorker>(TimeSpan.FromMilliseconds(App.LocationInterval)).SetConstraints(Constraints.None).Build();
                             // Uses a unique name separate from "SyncWorker"; Keep leaves an
                             // existing location job untouched.
                             WorkManager.GetInstance(MainActivity.Instance).EnqueueUniquePeriodicWork("LocationWorkerRequest", ExistingPeriodicWorkPolicy.Keep, LocationWorkerRequest);

@@ -179,7 +179,7 @@ namespace VelleVex.Droid
         public async Task<Registration> RegisterAsync(string token)
         {
             // Hub.Register blocks on the network, so it runs off the calling thread.
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 if (!string.IsNullOrEmpty(token))
                 {
@@ -221,15 +221,13 @@ namespace VelleVex.Droid
                 // Reached only with a null or empty token.
                 throw new FirebaseServiceException("NotificationHub.Register failed.", new ArgumentNullException(nameof(Token)), Token);
             });
-
-            return result;
         }
 
         // Drops every hub registration tied to the stored token; with no token stored it does
         // nothing and still returns true.
         public async Task<bool> UnregisterAsync()
         {
-            var result = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 try
                 {
@@ -250,8 +248,6 @@ namespace VelleVex.Droid
                     throw new FirebaseServiceException("NotificationHub.UnregisterAll failed.", ex, Token);
                 }
             });
-
-            return result;
         }
     }
 
@@ -321,9 +317,7 @@ namespace VelleVex.Droid
                     return;
                 }
 
-                var jex = InnerException;
-
-                if (jex is Java.IO.IOException jioex)
+                if (InnerException is Java.IO.IOException jioex)
                 {
                     if (jioex.Message.Contains("java.security.cert.CertPathValidatorException") || jioex.Message.Contains("Trust anchor for certification path not found"))
                     {

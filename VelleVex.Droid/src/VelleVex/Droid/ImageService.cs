@@ -100,7 +100,7 @@ namespace VelleVex.Droid
                         }
 
                         // Create resized image
-                        using (Bitmap resizedImage = Bitmap.CreateBitmap(originalImage, 0, 0, Convert.ToInt32(originalImage.Width), Convert.ToInt32(originalImage.Height), matrix, true))
+                        using (Bitmap resizedImage = Bitmap.CreateBitmap(originalImage, 0, 0, originalImage.Width, originalImage.Height, matrix, true))
                         {
                             using (MemoryStream resizedImageStream = new MemoryStream())
                             {
@@ -146,9 +146,7 @@ namespace VelleVex.Droid
                         {
                             if (tag.Type == ExifIfd0Directory.TagOrientation)
                             {
-                                int orientationInt32 = directory.GetInt32(ExifIfd0Directory.TagOrientation);
-
-                                return (ExifOrientation)orientationInt32;
+                                return (ExifOrientation)directory.GetInt32(ExifIfd0Directory.TagOrientation);
                             }
                         }
                     }

@@ -23,7 +23,6 @@ using static DalraBex.Mobile.Common.Notification;
 using Xamarin.Essentials;
 
 using Application = Xamarin.Forms.Application;
-using Int32 = System.Int32;
 
 [assembly: Xamarin.Forms.Dependency(typeof(VelleVex.Droid.NotificationService))]
 
@@ -188,7 +187,6 @@ namespace VelleVex.Droid
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.O)
                 {
                     var notificationIcon = Resource.Drawable.dalrabex_icon_message_push;
-                    var notfificationBitmap = BitmapFactory.DecodeResource(MainActivity.Instance.Resources, notificationIcon);
                     var notificationBuilder = new Android.App.Notification.Builder(MainActivity.Instance, notificationChannel);
                     
                     notificationBuilder.SetContentIntent(notificationPendingIntent);

@@ -169,11 +169,9 @@ namespace VelleVex.Droid
         {
             try
             {
-                var timeoutTask = DalraBex.Mobile.Common.RestService.TimeoutLong;
-
                 var task = Task.Run(() => SynchronizeAsync());
                 // A sync that times out or fails (-1) asks for a retry, as does a wait that throws.
-                if (!task.Wait(timeoutTask) || task.Result < 0) return Result.InvokeRetry();
+                if (!task.Wait(Common.RestService.TimeoutLong) || task.Result < 0) return Result.InvokeRetry();
             }
             catch { return Result.InvokeRetry(); }
 

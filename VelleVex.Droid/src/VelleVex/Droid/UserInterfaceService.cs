@@ -105,8 +105,7 @@ namespace VelleVex.Droid
             // A null text throws on text.Length.
             textView.Paint.GetTextBounds(text, 0, text.Length, bounds);
 
-            int width = bounds.Width();
-            return width / Resources.System.DisplayMetrics.ScaledDensity;
+            return bounds.Width() / Resources.System.DisplayMetrics.ScaledDensity;
         }
 
         public void LaunchNavigation(App.NavigationApi provider, string url)

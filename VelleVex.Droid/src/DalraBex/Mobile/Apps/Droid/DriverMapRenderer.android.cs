@@ -173,9 +173,7 @@ namespace DalraBex.Mobile.Apps.Droid
             // tapped.
             if (markerPin != null)
             {
-                object bindingContext = markerPin.BindingContext;
-
-                if (bindingContext is RouteStopPin pin)
+                if (markerPin.BindingContext is RouteStopPin pin)
                 {
                     await pin.ShowUpcomingOrderAsync();
                 }
