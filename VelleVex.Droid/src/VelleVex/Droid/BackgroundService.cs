@@ -128,8 +128,7 @@ namespace VelleVex.Droid
         {
             try
             {
-                bool validPermissions;
-                validPermissions = await HasPermission<Permissions.LocationWhenInUse>();
+                bool validPermissions = await HasPermission<Permissions.LocationWhenInUse>();
 
                 // Either when-in-use or always permission is enough to start tracking.
                 if (!validPermissions)
