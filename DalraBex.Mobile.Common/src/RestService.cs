@@ -40,15 +40,15 @@ namespace DalraBex.Mobile.Common
         });
 
         private static TimeSpan? timeoutMinimum;
-        public static TimeSpan TimeoutMinimum => timeoutMinimum ?? (timeoutMinimum = TimeSpan.FromMilliseconds(1000 * 10)).Value;
+        public static TimeSpan TimeoutMinimum => timeoutMinimum ?? (timeoutMinimum = TimeSpan.FromMilliseconds(TIMEOUT_MINIMUM)).Value;
         private static TimeSpan? timeoutShort;
-        public static TimeSpan TimeoutShort => timeoutShort ?? (timeoutShort = TimeSpan.FromMilliseconds(1000 * 30)).Value;
+        public static TimeSpan TimeoutShort => timeoutShort ?? (timeoutShort = TimeSpan.FromMilliseconds(TIMEOUT_SHORT)).Value;
         private static TimeSpan? timeoutStandard;
-        public static TimeSpan TimeoutStandard => timeoutStandard ?? (timeoutStandard = TimeSpan.FromMilliseconds(1000 * 60)).Value;
+        public static TimeSpan TimeoutStandard => timeoutStandard ?? (timeoutStandard = TimeSpan.FromMilliseconds(TIMEOUT_STANDARD)).Value;
         private static TimeSpan? timeoutLong;
-        public static TimeSpan TimeoutLong => timeoutLong ?? (timeoutLong = TimeSpan.FromMilliseconds(1000 * 100)).Value;
+        public static TimeSpan TimeoutLong => timeoutLong ?? (timeoutLong = TimeSpan.FromMilliseconds(TIMEOUT_LONG)).Value;
         private static TimeSpan? timeoutMaximum;
-        public static TimeSpan TimeoutMaximum => timeoutMaximum ?? (timeoutMaximum = TimeSpan.FromMilliseconds(1000 * 300)).Value;
+        public static TimeSpan TimeoutMaximum => timeoutMaximum ?? (timeoutMaximum = TimeSpan.FromMilliseconds(TIMEOUT_MAXIMUM)).Value;
         #endregion
 
         #region Fields
