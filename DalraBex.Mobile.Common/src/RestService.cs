@@ -529,14 +529,14 @@ namespace DalraBex.Mobile.Common
                 }
 
                 // Parse results
-                string response = await postResponse?.Content?.ReadAsStringAsync();
+                string responseText = await postResponse?.Content?.ReadAsStringAsync();
 
                 try
                 {
                     if (postResponse == null) { }
                     else if (postResponse.IsSuccessStatusCode)
                     {
-                        result = JsonConvert.DeserializeObject<T>(response, new JsonSerializerSettings() { DateTimeZoneHandling = DateTimeZoneHandling.Utc, DateParseHandling = DateParseHandling.DateTimeOffset });
+                        result = JsonConvert.DeserializeObject<T>(responseText, new JsonSerializerSettings() { DateTimeZoneHandling = DateTimeZoneHandling.Utc, DateParseHandling = DateParseHandling.DateTimeOffset });
                     }
                     else if (postResponse.StatusCode == HttpStatusCode.Unauthorized) await Login.LogOut(false);
                     else throw new RestException(postResponse);
