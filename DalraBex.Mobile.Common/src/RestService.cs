@@ -89,9 +89,9 @@ namespace DalraBex.Mobile.Common
             {
                 if (Application.Current?.Properties?.ContainsKey("BaseUrl") == true)
                 {
-                    string testUrl = Application.Current?.Properties["BaseUrl"]?.ToString();
+                    string baseUrl = Application.Current?.Properties["BaseUrl"]?.ToString();
 
-                    if (!string.IsNullOrWhiteSpace(testUrl)) client.BaseAddress = new Uri(testUrl);
+                    if (!string.IsNullOrWhiteSpace(baseUrl)) client.BaseAddress = new Uri(baseUrl);
                 }
             }
             catch (Exception) { }
