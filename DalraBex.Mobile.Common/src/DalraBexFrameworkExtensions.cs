@@ -30,23 +30,23 @@ namespace DalraBex.Mobile.Common
         public static int Count(this Payload payload)
         {
             int count = 0;
-            count += (int)(payload.ActivityLogs?.Count() ?? 0);
-            count += (int)(payload.Customers?.Count() ?? 0);
-            count += (int)(payload.Drivers?.Count() ?? 0);
-            count += (int)(payload.ErrorLogs?.Count() ?? 0);
-            count += (int)(payload.Images?.Count() ?? 0);
-            count += (int)(payload.Items?.Count() ?? 0);
-            count += (int)(payload.Locations?.Count() ?? 0);
-            count += (int)(payload.Modifiers?.Count() ?? 0);
-            count += (int)(payload.OrderActions?.Count() ?? 0);
-            count += (int)(payload.Orders?.Count() ?? 0);
-            count += (int)(payload.OrdersToDelete?.Count() ?? 0);
-            count += (int)(payload.PredefinedStatuses?.Count() ?? 0);
-            count += (int)(payload.PriceSets?.Count() ?? 0);
-            count += (int)(payload.Sessions?.Count() ?? 0);
-            count += (int)(payload.StatusChanges?.Count() ?? 0);
-            count += (int)(payload.Transfers?.Count() ?? 0);
-            count += (int)(payload.Vehicles?.Count() ?? 0);
+            count += payload.ActivityLogs?.Count() ?? 0;
+            count += payload.Customers?.Count() ?? 0;
+            count += payload.Drivers?.Count() ?? 0;
+            count += payload.ErrorLogs?.Count() ?? 0;
+            count += payload.Images?.Count() ?? 0;
+            count += payload.Items?.Count() ?? 0;
+            count += payload.Locations?.Count() ?? 0;
+            count += payload.Modifiers?.Count() ?? 0;
+            count += payload.OrderActions?.Count() ?? 0;
+            count += payload.Orders?.Count() ?? 0;
+            count += payload.OrdersToDelete?.Count() ?? 0;
+            count += payload.PredefinedStatuses?.Count() ?? 0;
+            count += payload.PriceSets?.Count() ?? 0;
+            count += payload.Sessions?.Count() ?? 0;
+            count += payload.StatusChanges?.Count() ?? 0;
+            count += payload.Transfers?.Count() ?? 0;
+            count += payload.Vehicles?.Count() ?? 0;
             if (payload.User != null) count++;
             if (payload.UserLocation != null) count++;
             return count;
@@ -62,26 +62,26 @@ namespace DalraBex.Mobile.Common
         public static SortedList<string, int> ObjectCounts(this Payload payload)
         {
             SortedList<string, int> counts = new SortedList<string, int>();
-            counts.Add("ActivityLogs", (int)(payload.ActivityLogs?.Count() ?? 0));
-            counts.Add("Customers", (int)(payload.Customers?.Count() ?? 0));
-            counts.Add("Drivers", (int)(payload.Drivers?.Count() ?? 0));
-            counts.Add("ErrorLogs", (int)(payload.ErrorLogs?.Count() ?? 0));
-            counts.Add("Images", (int)(payload.Images?.Count() ?? 0));
-            counts.Add("Items", (int)(payload.Items?.Count() ?? 0));
-            counts.Add("Locations", (int)(payload.Locations?.Count() ?? 0));
-            counts.Add("Modifiers", (int)(payload.Modifiers?.Count() ?? 0));
-            counts.Add("OrderActions", (int)(payload.OrderActions?.Count() ?? 0));
-            counts.Add("Orders", (int)(payload.Orders?.Count() ?? 0));
-            counts.Add("OrdersToDelete", (int)(payload.OrdersToDelete?.Count() ?? 0));
-            counts.Add("PredefinedStatuses", (int)(payload.PredefinedStatuses?.Count() ?? 0));
-            counts.Add("PriceSets", (int)(payload.PriceSets?.Count() ?? 0));
-            counts.Add("Sessions", (int)(payload.Sessions?.Count() ?? 0));
-            counts.Add("StatusChanges", (int)(payload.StatusChanges?.Count() ?? 0));
-            counts.Add("Transfers", (int)(payload.Transfers?.Count() ?? 0));
+            counts.Add("ActivityLogs", payload.ActivityLogs?.Count() ?? 0);
+            counts.Add("Customers", payload.Customers?.Count() ?? 0);
+            counts.Add("Drivers", payload.Drivers?.Count() ?? 0);
+            counts.Add("ErrorLogs", payload.ErrorLogs?.Count() ?? 0);
+            counts.Add("Images", payload.Images?.Count() ?? 0);
+            counts.Add("Items", payload.Items?.Count() ?? 0);
+            counts.Add("Locations", payload.Locations?.Count() ?? 0);
+            counts.Add("Modifiers", payload.Modifiers?.Count() ?? 0);
+            counts.Add("OrderActions", payload.OrderActions?.Count() ?? 0);
+            counts.Add("Orders", payload.Orders?.Count() ?? 0);
+            counts.Add("OrdersToDelete", payload.OrdersToDelete?.Count() ?? 0);
+            counts.Add("PredefinedStatuses", payload.PredefinedStatuses?.Count() ?? 0);
+            counts.Add("PriceSets", payload.PriceSets?.Count() ?? 0);
+            counts.Add("Sessions", payload.Sessions?.Count() ?? 0);
+            counts.Add("StatusChanges", payload.StatusChanges?.Count() ?? 0);
+            counts.Add("Transfers", payload.Transfers?.Count() ?? 0);
             // User and UserLocation are single objects, so they count as 0 or 1.
             counts.Add("User", payload.User == null ? 0 : 1);
             counts.Add("UserLocation", payload.UserLocation == null ? 0 : 1);
-            counts.Add("Vehicles", (int)(payload.Vehicles?.Count() ?? 0));
+            counts.Add("Vehicles", payload.Vehicles?.Count() ?? 0);
             return counts;
         }
 
