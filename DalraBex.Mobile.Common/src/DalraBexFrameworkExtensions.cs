@@ -438,10 +438,10 @@ namespace DalraBex.Mobile.Common
             {
                 // The query is deferred, so the current SelectedOrders collection is searched
                 // again for each order.
-                IEnumerable<Guid> deletables = App.MainViewModel.SelectedOrders.Select(x => x.ID);
+                IEnumerable<Guid> selectedIds = App.MainViewModel.SelectedOrders.Select(x => x.ID);
                 foreach (Order order in orders)
                 {
-                    if (deletables.Contains(order.ID))
+                    if (selectedIds.Contains(order.ID))
                     {
                         order.IsSelected = true;
                     }
