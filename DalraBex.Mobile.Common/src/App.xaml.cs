@@ -327,12 +327,12 @@ namespace DalraBex.Mobile.Common
                 {
                     // The old value is captured before the overwrite so that handlers receive
                     // both.
-                    NavigationApi _OldValue = _NavigationProvider;
+                    NavigationApi oldValue = _NavigationProvider;
                     _NavigationProvider = value;
                     // Stored as int. LoadPropertiesAsync reads it back with Convert.ToInt32.
                     Current.Properties["NavigationProvider"] = (int)value;
                     Current.SavePropertiesAsync();
-                    SettingChanged?.Invoke(null, new SettingChangedEventArgs(Setting.NavigationProvider, _OldValue, value));
+                    SettingChanged?.Invoke(null, new SettingChangedEventArgs(Setting.NavigationProvider, oldValue, value));
                 }
             }
         }
@@ -347,11 +347,11 @@ namespace DalraBex.Mobile.Common
             {
                 if (_KeepScreenOn != value)
                 {
-                    bool _OldValue = _KeepScreenOn;
+                    bool oldValue = _KeepScreenOn;
                     _KeepScreenOn = value;
                     Current.Properties["KeepScreenOn"] = value;
                     Current.SavePropertiesAsync();
-                    SettingChanged?.Invoke(null, new SettingChangedEventArgs(Setting.KeepScreenOn, _OldValue, value));
+                    SettingChanged?.Invoke(null, new SettingChangedEventArgs(Setting.KeepScreenOn, oldValue, value));
                 }
             }
         }
@@ -688,12 +688,12 @@ namespace DalraBex.Mobile.Common
             {
                 if (_CurrentOrderFilter != value)
                 {
-                    OrderFilter _OldValue = _CurrentOrderFilter;
+                    OrderFilter oldValue = _CurrentOrderFilter;
                     _CurrentOrderFilter = value;
                     // Stored as int and read back with int.TryParse on load.
                     Current.Properties["CurrentOrderFilter"] = ((int)value);
                     Current.SavePropertiesAsync();
-                    SettingChanged?.Invoke(null, new SettingChangedEventArgs(Setting.DataFilter, _OldValue, value));
+                    SettingChanged?.Invoke(null, new SettingChangedEventArgs(Setting.DataFilter, oldValue, value));
                 }
             }
         }
@@ -708,12 +708,12 @@ namespace DalraBex.Mobile.Common
             {
                 if (_TextScalingFactor != value)
                 {
-                    double _OldValue = _TextScalingFactor;
+                    double oldValue = _TextScalingFactor;
                     _TextScalingFactor = value;
                     // Stored as a double and parsed back with InvariantCulture on load.
                     Current.Properties["TextScalingFactor"] = value;
                     Current.SavePropertiesAsync();
-                    SettingChanged?.Invoke(null, new SettingChangedEventArgs(Setting.UserInterfaceScale, _OldValue, value));
+                    SettingChanged?.Invoke(null, new SettingChangedEventArgs(Setting.UserInterfaceScale, oldValue, value));
                 }
             }
         }
