@@ -1532,21 +1532,21 @@ namespace DalraBex.Mobile.Common
 
                             Analytics.TrackEvent("Scanner Started", new Dictionary<string, string>() { { "page", CurrentPage } });
 
-                            var ScannerOptions = new ZXing.Mobile.MobileBarcodeScanningOptions
+                            var scannerOptions = new ZXing.Mobile.MobileBarcodeScanningOptions
                             {
                                 DisableAutofocus = false,
                                 TryHarder = true,
                                 UseFrontCameraIfAvailable = false,
                             };
 
-                            var ScannerOverlay = new ZXingDefaultOverlay
+                            var scannerOverlay = new ZXingDefaultOverlay
                             {
                                 TopText = string.Empty,
                                 BottomText = string.Empty,
                                 ShowFlashButton = false,
                             };
 
-                            ScanPage = new ZXingScannerPage(ScannerOptions, ScannerOverlay)
+                            ScanPage = new ZXingScannerPage(scannerOptions, scannerOverlay)
                             {
                                 Title = "Scan Barcode",
                             };
