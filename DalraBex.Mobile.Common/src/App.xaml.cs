@@ -1047,8 +1047,8 @@ namespace DalraBex.Mobile.Common
                                     {
                                         // Removing the handler before adding it keeps a single
                                         // subscription when the same User object signs in again.
-                                        User.AvailabilityChanged -= OnUserAvailablityChanged;
-                                        User.AvailabilityChanged += OnUserAvailablityChanged;
+                                        User.AvailabilityChanged -= OnUserAvailabilityChanged;
+                                        User.AvailabilityChanged += OnUserAvailabilityChanged;
                                     }
                                 }
                                 catch (Exception e)
@@ -1692,7 +1692,7 @@ namespace DalraBex.Mobile.Common
         }
 
         ///<summary>Handles availability changes for the current user.</summary>
-        private static void OnUserAvailablityChanged(object sender, AvailabilityChangedEventArgs e)
+        private static void OnUserAvailabilityChanged(object sender, AvailabilityChangedEventArgs e)
         {
             Analytics.TrackEvent("Availability Changed", new Dictionary<string, string>() { { "isAvailable", e.IsAvailable.ToString() } });
 
