@@ -227,28 +227,28 @@ namespace DalraBex.Mobile.Common.Logging
 
             string WriteSessionInfo()
             {
-                var sbSesssion = new StringBuilder();
+                var sbSession = new StringBuilder();
 
-                sbSesssion.AppendLine("----------------------------------------------------------------");
-                sbSesssion.AppendLine("\tCURRENT SESSION INFO");
-                sbSesssion.AppendLine("----------------------------------------------------------------");
+                sbSession.AppendLine("----------------------------------------------------------------");
+                sbSession.AppendLine("\tCURRENT SESSION INFO");
+                sbSession.AppendLine("----------------------------------------------------------------");
                 // nameof compiles to a literal, so this label is safe even when User is null; only
                 // the value uses the null check.
-                sbSesssion.AppendLine($"{nameof(App.User.AvailabilityStatus)}: {App.User?.AvailabilityStatus}");
-                sbSesssion.AppendLine($"{nameof(App.User.BaseUrl)}: {App.User?.BaseUrl}");
-                sbSesssion.AppendLine($"{nameof(App.ClientID)}: {App.ClientID}");
-                sbSesssion.AppendLine($"{nameof(App.User.Company)}: {App.User?.Company}");
-                sbSesssion.AppendLine($"{nameof(App.User.CompanyID)}: {App.User?.CompanyID}");
-                sbSesssion.AppendLine($"{nameof(App.User.Email)}: {App.User?.Email}");
-                sbSesssion.AppendLine($"Expiration: {(Application.Current.Properties.TryGetValue("Expiration", out var expiration) ? expiration : null)}");
-                sbSesssion.AppendLine($"{nameof(App.User.FirstName)}: {App.User?.FirstName}");
-                sbSesssion.AppendLine($"{nameof(App.User.IsAvailable)}: {App.User?.IsAvailable}");
-                sbSesssion.AppendLine($"{nameof(App.User.LastName)}: {App.User?.LastName}");
-                sbSesssion.AppendLine($"{nameof(App.User.IsLoggedIn)}: {App.User?.IsLoggedIn}");
-                sbSesssion.AppendLine($"{nameof(App.User.NextAvailabilityChange)}: {App.User?.NextAvailabilityChange}");
-                sbSesssion.AppendLine($"{nameof(App.User.Username)}: {App.User?.Username}");
+                sbSession.AppendLine($"{nameof(App.User.AvailabilityStatus)}: {App.User?.AvailabilityStatus}");
+                sbSession.AppendLine($"{nameof(App.User.BaseUrl)}: {App.User?.BaseUrl}");
+                sbSession.AppendLine($"{nameof(App.ClientID)}: {App.ClientID}");
+                sbSession.AppendLine($"{nameof(App.User.Company)}: {App.User?.Company}");
+                sbSession.AppendLine($"{nameof(App.User.CompanyID)}: {App.User?.CompanyID}");
+                sbSession.AppendLine($"{nameof(App.User.Email)}: {App.User?.Email}");
+                sbSession.AppendLine($"Expiration: {(Application.Current.Properties.TryGetValue("Expiration", out var expiration) ? expiration : null)}");
+                sbSession.AppendLine($"{nameof(App.User.FirstName)}: {App.User?.FirstName}");
+                sbSession.AppendLine($"{nameof(App.User.IsAvailable)}: {App.User?.IsAvailable}");
+                sbSession.AppendLine($"{nameof(App.User.LastName)}: {App.User?.LastName}");
+                sbSession.AppendLine($"{nameof(App.User.IsLoggedIn)}: {App.User?.IsLoggedIn}");
+                sbSession.AppendLine($"{nameof(App.User.NextAvailabilityChange)}: {App.User?.NextAvailabilityChange}");
+                sbSession.AppendLine($"{nameof(App.User.Username)}: {App.User?.Username}");
 
-                return sbSesssion.ToString();
+                return sbSession.ToString();
             }
 
             string WriteVersionInfo()
