@@ -96,14 +96,14 @@ namespace DalraBex.Mobile.Common
             var properties = type.GetProperties();
             if (properties != null && properties.Length > 0)
             {
-                string[] array = new string[properties.Length];
+                string[] names = new string[properties.Length];
 
                 for (int index = 0; index < properties.Length; index++)
                 {
-                    array[index] = properties[index].Name;
+                    names[index] = properties[index].Name;
                 }
 
-                return array;
+                return names;
             }
 
             return new string[0];
@@ -124,8 +124,8 @@ namespace DalraBex.Mobile.Common
                 {
                     if (p.CanRead && p.CanWrite)
                     {
-                        var q = p.GetCustomAttribute<IgnoreAttribute>();
-                        if (q == null)
+                        var ignoreAttribute = p.GetCustomAttribute<IgnoreAttribute>();
+                        if (ignoreAttribute == null)
                         {
                             list.Add(p.Name);
                         }
