@@ -8,7 +8,7 @@ namespace DalraBex.Mobile.Common
         /// Stores the entry locally, inserting or replacing it by primary key; every exception is
         /// swallowed, so callers never see a failure.
         /// </summary>
-        public static async System.Threading.Tasks.Task SendAsync<Log>(this Log log, bool upload = true) where Log : new()
+        public static async System.Threading.Tasks.Task SendAsync<TLog>(this TLog log, bool upload = true) where TLog : new()
         {
             try {
                 await App.Database.InsertOrReplaceAsync(log);
@@ -24,7 +24,7 @@ namespace DalraBex.Mobile.Common
         /// async void: the caller cannot await this or learn when the write finishes; use SendAsync
         /// when order matters.
         /// </summary>
-        public static async void Send<Log>(this Log log, bool upload = true) where Log : new()
+        public static async void Send<TLog>(this TLog log, bool upload = true) where TLog : new()
         {
             try
             {
