@@ -792,10 +792,10 @@ namespace DalraBex.Mobile.Common
 
         public static void InitCalendars()
         {
-            GregorianCalendar m_cal1 = new GregorianCalendar();
-            PersianCalendar m_cal2 = new PersianCalendar();
-            UmAlQuraCalendar m_cal3 = new UmAlQuraCalendar();
-            ThaiBuddhistCalendar m_cal4 = new ThaiBuddhistCalendar();
+            GregorianCalendar gregorianCalendar = new GregorianCalendar();
+            PersianCalendar persianCalendar = new PersianCalendar();
+            UmAlQuraCalendar umAlQuraCalendar = new UmAlQuraCalendar();
+            ThaiBuddhistCalendar thaiBuddhistCalendar = new ThaiBuddhistCalendar();
         }
 
         /// <summary>
