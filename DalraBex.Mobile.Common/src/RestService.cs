@@ -146,9 +146,7 @@ namespace DalraBex.Mobile.Common
                     }
                     else
                     {
-                        HttpStatusCode statusCode = response.StatusCode;
-
-                        if (statusCode == HttpStatusCode.Found) throw new WebException($"Invalid Operation: Cannot re-direct during authentication request. url='{ response?.Headers?.Location?.AbsoluteUri }'", WebExceptionStatus.RequestProhibitedByProxy);
+                        if (response.StatusCode == HttpStatusCode.Found) throw new WebException($"Invalid Operation: Cannot re-direct during authentication request. url='{ response?.Headers?.Location?.AbsoluteUri }'", WebExceptionStatus.RequestProhibitedByProxy);
 
                         throw new RestException(response);
                     }
