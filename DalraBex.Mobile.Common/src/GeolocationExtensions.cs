@@ -391,7 +391,7 @@ namespace DalraBex.Mobile.Common
                         // is not left with an unhandled error.
                         await MainThread.InvokeOnMainThreadAsync(async () =>
                         {
-                            await (Xamarin.Forms.Shell.Current as Xamarin.Forms.Shell).DisplayAlert("Navigation Error", "Unable to navigate to this location. Ensure this device has a valid navigation app installed and try again.", "OK");
+                            await Xamarin.Forms.Shell.Current.DisplayAlert("Navigation Error", "Unable to navigate to this location. Ensure this device has a valid navigation app installed and try again.", "OK");
                         });
                     }
                     else
@@ -514,7 +514,7 @@ namespace DalraBex.Mobile.Common
                     {
                         await MainThread.InvokeOnMainThreadAsync(async () =>
                         {
-                            await (Xamarin.Forms.Shell.Current as Xamarin.Forms.Shell).DisplayAlert("Navigation Error", "Unable to navigate to this location. Ensure this device has a valid navigation app installed and try again.", "OK");
+                            await Xamarin.Forms.Shell.Current.DisplayAlert("Navigation Error", "Unable to navigate to this location. Ensure this device has a valid navigation app installed and try again.", "OK");
                         });
                     }
                     else
