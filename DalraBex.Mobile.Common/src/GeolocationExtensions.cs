@@ -754,7 +754,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-                new ErrorLog(ex).Send<ErrorLog>(true);
+                new ErrorLog(ex).Send(true);
             }
             return false;
         }
@@ -841,7 +841,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-                new ErrorLog(ex).Send<ErrorLog>(true);
+                new ErrorLog(ex).Send(true);
             }
             
             // Returned only after a failure has been logged, so the caller gets a link that opens
@@ -964,7 +964,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-                new ErrorLog(ex).Send<ErrorLog>(true);
+                new ErrorLog(ex).Send(true);
             }
 
             // Returned only after a failure has been logged.
@@ -987,7 +987,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-                new ErrorLog(ex).Send<ErrorLog>(true);
+                new ErrorLog(ex).Send(true);
             }
 
             return URL_WAZE;
@@ -1043,7 +1043,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-                new ErrorLog(ex).Send<ErrorLog>(true);
+                new ErrorLog(ex).Send(true);
             }
 
             return URL_WAZE;
