@@ -380,12 +380,12 @@ namespace DalraBex.Mobile.Common
                 {
                     // Compared by type name because this shared library cannot reference the
                     // Android exception type.
-                    var exception = ex.GetType().FullName;
+                    var exceptionTypeName = ex.GetType().FullName;
 
                     // on android, Xamarin.Essentials Map module is throwing an ActivityNotFoundException
                     //  when there is no supported application to launch the map to show an Order location to the user while on their route.
                     // when this scenario occurs, an alert will be shown explaining the situation and options the user can do to proceed with starting their day.
-                    if (exception == "Android.Content.ActivityNotFoundException")
+                    if (exceptionTypeName == "Android.Content.ActivityNotFoundException")
                     {
                         // Any other failure is rethrown. This case becomes an alert so the driver
                         // is not left with an unhandled error.
@@ -505,12 +505,12 @@ namespace DalraBex.Mobile.Common
                 }
                 catch (Exception ex)
                 {
-                    var exception = ex.GetType().FullName;
+                    var exceptionTypeName = ex.GetType().FullName;
 
                     // on android, Xamarin.Essentials Map module is throwing an ActivityNotFoundException
                     //  when there is no supported application to launch the map to show an Order location to the user while on their route.
                     // when this scenario occurs, an alert will be shown explaining the situation and options the user can do to proceed with starting their day.
-                    if (exception == "Android.Content.ActivityNotFoundException")
+                    if (exceptionTypeName == "Android.Content.ActivityNotFoundException")
                     {
                         await MainThread.InvokeOnMainThreadAsync(async () =>
                         {
