@@ -722,10 +722,10 @@ namespace DalraBex.Mobile.Common
         {
             return await Task.Run(async () =>
             {
-                var p1 = origin.ToCoordinates();
-                var p2 = await destination.ToCoordinatesAsync();
+                var originCoordinates = origin.ToCoordinates();
+                var destinationCoordinates = await destination.ToCoordinatesAsync();
 
-                return p1.IsProximateTo(p2, units);
+                return originCoordinates.IsProximateTo(destinationCoordinates, units);
             });
         }
 
@@ -736,9 +736,9 @@ namespace DalraBex.Mobile.Common
         {
             return await Task.Run(async () =>
             {
-                var p2 = await destination.ToCoordinatesAsync();
+                var destinationCoordinates = await destination.ToCoordinatesAsync();
 
-                return origin.IsProximateTo(p2, units);
+                return origin.IsProximateTo(destinationCoordinates, units);
             });
         }
 
