@@ -653,8 +653,7 @@ namespace DalraBex.Mobile.Common
                     // text sends this down the geocoding path.
                     if (location.LatitudeLongitude == null || String.IsNullOrWhiteSpace(location.LatitudeLongitude))
                     {
-                        string address = location.ToString();
-                        return await ToCoordinatesAsync(address);
+                        return await ToCoordinatesAsync(location.ToString());
                     }
                     else
                     {
@@ -1036,10 +1035,7 @@ namespace DalraBex.Mobile.Common
 
                 // AbsoluteUri percent-encodes the spaces, for example "12 main st" becomes
                 // "12%20main%20st".
-                var req = new Uri(url.ToString());
-                var uri = req.AbsoluteUri;
-
-                return uri;
+                return new Uri(url.ToString()).AbsoluteUri;
             }
             catch (Exception ex)
             {
