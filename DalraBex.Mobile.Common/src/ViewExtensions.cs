@@ -402,11 +402,11 @@ namespace DalraBex.Mobile.Common
         {
             if (layout?.Children?.Count > 0)
             {
-                foreach (var ancestor in layout?.Children)
+                foreach (var child in layout?.Children)
                 {
-                    if (ancestor != null)
+                    if (child != null)
                     {
-                        if (ancestor is Layout childLayout)
+                        if (child is Layout childLayout)
                         {
                             // A match anywhere below this child ends the whole search with true;
                             // otherwise the loop moves on to the next sibling.
@@ -415,7 +415,7 @@ namespace DalraBex.Mobile.Common
                                 return true;
                             }
                         }
-                        else if (ancestor is T)
+                        else if (child is T)
                         {
                             return true;
                         }
