@@ -152,8 +152,7 @@ namespace DalraBex.Mobile.Common
         {
             if (view != null)
             {
-                Type viewType = typeof(VisualElement);
-                var methods = viewType.GetTypeInfo().DeclaredMethods;
+                var methods = typeof(VisualElement).GetTypeInfo().DeclaredMethods;
                 var invalidateMeasure = methods.FirstOrDefault(m => (m.Name == "InvalidateMeasure"));
 
                 if (invalidateMeasure != null)
