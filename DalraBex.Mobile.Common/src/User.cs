@@ -30,8 +30,8 @@ namespace DalraBex.Mobile.Common {
 		private string _OrderDimensions;
 		private double _LocationProximityRadius;
 		private ListDisplayPreference _OrderListType;
-		private RestrictionBehavior _CollectionProximityType;
-		private RestrictionBehavior _DeliveryProximityType;
+		private RestrictionBehavior _CollectionProximityRestriction;
+		private RestrictionBehavior _DeliveryProximityRestriction;
 		private RestrictionBehavior _CollectionVerificationScanRestriction;
 		private RestrictionBehavior _DeliveryVerificationScanRestriction;
 		private NavigationLocationPreference _NavigationPreference;
@@ -425,16 +425,13 @@ namespace DalraBex.Mobile.Common {
 			}
 		}
 
-		/// <summary>
-		/// Backing field is named ProximityType, but the event uses CollectionProximityRestriction.
-		/// </summary>
 		[JsonProperty("ProximityCheckAtCollection")]
 		public RestrictionBehavior CollectionProximityRestriction {
-			get { return _CollectionProximityType; }
+			get { return _CollectionProximityRestriction; }
 			set {
-				if(value != _CollectionProximityType) {
-					var oldValue = _CollectionProximityType;
-					_CollectionProximityType = value;
+				if(value != _CollectionProximityRestriction) {
+					var oldValue = _CollectionProximityRestriction;
+					_CollectionProximityRestriction = value;
 					this.PermissionChanged?.Invoke(this, new PermissionChangedEventArgs(Permission.CollectionProximityRestriction, oldValue, value));
 				}
 			}
@@ -442,11 +439,11 @@ namespace DalraBex.Mobile.Common {
 
 		[JsonProperty("ProximityCheckAtDelivery")]
 		public RestrictionBehavior DeliveryProximityRestriction {
-			get { return _DeliveryProximityType; }
+			get { return _DeliveryProximityRestriction; }
 			set {
-				if(value != _DeliveryProximityType) {
-					var oldValue = _DeliveryProximityType;
-					_DeliveryProximityType = value;
+				if(value != _DeliveryProximityRestriction) {
+					var oldValue = _DeliveryProximityRestriction;
+					_DeliveryProximityRestriction = value;
 					this.PermissionChanged?.Invoke(this, new PermissionChangedEventArgs(Permission.DeliveryProximityRestriction, oldValue, value));
 				}
 			}
