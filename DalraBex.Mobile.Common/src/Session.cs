@@ -70,7 +70,7 @@ namespace DalraBex.Mobile.Common {
 		/// time does not clear it.
 		/// </summary>
 		[Ignore]
-		public bool IsClockedIn => (LogInTime.HasValue && VehicleID.HasValue) ? true : false;
+		public bool IsClockedIn => LogInTime.HasValue && VehicleID.HasValue;
 
 		/// <summary>
 		/// Serialises the computed IsClockedIn too, since Json.NET ignores the SQLite Ignore
