@@ -264,7 +264,7 @@ namespace DalraBex.Mobile.Common
 				Text = "Clock In/Out",
 				IconImageSource = ImageSource.FromFile("clock")
 			};
-			this.TimeSessionMenuItem.Clicked += this.DalraBexSessionMenuItemClicked;
+			this.TimeSessionMenuItem.Clicked += this.OnTimeSessionMenuItemClicked;
 			this.Items.Add(this.TimeSessionMenuItem);
 
 			// Orders

@@ -602,7 +602,7 @@ namespace DalraBex.Mobile.Common
             }
         }
 
-        private async void DalraBexSessionMenuItemClicked(object sender, EventArgs e)
+        private async void OnTimeSessionMenuItemClicked(object sender, EventArgs e)
         {
             if (EventDelay.CanInvoke())
             {
