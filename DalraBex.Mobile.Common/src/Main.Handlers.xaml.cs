@@ -266,7 +266,7 @@ namespace DalraBex.Mobile.Common
             {
                 await Task.Run(async () =>
                 {
-                    var progress = ((double)e.ProgressPercentage / 100.0);
+                    var progress = e.ProgressPercentage / 100.0;
 
                     // Skips the animation when the value has not changed, because repeated reports
                     // of the same percentage would restart ProgressTo.
@@ -432,9 +432,9 @@ namespace DalraBex.Mobile.Common
                                 // Row 1 holds the availability view. Its height is set to 0 to
                                 // hide the row, or to the view's requested height to show it.
                                 if (!ViewModel.ShowStatus)
-                                    (OrderListGrid.RowDefinitions[1] as RowDefinition).SetValue(RowDefinition.HeightProperty, 0d);
+                                    OrderListGrid.RowDefinitions[1].SetValue(RowDefinition.HeightProperty, 0d);
                                 else
-                                    (OrderListGrid.RowDefinitions[1] as RowDefinition).SetValue(RowDefinition.HeightProperty, AvailabilityView.HeightRequest);
+                                    OrderListGrid.RowDefinitions[1].SetValue(RowDefinition.HeightProperty, AvailabilityView.HeightRequest);
 
                                 break;
 
