@@ -33,9 +33,9 @@ namespace DalraBex.Mobile.Common
                     {
                         // Opacity for an unselected tab is 0.6 on Android and 0.5 on iOS; the
                         // selected tab is restored to 1.0 in the PropertyChanged handler.
-                        if (Device.RuntimePlatform == "Android") selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 0.6);
+                        if (Device.RuntimePlatform == Device.Android) selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 0.6);
 
-                        if (Device.RuntimePlatform == "iOS")
+                        if (Device.RuntimePlatform == Device.iOS)
                         {
                             selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 0.5);
 
@@ -125,9 +125,9 @@ namespace DalraBex.Mobile.Common
                     var selectedTab = ((TabItem)OrderListTabView.SelectedItem)?.HeaderContent;
                     if (selectedTab is Layout<View> layout)
                     {
-                        if (Device.RuntimePlatform == "Android") selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 1.0);
+                        if (Device.RuntimePlatform == Device.Android) selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 1.0);
 
-                        if (Device.RuntimePlatform == "iOS")
+                        if (Device.RuntimePlatform == Device.iOS)
                         {
                             selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 1.0);
 

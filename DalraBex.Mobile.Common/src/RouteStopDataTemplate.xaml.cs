@@ -10,7 +10,7 @@ namespace DalraBex.Mobile.Common
         {
             // Must run first so MainGrid and its definitions exist.
             InitializeComponent();
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 // On iOS the bottom separator row and the outer border columns shrink from 2 to 1;
                 // indices follow the XAML definitions.
