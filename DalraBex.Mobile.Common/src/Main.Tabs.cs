@@ -28,16 +28,16 @@ namespace DalraBex.Mobile.Common
                 //When unselecting the selected tabpage, reset it's image back to the original image for android
                 if (OrderListTabView.SelectedItem != null)
                 {
-                    var selectedTab = ((TabItem)OrderListTabView.SelectedItem).HeaderContent;
-                    if (selectedTab is Layout<View> layout)
+                    var selectedTabHeader = ((TabItem)OrderListTabView.SelectedItem).HeaderContent;
+                    if (selectedTabHeader is Layout<View> layout)
                     {
                         // Opacity for an unselected tab is 0.6 on Android and 0.5 on iOS; the
                         // selected tab is restored to 1.0 in the PropertyChanged handler.
-                        if (Device.RuntimePlatform == Device.Android) selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 0.6);
+                        if (Device.RuntimePlatform == Device.Android) selectedTabHeader.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 0.6);
 
                         if (Device.RuntimePlatform == Device.iOS)
                         {
-                            selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 0.5);
+                            selectedTabHeader.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 0.5);
 
                             //Reset the text color to the darkgray
                             View img = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Image));
@@ -122,14 +122,14 @@ namespace DalraBex.Mobile.Common
                 // Change style of selected tab  
                 if (OrderListTabView.SelectedItem != null)
                 {
-                    var selectedTab = ((TabItem)OrderListTabView.SelectedItem)?.HeaderContent;
-                    if (selectedTab is Layout<View> layout)
+                    var selectedTabHeader = ((TabItem)OrderListTabView.SelectedItem)?.HeaderContent;
+                    if (selectedTabHeader is Layout<View> layout)
                     {
-                        if (Device.RuntimePlatform == Device.Android) selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 1.0);
+                        if (Device.RuntimePlatform == Device.Android) selectedTabHeader.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 1.0);
 
                         if (Device.RuntimePlatform == Device.iOS)
                         {
-                            selectedTab.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 1.0);
+                            selectedTabHeader.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 1.0);
 
                             //Set the text color of the selected tab
                             View img = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Image));
