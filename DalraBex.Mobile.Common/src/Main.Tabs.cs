@@ -40,22 +40,22 @@ namespace DalraBex.Mobile.Common
                             selectedTabHeader.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 0.5);
 
                             //Reset the text color to the darkgray
-                            View img = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Image));
-                            View lbl1 = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Label));
-                            View lbl2 = layout.Children?.LastOrDefault(x => x.GetType().BaseType == typeof(Label));
+                            View image = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Image));
+                            View firstLabel = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Label));
+                            View lastLabel = layout.Children?.LastOrDefault(x => x.GetType().BaseType == typeof(Label));
 
                             // The theme is read through App.IsDarkTheme here but through
                             // App.CurrentTheme in the PropertyChanged handler; both branches must
                             // agree for the restyle to match.
                             if (App.IsDarkTheme)
                             {
-                                lbl1?.SetValue(Label.TextColorProperty, App.Colors.iOS.White);
-                                lbl2?.SetValue(Label.TextColorProperty, App.Colors.iOS.White);
+                                firstLabel?.SetValue(Label.TextColorProperty, App.Colors.iOS.White);
+                                lastLabel?.SetValue(Label.TextColorProperty, App.Colors.iOS.White);
                             }
                             else
                             {
-                                lbl1?.SetValue(Label.TextColorProperty, App.Colors.iOS.DarkGray);
-                                lbl2?.SetValue(Label.TextColorProperty, App.Colors.iOS.DarkGray);
+                                firstLabel?.SetValue(Label.TextColorProperty, App.Colors.iOS.DarkGray);
+                                lastLabel?.SetValue(Label.TextColorProperty, App.Colors.iOS.DarkGray);
                             }
 
                             // Reset the tab image to light version
@@ -70,17 +70,17 @@ namespace DalraBex.Mobile.Common
                                 {
                                     // Map view
                                     case 0:
-                                        img?.SetValue(Image.SourceProperty, "mapwithpin");
+                                        image?.SetValue(Image.SourceProperty, "mapwithpin");
                                         break;
 
                                     // Assigned view
                                     case 1:
-                                        img?.SetValue(Image.SourceProperty, "assigned");
+                                        image?.SetValue(Image.SourceProperty, "assigned");
                                         break;
 
                                     // Unassigned view
                                     case 2:
-                                        img?.SetValue(Image.SourceProperty, "unassigned");
+                                        image?.SetValue(Image.SourceProperty, "unassigned");
                                         break;
                                 }
                             }
@@ -132,20 +132,20 @@ namespace DalraBex.Mobile.Common
                             selectedTabHeader.SetValue(Xamarin.Forms.VisualElement.OpacityProperty, 1.0);
 
                             //Set the text color of the selected tab
-                            View img = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Image));
-                            View lbl1 = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Label));
-                            View lbl2 = layout.Children?.LastOrDefault(x => x.GetType().BaseType == typeof(Label));
+                            View image = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Image));
+                            View firstLabel = layout.Children?.FirstOrDefault(x => x.GetType().BaseType == typeof(Label));
+                            View lastLabel = layout.Children?.LastOrDefault(x => x.GetType().BaseType == typeof(Label));
 
 
                             if (App.CurrentTheme == App.Theme.Dark)
                             {
-                                lbl1?.SetValue(Label.TextColorProperty, App.Colors.iOS.White);
-                                lbl2?.SetValue(Label.TextColorProperty, App.Colors.iOS.White);
+                                firstLabel?.SetValue(Label.TextColorProperty, App.Colors.iOS.White);
+                                lastLabel?.SetValue(Label.TextColorProperty, App.Colors.iOS.White);
                             }
                             else
                             {
-                                lbl1?.SetValue(Label.TextColorProperty, App.Colors.iOS.Blue);
-                                lbl2?.SetValue(Label.TextColorProperty, App.Colors.iOS.Blue);
+                                firstLabel?.SetValue(Label.TextColorProperty, App.Colors.iOS.Blue);
+                                lastLabel?.SetValue(Label.TextColorProperty, App.Colors.iOS.Blue);
                             }
 
                             // Determine selected style
@@ -161,17 +161,17 @@ namespace DalraBex.Mobile.Common
                                 {
                                     // Map view
                                     case 0:
-                                        img?.SetValue(Image.SourceProperty, App.CurrentTheme == App.Theme.Dark ? "mapwithpin" : "mapwithpinblue");
+                                        image?.SetValue(Image.SourceProperty, App.CurrentTheme == App.Theme.Dark ? "mapwithpin" : "mapwithpinblue");
                                         break;
 
                                     // Assigned view
                                     case 1:
-                                        img?.SetValue(Image.SourceProperty, App.CurrentTheme == App.Theme.Dark ? "assigned" : "assignedblue");
+                                        image?.SetValue(Image.SourceProperty, App.CurrentTheme == App.Theme.Dark ? "assigned" : "assignedblue");
                                         break;
 
                                     // Unassigned view
                                     case 2:
-                                        img?.SetValue(Image.SourceProperty, App.CurrentTheme == App.Theme.Dark ? "unassigned" : "unassignedblue");
+                                        image?.SetValue(Image.SourceProperty, App.CurrentTheme == App.Theme.Dark ? "unassigned" : "unassignedblue");
                                         break;
                                 }
                             }
