@@ -236,16 +236,16 @@ namespace DalraBex.Mobile.Common
          get
          {
             // Scales with the user's text size, so a factor of 1.5 gives 16.5.
-            var FontSize_Value = 11.0 * App.TextScalingFactor;
+            var fontSize = 11.0 * App.TextScalingFactor;
             var fs = new FormattedString();
-            fs.Spans.Add(new Span() { Text = $"Location tracking ", FontSize = FontSize_Value, FontAttributes = FontAttributes.Bold });
+            fs.Spans.Add(new Span() { Text = $"Location tracking ", FontSize = fontSize, FontAttributes = FontAttributes.Bold });
             // Tracking reads ON only when the user is available and either location permission is
             // granted. A dash shows while availability is updating.
-            fs.Spans.Add(new Span() { Text = IsUpdatingAvailability ? "-" : (App.User?.IsAvailable ?? false) && (App.HasPermission<Permissions.LocationAlways>().Result || App.HasPermission<Permissions.LocationWhenInUse>().Result) ? "ON" : "OFF", FontSize = FontSize_Value, FontAttributes = FontAttributes.Italic });
-            fs.Spans.Add(new Span() { Text = $" / ", FontSize = FontSize_Value, FontAttributes = FontAttributes.Bold });
-            fs.Spans.Add(new Span() { Text = $"Data sync ", FontSize = FontSize_Value, FontAttributes = FontAttributes.Bold });
+            fs.Spans.Add(new Span() { Text = IsUpdatingAvailability ? "-" : (App.User?.IsAvailable ?? false) && (App.HasPermission<Permissions.LocationAlways>().Result || App.HasPermission<Permissions.LocationWhenInUse>().Result) ? "ON" : "OFF", FontSize = fontSize, FontAttributes = FontAttributes.Italic });
+            fs.Spans.Add(new Span() { Text = $" / ", FontSize = fontSize, FontAttributes = FontAttributes.Bold });
+            fs.Spans.Add(new Span() { Text = $"Data sync ", FontSize = fontSize, FontAttributes = FontAttributes.Bold });
             // Sync reads ON only when the user is available and the last sync succeeded.
-            fs.Spans.Add(new Span() { Text = IsUpdatingAvailability ? "-" : (App.User?.IsAvailable ?? false) && LastSyncSuccessful ? "ON" : "OFF", FontSize = FontSize_Value, FontAttributes = FontAttributes.Italic });
+            fs.Spans.Add(new Span() { Text = IsUpdatingAvailability ? "-" : (App.User?.IsAvailable ?? false) && LastSyncSuccessful ? "ON" : "OFF", FontSize = fontSize, FontAttributes = FontAttributes.Italic });
 
             return fs;
          }
