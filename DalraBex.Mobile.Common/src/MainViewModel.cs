@@ -1439,27 +1439,27 @@ namespace DalraBex.Mobile.Common
                   switch (stopType)
                   {
                      case Order.RouteStopType.Collection:
-                        var order1 = App.MainViewModel.UserOrders?.Where(o => o.ID == orderId).FirstOrDefault();
-                        if (order1 != null)
+                        var collectionOrder = App.MainViewModel.UserOrders?.Where(o => o.ID == orderId).FirstOrDefault();
+                        if (collectionOrder != null)
                         {
-                           if (App.MainViewModel.UserOrders.Contains(order1))
+                           if (App.MainViewModel.UserOrders.Contains(collectionOrder))
                            {
-                              App.MainViewModel.UserOrders.Remove(order1);
+                              App.MainViewModel.UserOrders.Remove(collectionOrder);
                            }
-                           order1.StopTimeEnd = now;
-                           App.MainViewModel.UserOrders.Add(order1);
+                           collectionOrder.StopTimeEnd = now;
+                           App.MainViewModel.UserOrders.Add(collectionOrder);
                         }
                         break;
                      case Order.RouteStopType.Delivery:
-                        var order2 = App.MainViewModel.UserOrders?.Where(o => o.ID == orderId).FirstOrDefault();
-                        if (order2 != null)
+                        var deliveryOrder = App.MainViewModel.UserOrders?.Where(o => o.ID == orderId).FirstOrDefault();
+                        if (deliveryOrder != null)
                         {
-                           if (App.MainViewModel.UserOrders.Contains(order2))
+                           if (App.MainViewModel.UserOrders.Contains(deliveryOrder))
                            {
-                              App.MainViewModel.UserOrders.Remove(order2);
+                              App.MainViewModel.UserOrders.Remove(deliveryOrder);
                            }
-                           order2.StopTimeEnd = now;
-                           App.MainViewModel.UserOrders.Add(order2);
+                           deliveryOrder.StopTimeEnd = now;
+                           App.MainViewModel.UserOrders.Add(deliveryOrder);
                         }
                         break;
                   }
