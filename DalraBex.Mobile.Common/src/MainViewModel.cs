@@ -1324,18 +1324,18 @@ namespace DalraBex.Mobile.Common
                   {
                      SelectedOrders.Remove(orderInList);
 
-                     foreach (var ordInList in UserStops.Where(x => x.ID == order.ID))
+                     foreach (var stopInList in UserStops.Where(x => x.ID == order.ID))
                      {
-                        ordInList.IsSelected = false;
+                        stopInList.IsSelected = false;
                      }
 
-                     var listOrder1 = UserOrders.Where(x => x.ID == order.ID).FirstOrDefault();
-                     if (listOrder1 != null)
-                        listOrder1.IsSelected = false;
+                     var userOrderInList = UserOrders.Where(x => x.ID == order.ID).FirstOrDefault();
+                     if (userOrderInList != null)
+                        userOrderInList.IsSelected = false;
 
-                     var listOrder2 = UnassignedOrders.Where(x => x.ID == order.ID).FirstOrDefault();
-                     if (listOrder2 != null)
-                        listOrder2.IsSelected = false;
+                     var unassignedOrderInList = UnassignedOrders.Where(x => x.ID == order.ID).FirstOrDefault();
+                     if (unassignedOrderInList != null)
+                        unassignedOrderInList.IsSelected = false;
 
                      RefreshSelectedState();
                   }
