@@ -229,7 +229,7 @@ namespace DalraBex.Mobile.Common
 
         private async void OnRatingInquiryNegativeResponseClicked(object sender, EventArgs e)
         {
-            App.DeferRatingRequest(14);
+            App.DeferRatingRequest(App.INTERVAL_RATING_PROMPT_DAYS);
 
             await new Support().TryPushAsync();
             await MainThread.InvokeOnMainThreadAsync(() => RatingInquiry.IsVisible = false);
@@ -237,7 +237,7 @@ namespace DalraBex.Mobile.Common
 
         private async void OnRatingIgnoreButtonClicked(object sender, EventArgs e)
         {
-            App.DeferRatingRequest(14);
+            App.DeferRatingRequest(App.INTERVAL_RATING_PROMPT_DAYS);
 
             await MainThread.InvokeOnMainThreadAsync(() => RatingInquiry.IsVisible = false);
         }
