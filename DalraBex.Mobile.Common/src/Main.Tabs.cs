@@ -224,8 +224,7 @@ namespace DalraBex.Mobile.Common
 
                 // Visibility is set on the containing ShellItem rather than the menu item itself;
                 // if the parent is not a ShellItem, the session menu is left unchanged.
-                var parent = this.TimeSessionMenuItem.Parent;
-                if (parent is ShellItem item)
+                if (this.TimeSessionMenuItem.Parent is ShellItem item)
                 {
                     await Xamarin.Essentials.MainThread.InvokeOnMainThreadAsync(() => item.IsEnabled = item.IsVisible = App.IsLoggedIn);
                 }

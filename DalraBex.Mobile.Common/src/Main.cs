@@ -332,8 +332,7 @@ namespace DalraBex.Mobile.Common
 			this.AvailabilityView.SetValue(DXCollectionView.SelectionModeProperty, Xamarin.Forms.SelectionMode.None);
 			this.AvailabilityView.SetBinding(VisualElement.IsVisibleProperty, new Binding("ShowStatus", BindingMode.OneWay));
 			this.AvailabilityView.SetBinding(ScalableCollectionView.BackgroundColorProperty, new Binding("AvailabilityColor", BindingMode.OneWay));
-			var availabilityTemplate = new DataTemplate(LoadStatusTemplate);
-			this.AvailabilityView.SetValue(DXCollectionView.ItemTemplateProperty, availabilityTemplate);
+			this.AvailabilityView.SetValue(DXCollectionView.ItemTemplateProperty, new DataTemplate(LoadStatusTemplate));
 			this.OrderListGrid.Children.Add(this.AvailabilityView);
 
 			// Rating

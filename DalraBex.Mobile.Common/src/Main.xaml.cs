@@ -282,9 +282,7 @@ namespace DalraBex.Mobile.Common
             {
                 foreach (var item in OrderListTabView.Items)
                 {
-                    var content = item?.Content;
-
-                    if (content is IOrderList list)
+                    if (item?.Content is IOrderList list)
                     {
                         list.ApplySearch(query);
                     }
@@ -313,9 +311,7 @@ namespace DalraBex.Mobile.Common
             {
                 foreach (var item in OrderListTabView.Items)
                 {
-                    var content = item?.Content;
-
-                    if (content is IOrderList list)
+                    if (item?.Content is IOrderList list)
                     {
                         list.ApplyFilter(filter);
                     }
