@@ -12,10 +12,6 @@ namespace DalraBex.Mobile.Common
     {
         #region Methods
 
-        private bool IsSaveToolbarItem(ToolbarItem x) => x.Id == _toolbarItemSaveId;
-
-        private bool IsSaveToolbarItemToRemove(ToolbarItem x) => x.Id == _toolbarItemSaveId;
-
         /// <summary>
         /// Copies the form fields into ViewModel.Order and may insert a StatusChange row, but never
         /// saves the order itself.
@@ -112,14 +108,6 @@ namespace DalraBex.Mobile.Common
             ViewModel.Order.ClientChanged = true;
             ViewModel.Order.LastModifiedBy = userId;
         }
-
-        /// <summary>
-        /// A null view model yields (false, false); the second item tells whether the first is
-        /// meaningful.
-        /// </summary>
-        private static (bool, bool) GetIsSynchronizing(EditOrderViewModel e) => e != null ? (e.IsSynchronizing, true) : (default, default);
-
-        private static object GetViewModel(EditOrderViewModel e) => e;
 
         #endregion
     }
