@@ -397,7 +397,7 @@ namespace DalraBex.Mobile.Common
                                     // first status with that name is used.
                                     for (var i = 0; i < _statuses.Count; i++)
                                     {
-                                        if (_statuses[i].Name == (string)StatusPicker.Items[statusIndex])
+                                        if (_statuses[i].Name == StatusPicker.Items[statusIndex])
                                         {
                                             var status = _statuses[i];
 
