@@ -23,15 +23,15 @@ namespace DalraBex.Mobile.Common
                 // leaves and alerts at most once.
                 if (_allowUpdate && App.User != null)
                 {
-                    var currentUser = App.User.ID;
-                    var orderAssignedToDriverId = Guid.Empty;
-                    var orderPreviousAssignedToDriverId = Guid.Empty;
+                    var currentUserId = App.User.ID;
+                    var driverIdBeforeReload = Guid.Empty;
+                    var driverIdAfterReload = Guid.Empty;
 
                     if (Order != null)
                     {
                         // Holds the driver from before the reload, so the change can be compared
                         // after it.
-                        orderAssignedToDriverId = Order?.CurrentAssignedDriverID ?? Guid.Empty;
+                        driverIdBeforeReload = Order?.CurrentAssignedDriverID ?? Guid.Empty;
 
                         // Replaces Order with the stored copy, which is null if the order is no
                         // longer in the database.
@@ -39,7 +39,7 @@ namespace DalraBex.Mobile.Common
 
                         // Holds the driver after the reload, or Guid.Empty if the order is gone or
                         // unassigned.
-                        orderPreviousAssignedToDriverId = Order?.CurrentAssignedDriverID ?? Guid.Empty;
+                        driverIdAfterReload = Order?.CurrentAssignedDriverID ?? Guid.Empty;
                     }
                     else
                     {
@@ -87,8 +87,8 @@ namespace DalraBex.Mobile.Common
                             await Shell.Current.DisplayAlert("DalraBex Mobile", $"This order has been marked as completed, and is no longer available.", "OK");
                         }
                     }
-                    else if (orderAssignedToDriverId == currentUser &&
-                             orderPreviousAssignedToDriverId != currentUser)
+                    else if (driverIdBeforeReload == currentUserId &&
+                             driverIdAfterReload != currentUserId)
                     {
                         // The order was the current user's before the reload and is not after it.
                         _allowUpdate = false;
@@ -99,7 +99,7 @@ namespace DalraBex.Mobile.Common
                             await Shell.Current.DisplayAlert("DalraBex Mobile", $"This order has been unassigned from you, and is no longer available.", "OK");
                         }
                     }
-                    else if (orderPreviousAssignedToDriverId != Guid.Empty && orderPreviousAssignedToDriverId != currentUser)
+                    else if (driverIdAfterReload != Guid.Empty && driverIdAfterReload != currentUserId)
                     {
                         // Reached only when the order was not the user's before; it now belongs to
                         // another, non-empty driver.
