@@ -900,7 +900,7 @@ namespace DalraBex.Mobile.Common
 								switch (order.Status)
 								{
 									case Order.StatusBase.Dispatched:
-										action.Event = 3;
+										action.Event = OrderAction.COLLECTED;
 										statusChange.Status = Order.StatusBase.AssignedInRoute;
 
 										order.Status = Order.StatusBase.AssignedInRoute;
@@ -925,7 +925,7 @@ namespace DalraBex.Mobile.Common
 										break;
 
 									case Order.StatusBase.AssignedInRoute:
-										action.Event = 4;
+										action.Event = OrderAction.DELIVERED;
 										statusChange.Status = Order.StatusBase.Delivered;
 
 										order.Status = Order.StatusBase.Delivered;

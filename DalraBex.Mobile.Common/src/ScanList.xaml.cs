@@ -212,7 +212,7 @@ namespace DalraBex.Mobile.Common
                                     await App.Database.InsertOrReplaceAsync(updatedOrder);
 
                                     //Insert order action
-                                    await App.Database.InsertAsync(new OrderAction(updatedOrder.ID, 6));
+                                    await App.Database.InsertAsync(new OrderAction(updatedOrder.ID, OrderAction.UNASSIGN));
                                 });
                             }
                             // The sync request comes after every order and its action row are
@@ -291,7 +291,7 @@ namespace DalraBex.Mobile.Common
                                         await App.Database.InsertOrReplaceAsync(order);
 
                                         //Insert order action
-                                        await App.Database.InsertAsync(new OrderAction(order.ID, 2));
+                                        await App.Database.InsertAsync(new OrderAction(order.ID, OrderAction.ASSIGN));
                                     });
                                 }
                             }
