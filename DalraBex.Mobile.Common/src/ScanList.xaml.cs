@@ -200,19 +200,18 @@ namespace DalraBex.Mobile.Common
                                 await MainThread.InvokeOnMainThreadAsync(async () =>
                                 {
                                     //Make unassigned
-                                    Order updatedOrder = order;
                                     // Guid.Empty is stored as the driver ID to mark the order
                                     // unassigned; ClientChanged flags it for the next sync.
-                                    updatedOrder.CurrentAssignedDriverID = Guid.Empty;
-                                    updatedOrder.Viewed = false;
-                                    updatedOrder.ClientChanged = true;
-                                    updatedOrder.LastModifiedBy = userId;
+                                    order.CurrentAssignedDriverID = Guid.Empty;
+                                    order.Viewed = false;
+                                    order.ClientChanged = true;
+                                    order.LastModifiedBy = userId;
 
                                     //Insert/replace order (db)
-                                    await App.Database.InsertOrReplaceAsync(updatedOrder);
+                                    await App.Database.InsertOrReplaceAsync(order);
 
                                     //Insert order action
-                                    await App.Database.InsertAsync(new OrderAction(updatedOrder.ID, OrderAction.UNASSIGN));
+                                    await App.Database.InsertAsync(new OrderAction(order.ID, OrderAction.UNASSIGN));
                                 });
                             }
                             // The sync request comes after every order and its action row are
@@ -375,9 +374,8 @@ namespace DalraBex.Mobile.Common
                 try
                 {
                     //Get order
-                    object item = e.Item;
                     // Taps on anything other than an order row do nothing.
-                    if (item is Order order)
+                    if (e.Item is Order order)
                     {
                         await ViewExtensions.TryPushAsync(new OrderDetail(DataSource.OrderContext.Scan, order));
                     }
