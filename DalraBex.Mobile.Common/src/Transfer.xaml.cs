@@ -90,8 +90,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-                var errorLog = new ErrorLog(ex);
-                await errorLog.SendAsync(true);
+                await new ErrorLog(ex).SendAsync(true);
             }
         }
 
@@ -225,8 +224,7 @@ namespace DalraBex.Mobile.Common
                     }
                     catch (Exception ex)
                     {
-                        var errorLog = new ErrorLog(ex);
-                        await errorLog.SendAsync(true);
+                        await new ErrorLog(ex).SendAsync(true);
                         await this.HideLoadingScreenAsync();
                         SetControlsEnabled(true);
                     }
@@ -242,8 +240,7 @@ namespace DalraBex.Mobile.Common
             }
             catch (Exception ex)
             {
-                var errorLog = new ErrorLog(ex);
-                await errorLog.SendAsync(true);
+                await new ErrorLog(ex).SendAsync(true);
             }
         }
 
