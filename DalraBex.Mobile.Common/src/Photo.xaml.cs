@@ -37,9 +37,9 @@ namespace DalraBex.Mobile.Common
 			DataContext = context;
 			Orders = orders;
 			PhotoContext = imageContext;
-			var cameraTapGested = new TapGestureRecognizer();
-			cameraTapGested.Tapped += CameraTapGesture_Tapped;
-			CameraButton.GestureRecognizers.Add(cameraTapGested);
+			var cameraTapGesture = new TapGestureRecognizer();
+			cameraTapGesture.Tapped += CameraTapGesture_Tapped;
+			CameraButton.GestureRecognizers.Add(cameraTapGesture);
 			var galleryTapGesture = new TapGestureRecognizer();
 			galleryTapGesture.Tapped += GalleryTapGesture_Tapped;
 			GalleryButton.GestureRecognizers.Add(galleryTapGesture);
