@@ -73,7 +73,7 @@ namespace DalraBex.Mobile.Common
 			}
 			catch (Exception ex)
 			{
-				await LogExtensions.SendAsync(new ErrorLog(ex, "Photo.OnAppearing threw an exception."), true);
+				await new ErrorLog(ex, "Photo.OnAppearing threw an exception.").SendAsync(true);
 			}
 		}
 		async void CameraTapGesture_Tapped(object sender, EventArgs e)
@@ -116,7 +116,7 @@ namespace DalraBex.Mobile.Common
 				{
 					Image = null;
 					ViewModel.SelectedImage = null;
-					await LogExtensions.SendAsync(new ErrorLog(ex), true);
+					await new ErrorLog(ex).SendAsync(true);
 					await DisplayAlert("Error", $"There was an error loading the image: {ex.Message}", "OK");
 				}
 				finally
@@ -184,7 +184,7 @@ namespace DalraBex.Mobile.Common
 				{
 					Image = null;
 					ViewModel.SelectedImage = null;
-					await LogExtensions.SendAsync(new ErrorLog(ex), true);
+					await new ErrorLog(ex).SendAsync(true);
 					await DisplayAlert("Error", $"There was an error loading the image: {ex.Message}", "OK");
 				}
 				finally
