@@ -153,7 +153,7 @@ namespace DalraBex.Mobile.Common
 					// restored in finally even if picking fails.
 					if (Device.RuntimePlatform == Device.iOS)
 						App.UserInterfaceService.SetToolBarItemColor(App.Colors.iOS.Blue);
-					var galleryResult = await MediaGallery.PickAsync(1, default(MediaFileType));
+					var galleryResult = await MediaGallery.PickAsync(1, MediaFileType.Image);
 					if (galleryResult.Files != null)
 					{
 						// The picker may return an empty list when the user cancels. In that case
