@@ -11,7 +11,7 @@ namespace DalraBex.Mobile.Common
         {
             InitializeComponent();
 
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
             {
                 // On iOS the bottom separator row (index 8, normally 2) shrinks to 1 and the outer
                 // border column (index 0, normally 2) to 1. Indexes follow the XAML RowDefinitions
