@@ -23,7 +23,7 @@ namespace DalraBex.Mobile.Common
         /// </summary>
         public bool ShowAccept => this.Orders.AllowAccept();
 
-        public bool ShowButtons => this.ShowAccept || this.ShowReject || this.ShowTransfer || this.ShowMarkAs ? true : false;
+        public bool ShowButtons => this.ShowAccept || this.ShowReject || this.ShowTransfer || this.ShowMarkAs;
 
         public bool ShowList => !this.ListEmpty;
 
