@@ -82,9 +82,9 @@ namespace DalraBex.Mobile.Common
                 {
                     // Unhooks the old list before switching so its changes no longer refresh this
                     // view model.
-                    this._Orders.ListChanged -= new ListChangedEventHandler(this.OnOrdersListChanged);
+                    this._Orders.ListChanged -= this.OnOrdersListChanged;
                     this._Orders = value;
-                    this._Orders.ListChanged += new ListChangedEventHandler(this.OnOrdersListChanged);
+                    this._Orders.ListChanged += this.OnOrdersListChanged;
                     this.OnPropertyChanged(nameof(this.Orders));
                 }
             }
@@ -95,7 +95,7 @@ namespace DalraBex.Mobile.Common
         public ScanListViewModel(IList<Order> orders) : base()
         {
             this._Orders = new DataSource(DataSource.OrderContext.Scan, orders);
-            this._Orders.ListChanged += new ListChangedEventHandler(this.OnOrdersListChanged);
+            this._Orders.ListChanged += this.OnOrdersListChanged;
         }
 
         #endregion
