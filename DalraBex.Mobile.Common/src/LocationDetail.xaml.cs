@@ -29,16 +29,16 @@ namespace DalraBex.Mobile.Common
 
             var tapGestureRecognizer = new TapGestureRecognizer();
             // Only the email label gets a tap handler; it is gated by EventDelay here, not inside
-            // EmailButton_Clicked, so any other caller of that method is not throttled.
+            // LocationEmailLabel_Tapped, so any other caller of that method is not throttled.
             tapGestureRecognizer.Tapped += (sender, e) =>
             {
                 if (EventDelay.CanInvoke())
-                    EmailButton_Clicked(sender, e);
+                    LocationEmailLabel_Tapped(sender, e);
             };
             LocationEmailLabel.GestureRecognizers.Add(tapGestureRecognizer);
         }
 
-        async void EmailButton_Clicked(object sender, EventArgs e)
+        async void LocationEmailLabel_Tapped(object sender, EventArgs e)
         {
             try
             {
