@@ -154,12 +154,12 @@ namespace DalraBex.Mobile.Common
 
                             if (mruProp is string mruString)
                             {
-                                int oldDelimCount = (mruString.Split(',')).Count();
-                                int newDelimCount = (mruString.Split(new[] { "||" }, StringSplitOptions.None)).Count();
+                                int commaPartCount = (mruString.Split(',')).Count();
+                                int pipePartCount = (mruString.Split(new[] { "||" }, StringSplitOptions.None)).Count();
                                 // Old comma-separated lists with one or two commas (three or four
                                 // entries) are rewritten to the "||" form. A string with no comma
                                 // or with more commas is left as is, so it is read as one entry.
-                                if (newDelimCount == 1 && (oldDelimCount == 2 || oldDelimCount ==3))// there is 1 change for  comma or 2 or 3 changes for comma delimeters
+                                if (pipePartCount == 1 && (commaPartCount == 2 || commaPartCount ==3))// there is 1 change for  comma or 2 or 3 changes for comma delimeters
                                 {
                                     mruString = mruString.Replace(",", "||");
                                 }
