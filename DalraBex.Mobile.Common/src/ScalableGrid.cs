@@ -143,10 +143,10 @@ namespace DalraBex.Mobile.Common
         {
             foreach (var def in (ColumnDefinitionCollection)newValue)
             {
-                var height = (GridLength)def.GetValue(ColumnDefinition.WidthProperty);
-                if (height.IsAbsolute)
+                var width = (GridLength)def.GetValue(ColumnDefinition.WidthProperty);
+                if (width.IsAbsolute)
                 {
-                    def.SetValue(ColumnDefinition.WidthProperty, Math.Max((double)height.Value * App.TextScalingFactor, 1));
+                    def.SetValue(ColumnDefinition.WidthProperty, Math.Max((double)width.Value * App.TextScalingFactor, 1));
                 }
             }
             bindable.SetValue(Grid.ColumnDefinitionsProperty, newValue);
