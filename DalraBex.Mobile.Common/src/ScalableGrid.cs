@@ -127,7 +127,7 @@ namespace DalraBex.Mobile.Common
                 {
                     // This changes the RowDefinition objects in the passed collection themselves,
                     // so the same collection passed again gets scaled a second time.
-                    def.SetValue(RowDefinition.HeightProperty, Math.Max((double)height.Value * App.TextScalingFactor, 1));
+                    def.SetValue(RowDefinition.HeightProperty, Math.Max(height.Value * App.TextScalingFactor, 1));
                 }
             }
             // The collection is handed to the base grid only after scaling, so layout never sees
@@ -146,7 +146,7 @@ namespace DalraBex.Mobile.Common
                 var width = (GridLength)def.GetValue(ColumnDefinition.WidthProperty);
                 if (width.IsAbsolute)
                 {
-                    def.SetValue(ColumnDefinition.WidthProperty, Math.Max((double)width.Value * App.TextScalingFactor, 1));
+                    def.SetValue(ColumnDefinition.WidthProperty, Math.Max(width.Value * App.TextScalingFactor, 1));
                 }
             }
             bindable.SetValue(Grid.ColumnDefinitionsProperty, newValue);
