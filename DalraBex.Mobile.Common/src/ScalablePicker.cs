@@ -33,7 +33,7 @@ namespace DalraBex.Mobile.Common
             propertyName: "HeightRequestProperty",
             returnType: typeof(double),
             declaringType: typeof(ScalablePicker),
-            defaultValue: (double)-1.0,
+            defaultValue: -1.0,
             defaultBindingMode: BindingMode.TwoWay,
             propertyChanged: OnHeightRequestChanged);
 
@@ -41,7 +41,7 @@ namespace DalraBex.Mobile.Common
             propertyName: "WidthRequestProperty",
             returnType: typeof(double),
             declaringType: typeof(ScalablePicker),
-            defaultValue: (double)-1.0,
+            defaultValue: -1.0,
             defaultBindingMode: BindingMode.TwoWay,
             propertyChanged: OnWidthRequestChanged);
 

@@ -32,7 +32,7 @@ namespace DalraBex.Mobile.Common
             propertyName: "HeightRequestProperty",
             returnType: typeof(double),
             declaringType: typeof(ScalableSearchBar),
-            defaultValue: (double)-1.0,
+            defaultValue: -1.0,
             defaultBindingMode: BindingMode.TwoWay,
             propertyChanged: OnHeightRequestChanged);
 
@@ -40,7 +40,7 @@ namespace DalraBex.Mobile.Common
             propertyName: "WidthRequestProperty",
             returnType: typeof(double),
             declaringType: typeof(ScalableSearchBar),
-            defaultValue: (double)-1.0,
+            defaultValue: -1.0,
             defaultBindingMode: BindingMode.TwoWay,
             propertyChanged: OnWidthRequestChanged);
 
