@@ -107,7 +107,7 @@ namespace DalraBex.Mobile.Common
                     : (Brush)new LinearGradientBrush(stops, ((LinearGradientBrush)gradientBrush).StartPoint, ((LinearGradientBrush)gradientBrush).EndPoint);
             }
 
-            bindable.SetValue(VisualElement.BackgroundProperty, (Brush)newValue);
+            bindable.SetValue(VisualElement.BackgroundProperty, newValue);
         }
 
         private static void OnBorderColorChanged(BindableObject bindable, object oldValue, object newValue)

@@ -99,7 +99,7 @@ namespace DalraBex.Mobile.Common
 
         private static void OnIsOpaqueChanged(BindableObject bindable, object oldValue, object newValue)
         {
-            bindable.SetValue(Image.IsOpaqueProperty, (bool)newValue);
+            bindable.SetValue(Image.IsOpaqueProperty, newValue);
         }
         private static void OnHeightRequestChanged(BindableObject bindable, object oldValue, object newValue)
         {
