@@ -101,11 +101,11 @@ public class ThemedShell : Shell
     {
         try
         {
-            var b = ((Color)newValue).ToThemeBackColor();
+            var themedColor = ((Color)newValue).ToThemeBackColor();
             // Writes back to the same property, so this handler runs again with the converted
             // value. It stops only once the conversion returns the value already stored.
-            bindable.SetValue(BackgroundColorProperty, b);
-            App.UserInterfaceService.SetStatusBarColor(b);
+            bindable.SetValue(BackgroundColorProperty, themedColor);
+            App.UserInterfaceService.SetStatusBarColor(themedColor);
         }
         catch { }
     }
