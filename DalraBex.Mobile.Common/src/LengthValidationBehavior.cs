@@ -31,7 +31,6 @@ namespace DalraBex.Mobile.Common
             // text is never reverted.
             if (length > this.MaxLength)
             {
-                string originalText = sendingEntry.Text;
                 // The handler is detached while reverting so that setting Text does not raise this
                 // handler again for the restored value.
                 sendingEntry.TextChanged -= OnEntryTextChanged;
