@@ -47,15 +47,15 @@ namespace DalraBex.Mobile.Common
             DateTime nextAvailableDateTime = availabilityChangeDateTime < currentDateTime ? currentDateTime : availabilityChangeDateTime;
             // This is the next whole hour, wrapping to 00:00 at hour 23. At 14:20 it is 15:00; at
             // 23:10 it is 00:00.
-            TimeSpan midnightTimeSpan = (currentDateTime.Hour < 23) ? TimeSpan.FromHours(currentDateTime.Hour + 1) : TimeSpan.FromHours(0);
+            TimeSpan nextWholeHour = (currentDateTime.Hour < 23) ? TimeSpan.FromHours(currentDateTime.Hour + 1) : TimeSpan.FromHours(0);
             NextAvailableDatePicker.MinimumDate = currentDateTime.Date;
             // When the current hour is 23 and no future change is stored, the date moves forward
             // one day so that it pairs with the 00:00 time. For example, at 23:10 the pickers show
             // tomorrow at 00:00.
-            NextAvailableDatePicker.Date = (midnightTimeSpan.Hours == 0 && nextAvailableDateTime <= currentDateTime) ? nextAvailableDateTime.AddDays(1) : nextAvailableDateTime;
+            NextAvailableDatePicker.Date = (nextWholeHour.Hours == 0 && nextAvailableDateTime <= currentDateTime) ? nextAvailableDateTime.AddDays(1) : nextAvailableDateTime;
             // A future stored change keeps its own time of day. Otherwise the pickers suggest the
             // next whole hour. At 14:20 with nothing stored, this shows today at 15:00.
-            NextAvailableTimePicker.Time = (nextAvailableDateTime > currentDateTime) ? nextAvailableDateTime.TimeOfDay : midnightTimeSpan;
+            NextAvailableTimePicker.Time = (nextAvailableDateTime > currentDateTime) ? nextAvailableDateTime.TimeOfDay : nextWholeHour;
             StatusEntry.Text = App.User?.AvailabilityStatus;
 
             // Only iOS subscribes to resume so the map refreshes after returning from Settings,
