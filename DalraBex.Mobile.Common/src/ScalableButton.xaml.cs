@@ -94,8 +94,7 @@ namespace DalraBex.Mobile.Common
             {
                 // The text colour is adjusted against the background as it is at this moment.
                 var color = (Color)button.GetValue(ScalableFrame.BackgroundColorProperty);
-                var other = ((Color)newValue).ToThemeFontColor(color);
-                button.Label.TextColor = other;
+                button.Label.TextColor = ((Color)newValue).ToThemeFontColor(color);
             }
         }
 
