@@ -93,8 +93,8 @@ namespace DalraBex.Mobile.Common
             if (bindable is ScalableButton button)
             {
                 // The text colour is adjusted against the background as it is at this moment.
-                var color = (Color)button.GetValue(ScalableFrame.BackgroundColorProperty);
-                button.Label.TextColor = ((Color)newValue).ToThemeFontColor(color);
+                var backgroundColor = (Color)button.GetValue(ScalableFrame.BackgroundColorProperty);
+                button.Label.TextColor = ((Color)newValue).ToThemeFontColor(backgroundColor);
             }
         }
 
