@@ -38,7 +38,7 @@ namespace DalraBex.Mobile.Common
         public static readonly BindableProperty TranslationXProperty = BindableProperty.Create(nameof(TranslationX), typeof(double), typeof(ScalableCheckEdit), 0d, propertyChanged: OnTranslationXChanged);
         public static readonly BindableProperty TranslationYProperty = BindableProperty.Create(nameof(TranslationY), typeof(double), typeof(ScalableCheckEdit), 0d, propertyChanged: OnTranslationYChanged);
         public static readonly BindableProperty BackgroundColorProperty = BindableProperty.Create(nameof(BackgroundColor), typeof(Color), typeof(ScalableCheckEdit), Color.Transparent, propertyChanged: OnBackgroundColorChanged);
-        public static readonly BindableProperty LabelColorProperty = BindableProperty.Create(nameof(LabelColor), typeof(Color), typeof(ScalableCheckEdit), App.Font.Colors.Black, propertyChanged: OnTextColorChanged);
+        public static readonly BindableProperty LabelColorProperty = BindableProperty.Create(nameof(LabelColor), typeof(Color), typeof(ScalableCheckEdit), App.Font.Colors.Black, propertyChanged: OnLabelColorChanged);
 
         static void OnBackgroundColorChanged(BindableObject bindable, object oldValue, object newValue) =>
             bindable.SetValue(VisualElement.BackgroundColorProperty, ((Color)newValue).ToThemeBackColor());
@@ -47,7 +47,7 @@ namespace DalraBex.Mobile.Common
         /// Reads the unconverted background from the hiding property, so changing only the
         /// background leaves the label colour as it was.
         /// </summary>
-        static void OnTextColorChanged(BindableObject bindable, object oldValue, object newValue) =>
+        static void OnLabelColorChanged(BindableObject bindable, object oldValue, object newValue) =>
             bindable.SetValue(CheckEdit.LabelColorProperty, ((Color)newValue).ToThemeFontColor((Color)bindable.GetValue(ScalableCheckEdit.BackgroundColorProperty)));
 
         static void OnLabelFontSizeChanged(BindableObject bindable, object oldValue, object newValue) =>
