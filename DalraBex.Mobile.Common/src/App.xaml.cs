@@ -1320,20 +1320,20 @@ namespace DalraBex.Mobile.Common
                 if (!Current.Properties.ContainsKey("BaseUrl"))
                     Current.Properties.Add("BaseUrl", string.Empty);
 
-                if (!Current.Properties.ContainsKey("ActivityLog.LastCompanyID"))
-                    Current.Properties.Add("ActivityLog.LastCompanyID", string.Empty);
+                if (!Current.Properties.ContainsKey(ActivityLog.KEY_LOG_LAST_COMPANY_ID))
+                    Current.Properties.Add(ActivityLog.KEY_LOG_LAST_COMPANY_ID, string.Empty);
 
-                if (!Current.Properties.ContainsKey("ActivityLog.LastUserFullName"))
-                    Current.Properties.Add("ActivityLog.LastUserFullName", string.Empty);
+                if (!Current.Properties.ContainsKey(ActivityLog.KEY_LOG_LAST_USER_FULL_NAME))
+                    Current.Properties.Add(ActivityLog.KEY_LOG_LAST_USER_FULL_NAME, string.Empty);
 
-                if (!Current.Properties.ContainsKey("ActivityLog.LastUserID"))
-                    Current.Properties.Add("ActivityLog.LastUserID", Guid.Empty);
+                if (!Current.Properties.ContainsKey(ActivityLog.KEY_LOG_LAST_USER_ID))
+                    Current.Properties.Add(ActivityLog.KEY_LOG_LAST_USER_ID, Guid.Empty);
 
-                if (!Current.Properties.ContainsKey("ActivityLog.LastUserName"))
-                    Current.Properties.Add("ActivityLog.LastUserName", string.Empty);
+                if (!Current.Properties.ContainsKey(ActivityLog.KEY_LOG_LAST_USER_NAME))
+                    Current.Properties.Add(ActivityLog.KEY_LOG_LAST_USER_NAME, string.Empty);
 
-                if (!Current.Properties.ContainsKey("ActivityLog.SentLogout"))
-                    Current.Properties.Add("ActivityLog.SentLogout", false);
+                if (!Current.Properties.ContainsKey(ActivityLog.KEY_LOG_SENT_LOGOUT))
+                    Current.Properties.Add(ActivityLog.KEY_LOG_SENT_LOGOUT, false);
 
                 // After an update, but not on the very first install, the rating prompt is pushed
                 // back by the default interval.

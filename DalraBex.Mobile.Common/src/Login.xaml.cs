@@ -303,11 +303,11 @@ namespace DalraBex.Mobile.Common
                 {
                     // Setting SentLogout to false marks a session as open, so the next login or
                     // logout sends its logout record.
-                    Application.Current.Properties["ActivityLog.SentLogout"] = false;
-                    Application.Current.Properties["ActivityLog.LastUserID"] = userId;
-                    Application.Current.Properties["ActivityLog.LastUserName"] = App.Username;
-                    Application.Current.Properties["ActivityLog.LastCompanyID"] = App.CompanyID;
-                    Application.Current.Properties["ActivityLog.LastUserFullName"] = App.User?.FullName;
+                    Application.Current.Properties[ActivityLog.KEY_LOG_SENT_LOGOUT] = false;
+                    Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_ID] = userId;
+                    Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_NAME] = App.Username;
+                    Application.Current.Properties[ActivityLog.KEY_LOG_LAST_COMPANY_ID] = App.CompanyID;
+                    Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_FULL_NAME] = App.User?.FullName;
 
                     await new ActivityLog(isLogin: true).SendAsync();
                 }
@@ -323,17 +323,17 @@ namespace DalraBex.Mobile.Common
             // The key exists only after a successful login has stored it, so on a fresh install
             // nothing is sent. The casts below expect the types written by
             // TrySendLoginActivityLogAsync.
-            if (Application.Current.Properties.ContainsKey("ActivityLog.SentLogout"))
+            if (Application.Current.Properties.ContainsKey(ActivityLog.KEY_LOG_SENT_LOGOUT))
             {
-                bool sentLogout = (bool)Application.Current.Properties["ActivityLog.SentLogout"];
+                bool sentLogout = (bool)Application.Current.Properties[ActivityLog.KEY_LOG_SENT_LOGOUT];
                 if (!sentLogout)
                 {
                     try
                     {
-                        var lastUserID = (Guid)Application.Current.Properties["ActivityLog.LastUserID"];
-                        var lastCompanyID = (string)Application.Current.Properties["ActivityLog.LastCompanyID"];
-                        var lastUserName = (string)Application.Current.Properties["ActivityLog.LastUserName"];
-                        var lastUserFullName = (string)Application.Current.Properties["ActivityLog.LastUserFullName"];
+                        var lastUserID = (Guid)Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_ID];
+                        var lastCompanyID = (string)Application.Current.Properties[ActivityLog.KEY_LOG_LAST_COMPANY_ID];
+                        var lastUserName = (string)Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_NAME];
+                        var lastUserFullName = (string)Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_FULL_NAME];
                         // Runtime is the seconds from the last login to the last sync, rounded and
                         // clamped at zero before the cast to uint. For example, a login at
                         // 09:00:00 and a sync at 09:12:30 give 750. A sync dated before the login
@@ -350,11 +350,11 @@ namespace DalraBex.Mobile.Common
                         // The flag and saved identity are reset only after the send succeeds. If
                         // it throws, they stay as they are and the next login or logout tries
                         // again.
-                        Application.Current.Properties["ActivityLog.SentLogout"] = true;
-                        Application.Current.Properties["ActivityLog.LastUserID"] = Guid.Empty;
-                        Application.Current.Properties["ActivityLog.LastUserName"] = string.Empty;
-                        Application.Current.Properties["ActivityLog.LastCompanyID"] = string.Empty;
-                        Application.Current.Properties["ActivityLog.LastUserFullName"] = string.Empty;
+                        Application.Current.Properties[ActivityLog.KEY_LOG_SENT_LOGOUT] = true;
+                        Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_ID] = Guid.Empty;
+                        Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_NAME] = string.Empty;
+                        Application.Current.Properties[ActivityLog.KEY_LOG_LAST_COMPANY_ID] = string.Empty;
+                        Application.Current.Properties[ActivityLog.KEY_LOG_LAST_USER_FULL_NAME] = string.Empty;
                     }
                     catch (Exception ex)
                     {
