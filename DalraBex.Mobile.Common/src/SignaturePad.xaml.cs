@@ -116,12 +116,12 @@ namespace DalraBex.Mobile.Common
                     // The ratio is the short side divided by the long side, so it is the same in
                     // both orientations. For 1170 x 2532 at density 3 it is about 0.462, and the
                     // height becomes 1170 * 0.462 / 3, roughly 180 units.
-                    double awr = Math.Min(DeviceDisplay.MainDisplayInfo.Width, DeviceDisplay.MainDisplayInfo.Height) / Math.Max(DeviceDisplay.MainDisplayInfo.Width, DeviceDisplay.MainDisplayInfo.Height);
+                    double aspectRatio = Math.Min(DeviceDisplay.MainDisplayInfo.Width, DeviceDisplay.MainDisplayInfo.Height) / Math.Max(DeviceDisplay.MainDisplayInfo.Width, DeviceDisplay.MainDisplayInfo.Height);
                     var minDim = Math.Min(DeviceDisplay.MainDisplayInfo.Width, DeviceDisplay.MainDisplayInfo.Height);
                     var density = DeviceDisplay.MainDisplayInfo.Density;
                     // The height is in device-independent units because the pixel product is
                     // divided by the display density.
-                    SigPad.HeightRequest = minDim * awr / density;
+                    SigPad.HeightRequest = minDim * aspectRatio / density;
                 }
                 catch (Exception ex)
                 {
