@@ -208,7 +208,7 @@ namespace DalraBex.Mobile.Common
                     }
                     catch (System.Exception ex)
                     {
-                        LogExtensions.Send(new ErrorLog(ex, "Failed to perform DataSource " + "Merge".ToUpper() + " operation:"), true);
+                        new ErrorLog(ex, "Failed to perform DataSource MERGE operation:").Send(true);
                     }
                     finally
                     {
@@ -254,7 +254,7 @@ namespace DalraBex.Mobile.Common
                         }
                         catch (System.Exception ex)
                         {
-                            LogExtensions.Send(new ErrorLog(ex, "Failed to perform DataSource " + "Delete".ToUpper() + " operation:"), true);
+                            new ErrorLog(ex, "Failed to perform DataSource DELETE operation:").Send(true);
                         }
                         finally
                         {
