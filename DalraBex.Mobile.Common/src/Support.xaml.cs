@@ -225,9 +225,7 @@ namespace DalraBex.Mobile.Common
 
       // The confirmation is asked whenever the message has any non-whitespace text. An empty or
       // blank message is discarded without asking.
-      if (
-        !String.IsNullOrEmpty(this.MessageEditor.Text) &&
-        !String.IsNullOrWhiteSpace(this.MessageEditor.Text))
+      if (!String.IsNullOrWhiteSpace(this.MessageEditor.Text))
       {
         if (await this.DisplayAlert(CONFIRM_TITLE, CONFIRM_MESSAGE, "Yes", "No"))
           await Shell.Current.GoToAsync("..");
